@@ -1,7 +1,7 @@
 namespace Quantum {
   using System;
   using System.Runtime.CompilerServices;
-  using Photon.Deterministic.Native;
+  using Photon.Deterministic;
 
   /// <summary>
   /// Base of every loadable asset. Its guid and path live in the Identifier struct field.
@@ -41,7 +41,7 @@ namespace Quantum {
     /// </summary>
     /// <param name="resourceManager">Managed reference to the resource manager (unsafe).</param>
     /// <param name="allocator">Allocator that was used to de-serialize the assets from DB file.</param>
-    public virtual void Loaded(IResourceManager resourceManager, Allocator allocator) {
+    public virtual void Loaded(IResourceManager resourceManager, Native.Allocator allocator) {
     }
 
     /// <summary>
@@ -49,7 +49,7 @@ namespace Quantum {
     /// </summary>
     /// <param name="resourceManager"></param>
     /// <param name="allocator"></param>
-    public virtual void Disposed(IResourceManager resourceManager, Allocator allocator) {
+    public virtual void Disposed(IResourceManager resourceManager, Native.Allocator allocator) {
     }
 
     /// <summary>

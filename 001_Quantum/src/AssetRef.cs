@@ -2,7 +2,6 @@ using Photon.Deterministic;
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Photon.Deterministic.Native;
 using Quantum;
 using Quantum.Profiling;
 

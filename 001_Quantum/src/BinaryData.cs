@@ -45,12 +45,12 @@ namespace Quantum {
     /// Returns a <see cref="ByteStream"/>, decompress data if needed.
     /// </summary>
     /// <returns>A newly created ByteStream.</returns>
-    public ByteStream CreateByteStream() {
+    public Photon.Deterministic.ByteStream CreateByteStream() {
       // Callers of the stream always see the uncompressed bytes.
       if (IsCompressed) {
-        return new ByteStream(Compression.DecompressBytes(Data));
+        return new Photon.Deterministic.ByteStream(Compression.DecompressBytes(Data));
       } else {
-        return new ByteStream(Data);
+        return new Photon.Deterministic.ByteStream(Data);
       }
     }
 

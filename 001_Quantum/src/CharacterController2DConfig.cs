@@ -3,7 +3,6 @@ namespace Quantum {
   using Core;
   using Photon.Deterministic;
   using Physics2D;
-  using Photon.Deterministic.Native;
 
   /// <summary>
   /// Character controller configuration for 2D games.
@@ -71,7 +70,7 @@ namespace Quantum {
     /// </summary>
     public FPVector2 GravityNormalized { get; private set; }
 
-    public override void Loaded(IResourceManager assets, Allocator allocator) {
+    public override void Loaded(IResourceManager assets, Native.Allocator allocator) {
       // Gravity (0, -10) gives strength 10 and normalized (0, -1). Both are derived at load, so
       // later edits to Gravity are not reflected here.
       GravityStrength    = Gravity.Magnitude;

@@ -3,7 +3,6 @@ namespace Quantum {
   using Core;
   using Photon.Deterministic;
   using Physics3D;
-  using Photon.Deterministic.Native;
 
   /// <summary>
   /// Character controller configuration for 3D games.
@@ -72,7 +71,7 @@ namespace Quantum {
     /// </summary>
     public FPVector3 GravityNormalized { get; private set; }
 
-    public override void Loaded(IResourceManager assets, Allocator allocator) {
+    public override void Loaded(IResourceManager assets, Native.Allocator allocator) {
       // Gravity (0, -10, 0) gives strength 10 and normalized (0, -1, 0). Both are computed only
       // here, at load.
       GravityStrength     = Gravity.Magnitude;

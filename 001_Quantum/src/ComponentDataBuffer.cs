@@ -73,7 +73,7 @@ namespace Quantum {
       get => (_flags & (Byte)ComponentFlags.Singleton) == (Byte)ComponentFlags.Singleton;
     }
 
-    internal static ComponentDataBuffer Create(Allocator allocator, Core.FrameBase.EntitiesConfig config, Type type, Int32 dataStride, ComponentFlags flags) {
+    internal static ComponentDataBuffer Create(Native.Allocator allocator, Core.FrameBase.EntitiesConfig config, Type type, Int32 dataStride, ComponentFlags flags) {
       var buffer = new ComponentDataBuffer();
 
       buffer._count = 1;
@@ -99,7 +99,7 @@ namespace Quantum {
       return buffer;
     }
 
-    internal static void Free(Allocator allocator, ComponentDataBuffer* buffer) {
+    internal static void Free(Native.Allocator allocator, ComponentDataBuffer* buffer) {
       // Loops over the capacity, not the count, because blocks past the count stay allocated for
       // reuse. Freeing PackedHandles frees the whole block, since PackedData points into it.
       for (int i = 0; i < buffer->_blocksListCapacity; i++) {
@@ -115,7 +115,7 @@ namespace Quantum {
     /// Copies whole blocks, including unused slots. The destination keeps any extra blocks, and
     /// _sparse is not touched here.
     /// </summary>
-    internal static void Copy(Allocator allocator, ComponentDataBuffer* to, ComponentDataBuffer* from) {
+    internal static void Copy(Native.Allocator allocator, ComponentDataBuffer* to, ComponentDataBuffer* from) {
       if (to->_blocksListCapacity < from->_blocksListCapacity) {
         to->ExpandBlockListCapacity(allocator, from->_blocksListCapacity);
       }
@@ -208,14 +208,14 @@ namespace Quantum {
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    internal T* Set<T>(Allocator allocator, EntityRef entityRef, T value) where T : unmanaged, IComponent {
+    internal T* Set<T>(Native.Allocator allocator, EntityRef entityRef, T value) where T : unmanaged, IComponent {
       var pointer = (T*)GetBufferEntry(allocator, entityRef);
       *pointer = value;
       return pointer;
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    internal void* Set(Allocator allocator, EntityRef entityRef, void* value) {
+    internal void* Set(Native.Allocator allocator, EntityRef entityRef, void* value) {
       var pointer = GetBufferEntry(allocator, entityRef);
       // A null value zero-fills the entry.
       if (value == null) {
@@ -227,7 +227,7 @@ namespace Quantum {
       return pointer;
     }
 
-    void* GetBufferEntry(Allocator allocator, EntityRef entityRef) {
+    void* GetBufferEntry(Native.Allocator allocator, EntityRef entityRef) {
       var realIndex = _sparse[entityRef.Index];
       Int32 block;
       Int32 blockIndex;
@@ -266,7 +266,7 @@ namespace Quantum {
       return _blocksList[block].PackedData + _stride * blockIndex;
     }
 
-    void ExpandBlockListCapacity(Allocator allocator, Int32 newCapacity) {
+    void ExpandBlockListCapacity(Native.Allocator allocator, Int32 newCapacity) {
       if (newCapacity <= _blocksListCapacity) {
         return;
       }
@@ -274,7 +274,7 @@ namespace Quantum {
       _blocksListCapacity = newCapacity;
     }
 
-    void UseNextBlock(Allocator allocator) {
+    void UseNextBlock(Native.Allocator allocator) {
       if (_blocksListCount == _blocksListCapacity) {
         // Doubles the list capacity: 4, 8, 16 and so on.
         ExpandBlockListCapacity(allocator, _blocksListCapacity * 2);
@@ -289,7 +289,7 @@ namespace Quantum {
       }
     }
 
-    internal Block AllocateBlock(Allocator allocator) {
+    internal Block AllocateBlock(Native.Allocator allocator) {
       // Handles and data share one 8-byte-aligned allocation, with data starting at
       // _blockDataOffset.
       var block = (Byte*)allocator.AllocAndClear(_blockByteSize, 8);

@@ -3,7 +3,6 @@ namespace Quantum {
   using System.Collections.Generic;
   using Core;
   using Physics3D;
-  using Photon.Deterministic.Native;
   using Photon.Deterministic;
   using System.Linq;
   using PhysicsCommon;
@@ -49,7 +48,7 @@ namespace Quantum {
     /// </summary>
     /// <param name="resourceManager">The <see cref="IResourceManager"/></param>
     /// <param name="allocator">The <see cref="Allocator"/>.</param>
-    public override void Loaded(IResourceManager resourceManager, Allocator allocator) {
+    public override void Loaded(IResourceManager resourceManager, Native.Allocator allocator) {
       base.Loaded(resourceManager, allocator);
     }
 
@@ -69,7 +68,7 @@ namespace Quantum {
     /// </summary>
     /// <param name="resourceManager">The resource manager.</param>
     /// <param name="allocator">The <see cref="Allocator"/>.</param>
-    protected override void InitializeStaticTriangles(IResourceManager resourceManager, Allocator allocator) {
+    protected override void InitializeStaticTriangles(IResourceManager resourceManager, Native.Allocator allocator) {
       // Null or empty data leaves the runtime triangles untouched. ReadRuntimeTriangles ignores
       // its stream argument and reads DynamicTriangleData directly.
       if (DynamicTriangleData != null && DynamicTriangleData.Length > 0) {
@@ -177,7 +176,7 @@ namespace Quantum {
     /// <param name="allocator">The <see cref="Allocator"/>.</param>
     /// <param name="dest">The triangles that are the source of all data, <see cref="Map.AllRuntimeTriangles"/></param>
     [Obsolete("Override `DeserializeRuntimeTriangles` method instead.")]
-    protected virtual void ReadRuntimeTriangles(ByteStream stream, SortedDictionary<int, MeshUnmanagedTrianglesRef> dict, Allocator allocator, ref UnmanagedTriangleArray dest) {
+    protected virtual void ReadRuntimeTriangles(ByteStream stream, SortedDictionary<int, MeshUnmanagedTrianglesRef> dict, Native.Allocator allocator, ref UnmanagedTriangleArray dest) {
       DeserializeRuntimeTriangles(DynamicTriangleData, ref dest, dict, allocator);
     }
 
@@ -188,7 +187,7 @@ namespace Quantum {
     /// <param name="tris">The triangles that are the source of all data.</param>
     /// <param name="meshes">The Collider-Id to triangle bindings.</param>
     /// <param name="allocator">The <see cref="Allocator"/>.</param>
-    protected virtual unsafe void DeserializeRuntimeTriangles(byte[] data, ref UnmanagedTriangleArray tris, SortedDictionary<int, MeshUnmanagedTrianglesRef> meshes, Allocator allocator) {
+    protected virtual unsafe void DeserializeRuntimeTriangles(byte[] data, ref UnmanagedTriangleArray tris, SortedDictionary<int, MeshUnmanagedTrianglesRef> meshes, Native.Allocator allocator) {
       // Any previous array is freed and all bindings dropped before reading, so this replaces
       // rather than merges.
       tris?.Free(allocator);

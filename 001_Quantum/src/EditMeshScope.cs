@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Photon.Deterministic.Native;
+using static Photon.Deterministic.Native;
 
 namespace Quantum
 {

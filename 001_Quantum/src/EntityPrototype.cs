@@ -1,6 +1,6 @@
 namespace Quantum {
   using System;
-  using Photon.Deterministic.Native;
+  using Photon.Deterministic;
 
   [Migration.IgnoreInAssetObjectCheck]
   [Serializable]
@@ -33,7 +33,7 @@ namespace Quantum {
       return AssetObject.Create<EntityPrototype>(initializer);
     }
 
-    public override void Loaded(IResourceManager resourceManager, Allocator allocator) {
+    public override void Loaded(IResourceManager resourceManager, Native.Allocator allocator) {
       // Container must be assigned before load, because Initialize is called on it directly.
       Container.Initialize();
     }

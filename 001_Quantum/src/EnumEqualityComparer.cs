@@ -4,7 +4,7 @@ namespace Quantum {
   /// <summary>
   /// Equality comparer specifically for enums to avoid boxing during compare operations
   /// </summary>
-  public static class EnumEqualityComparer {
+  public static partial class EnumEqualityComparer {
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
     public static unsafe Boolean Equals<T>(T x, T y) where T: unmanaged, Enum {

@@ -2,9 +2,9 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
+using static Photon.Deterministic.Native;
 using Quantum.Allocator;
-using Quantum.Allocator.Heap;
+using static Quantum.Allocator.Heap;
 using Quantum.Collections;
 using Quantum.Core;
 

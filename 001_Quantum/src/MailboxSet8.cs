@@ -1,5 +1,5 @@
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
+using static Photon.Deterministic.Native;
 
 namespace Quantum {
   /// <summary>
@@ -16,7 +16,7 @@ namespace Quantum {
     private int _capacity;
     public int Capacity => _capacity;
     
-    public unsafe MailboxSet8(int capacity, Allocator allocator) {
+    public unsafe MailboxSet8(int capacity, Native.Allocator allocator) {
       _capacity = capacity;
       _set = (byte*)allocator.AllocAndClear(_capacity);
       // Key 0 matches the freshly cleared slots, so StartSearch must be called before the first
@@ -28,7 +28,7 @@ namespace Quantum {
     /// explicitly deallocates the memory used within the object
     /// </summary>
     /// <param name="allocator"></param>
-    public unsafe void Dispose(Allocator allocator) {
+    public unsafe void Dispose(Native.Allocator allocator) {
       if (_set != null) {
         var ptr = _set;
         _set = null;
@@ -41,7 +41,7 @@ namespace Quantum {
     /// </summary>
     /// <param name="capacity"></param>
     /// <param name="allocator"></param>
-    public unsafe void SetCapacity(int capacity, Allocator allocator) {
+    public unsafe void SetCapacity(int capacity, Native.Allocator allocator) {
       // Reallocation drops all marks, but _key is kept. That is fine because the new memory is
       // zeroed and the key is never 0 after a StartSearch.
       if (_capacity != capacity) {

@@ -2,7 +2,6 @@ namespace Quantum
 {
   using System;
   using Photon.Deterministic;
-  using Photon.Deterministic.Native;
 
   #pragma warning disable 1591
 
@@ -15,7 +14,7 @@ namespace Quantum
     [NonSerialized]
     internal PolygonColliderRuntimeData RuntimeData;
 
-    public void Loaded(Allocator allocator) {
+    public void Loaded(Native.Allocator allocator) {
       // Build only once. Repeated calls keep the existing runtime data and radius.
       if (!RuntimeData.IsValid) {
         RuntimeData = PolygonColliderRuntimeData.Create(Vertices, Normals, allocator);
@@ -23,7 +22,7 @@ namespace Quantum
       }
     }
 
-    public void Disposed(Allocator allocator) {
+    public void Disposed(Native.Allocator allocator) {
       // Frees only valid data and stores the returned value, so a second call does nothing.
       if (RuntimeData.IsValid) {
         RuntimeData = RuntimeData.Free(allocator);

@@ -1,6 +1,5 @@
 namespace Quantum {
   using Photon.Deterministic;
-  using Photon.Deterministic.Native;
   using Quantum.Physics3D;
   
 	[System.Serializable]
@@ -131,7 +130,7 @@ namespace Quantum {
     /// <param name="vertices">Vertices buffer</param>
     /// <param name="normals">Normal buffer</param>
     /// <param name="allocator">Allocator to be used</param>
-    public static PolygonColliderRuntimeData Create(FPVector2[] vertices, FPVector2[] normals, Allocator allocator) {
+    public static PolygonColliderRuntimeData Create(FPVector2[] vertices, FPVector2[] normals, Native.Allocator allocator) {
       FPVector2* verticesBuffer = vertices.ToNativeBuffer(allocator);
       FPVector2* normalsBuffer = normals.ToNativeBuffer(allocator);
 
@@ -145,7 +144,7 @@ namespace Quantum {
     /// This frees memory that was allocated outside of the game logic.
     /// </remarks>
     /// <param name="allocator">Allocator</param>
-    public PolygonColliderRuntimeData Free(Allocator allocator) {
+    public PolygonColliderRuntimeData Free(Native.Allocator allocator) {
       // Free buffers and invalidate struct then return.
       if (VerticesBuffer != null) {
         allocator.Free(VerticesBuffer);

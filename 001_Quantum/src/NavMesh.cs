@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
 using Quantum;
 
 namespace Quantum {
@@ -114,7 +113,7 @@ namespace Quantum {
     public int BorderCount => Borders?.Length ?? 0;
 
     /// <inheritdoc/>
-    public override void Loaded(IResourceManager assets, Allocator allocator) {
+    public override void Loaded(IResourceManager assets, Native.Allocator allocator) {
       // An unset data reference leaves the mesh empty without logging. Only a set reference that
       // fails to resolve logs a warning.
       if (DataAsset.Id.IsValid) {

@@ -4,7 +4,6 @@ namespace Quantum
   using System.Runtime.InteropServices;
   using Photon.Deterministic;
   using Core;
-  using Core.Allocator;
   using Collections;
   using Quantum.Inspector;
   using Quantum.Systems;
@@ -13,9 +12,6 @@ namespace Quantum
   using Quantum.Collections;
   using static Quantum.Collections.QuantumCollectionUtilities;
   using Quantum.Geometry;
-  using Photon.Deterministic.Protocol;
-  using Photon.Deterministic.LowLevel;
-  using Photon.Deterministic.Native;
 
   [System.Serializable]
     public partial struct NavMeshPortal

@@ -1,7 +1,6 @@
 namespace Quantum {
   using System;
   using Photon.Deterministic;
-  using Photon.Deterministic.Native;
   using Navigation;
 
   /// <summary>
@@ -322,7 +321,7 @@ namespace Quantum {
     /// <summary>
     /// Checks for valid configuration values and overrides them.
     /// </summary>
-    public override void Loaded(IResourceManager assets, Allocator allocator) {
+    public override void Loaded(IResourceManager assets, Native.Allocator allocator) {
       // Values below the minimum are raised to it; StoppingDistance itself keeps the authored
       // value and only the squared cache uses the clamped one.
       FP minStoppingDistance = StoppingDistance;

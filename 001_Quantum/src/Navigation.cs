@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
 using Quantum.Core;
 using Quantum.Physics3D;
 using Quantum.Profiling;
@@ -182,14 +181,14 @@ namespace Quantum
 			private int _size;
 			private int _heapLength;
 			private ActiveVertex** _heap;
-			private Allocator _allocator;
+			private Native.Allocator _allocator;
 
 			public int Size
 			{
 				get { return _size-1; }
 			}
 
-			public ActiveHeap(Allocator allocator, int capacity = 1024)
+			public ActiveHeap(Native.Allocator allocator, int capacity = 1024)
 			{
 				_allocator = allocator;
 				_heapLength = capacity;
@@ -490,7 +489,7 @@ namespace Quantum
 			bool pop_end;
 			bool find_done;
 			NavMesh _navmesh;
-			Allocator _allocator;
+			Native.Allocator _allocator;
 
 			int _funnelIndex;
 			int _funneledPathSize;
@@ -503,7 +502,7 @@ namespace Quantum
 			/// The heap capacity is rounded up to a power of two with one spare slot, since slot 0
 			/// is unused. 1024 triangles give 2048.
 			/// </summary>
-			public PathFinder(Allocator allocator, int openNodesSize, int rawPathSize = 256, RawPathAllocationStrategy rawPathAllocationStrategy = RawPathAllocationStrategy.Fixed)
+			public PathFinder(Native.Allocator allocator, int openNodesSize, int rawPathSize = 256, RawPathAllocationStrategy rawPathAllocationStrategy = RawPathAllocationStrategy.Fixed)
 			{
 				_allocator = allocator;
 				_open  = new ActiveHeap(allocator, FPMath.NextPowerOfTwo(openNodesSize + 1));
@@ -517,7 +516,7 @@ namespace Quantum
 				Resize(openNodesSize);
 			}
 
-			public PathFinder(Allocator allocator, NavMesh navmesh, int rawPathSize = 256, RawPathAllocationStrategy rawPathAllocationStrategy = RawPathAllocationStrategy.Fixed) : this(allocator, navmesh.Triangles.Length, rawPathSize, rawPathAllocationStrategy)
+			public PathFinder(Native.Allocator allocator, NavMesh navmesh, int rawPathSize = 256, RawPathAllocationStrategy rawPathAllocationStrategy = RawPathAllocationStrategy.Fixed) : this(allocator, navmesh.Triangles.Length, rawPathSize, rawPathAllocationStrategy)
 			{
 				SetNavMesh(navmesh);
 			}
@@ -1776,9 +1775,9 @@ namespace Quantum
 			internal MailboxSet8       Mailbox;
 			internal FPVector2         LineOfSightHit;
 
-			internal Allocator Allocator { get; private set; }
+			internal Native.Allocator Allocator { get; private set; }
 
-			public ThreadLocal(Allocator allocator, int rawPathSize, RawPathAllocationStrategy rawPathAllocationStrategy)
+			public ThreadLocal(Native.Allocator allocator, int rawPathSize, RawPathAllocationStrategy rawPathAllocationStrategy)
 			{
 				this.Allocator = allocator;
 				this.PathFinder = new PathFinder(allocator, Constants.PathFinderSize, rawPathSize, rawPathAllocationStrategy);

@@ -7,7 +7,6 @@ namespace Quantum {
   using System.Runtime.InteropServices;
   using System.Threading;
   using Photon.Deterministic;
-  using Photon.Deterministic.Native;
   using Quantum.Allocator;
   using Quantum.Core;
   using Quantum.Physics2D;

@@ -1,6 +1,5 @@
 using System;
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
 
 namespace Quantum {
   /// <summary>
@@ -90,7 +89,7 @@ namespace Quantum {
     /// <summary>
     /// Called by Quantum when the asset is loaded.
     /// </summary>
-    public override unsafe void Loaded(IResourceManager assets, Allocator allocator) {
+    public override unsafe void Loaded(IResourceManager assets, Native.Allocator allocator) {
       // The native block is allocated only once, so a repeated Loaded reuses it and only refreshes
       // its contents. A pointer is non-null only between Loaded and Disposed.
       if (MaterialData == null) {
@@ -110,7 +109,7 @@ namespace Quantum {
     /// <summary>
     /// Called by Quantum when the asset is disposed.
     /// </summary>
-    public override unsafe void Disposed(IResourceManager resourceManager, Allocator allocator) {
+    public override unsafe void Disposed(IResourceManager resourceManager, Native.Allocator allocator) {
       // Setting the pointer to null after freeing makes a second Disposed call a no-op and lets a
       // later Loaded allocate again.
       if (MaterialData != null) {

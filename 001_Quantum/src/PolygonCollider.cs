@@ -1,6 +1,5 @@
 using System;
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
 
 namespace Quantum {
   /// <summary>
@@ -90,7 +89,7 @@ namespace Quantum {
     /// <summary>
     /// Called by the asset database when freshly loaded.
     /// </summary>
-    public override void Loaded(IResourceManager assets, Allocator allocator) {
+    public override void Loaded(IResourceManager assets, Native.Allocator allocator) {
       // Winding is normalized in place before anything else, so the radius, normals and centroid
       // below are all computed from the counter-clockwise order, whatever order the asset was
       // authored in.
@@ -113,7 +112,7 @@ namespace Quantum {
     /// <summary>
     /// Called by the asset database when unloaded.
     /// </summary>
-    public override void Disposed(IResourceManager assets, Allocator allocator) {
+    public override void Disposed(IResourceManager assets, Native.Allocator allocator) {
       // Freeing is guarded by IsValid, so a double dispose or a dispose without a prior load does
       // nothing. The result of Free is stored back so IsValid reflects the released state.
       if (assets != null && RuntimeData.IsValid) {

@@ -1,6 +1,5 @@
 using System;
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
 
 
 namespace Quantum {
@@ -146,7 +145,7 @@ namespace Quantum {
     /// <summary>
     /// Called by the asset database when freshly loaded.
     /// </summary>
-    public override void Loaded(IResourceManager resourceManager, Allocator allocator) {
+    public override void Loaded(IResourceManager resourceManager, Native.Allocator allocator) {
       // -1 is stored as the mesh collider index when the asset loads on its own, without an owning
       // entity.
       Bake(-1);

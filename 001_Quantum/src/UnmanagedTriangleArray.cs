@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
 
 namespace Quantum
 {
@@ -66,7 +65,7 @@ namespace Quantum
     /// <summary>
     /// Wraps with no initial buffer and the right to ReserveCapacity.
     /// </summary>
-    public UnmanagedTriangleArray() : this((Allocator)null, 0) {
+    public UnmanagedTriangleArray() : this((Native.Allocator)null, 0) {
       // This is here just to have an empty constructor without ambiguity.
     } 
 
@@ -86,7 +85,7 @@ namespace Quantum
     /// <summary>
     /// Wraps a newly allocated triangle buffer.
     /// </summary>
-    public UnmanagedTriangleArray(Allocator allocator, int initialCapacity)
+    public UnmanagedTriangleArray(Native.Allocator allocator, int initialCapacity)
     {
       // Without an allocator or with a non-positive capacity, the wrapper starts empty and can be
       // grown later with ReserveCapacity.
@@ -106,7 +105,7 @@ namespace Quantum
     /// <summary>
     /// Expands the internal buffer to a new capacity.
     /// </summary>
-    public void ReserveCapacity(Allocator allocator, int capacity)
+    public void ReserveCapacity(Native.Allocator allocator, int capacity)
     {
       // Never shrinks: asking for a capacity at or below the current one does nothing.
       if (_bufferCapacity >= capacity)
@@ -133,7 +132,7 @@ namespace Quantum
     /// <summary>
     /// Frees the backing buffer.
     /// </summary>
-    public void Free(Allocator allocator)
+    public void Free(Native.Allocator allocator)
     {
       if (_buffer != null)
       {

@@ -780,7 +780,7 @@ namespace Quantum.Allocator
       }
     }
 
-    internal struct Group {
+    internal partial struct Group {
       Heap* _heaps;
       Int32 _heapsCount;
       Config _config;

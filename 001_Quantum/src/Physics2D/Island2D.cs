@@ -5,7 +5,6 @@ namespace Quantum.Physics2D
   using System.Runtime.InteropServices;
   using Photon.Deterministic;
   using Native = Photon.Deterministic.Native;
-  using UnsafeUtility = Photon.Deterministic.UnsafeUtility;
   using Monitor = Quantum.Profiling.Monitor;
   using PhysicsCommon;
   using static PhysicsCommon.PhysicsMath;

@@ -1,5 +1,4 @@
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -135,7 +134,7 @@ namespace Quantum.Physics2D {
     /// larger one frees the old buffer and returns a new zeroed one, so earlier contents are not
     /// carried over.
     /// </summary>
-    public unsafe void EnsureTempEndPointsCapacity(Allocator allocator, int capacity) {
+    public unsafe void EnsureTempEndPointsCapacity(Native.Allocator allocator, int capacity) {
       if (_endPointsSortTempCapacity < capacity) {
         if (EndPointsSortTemp != null) {
           allocator.Free(EndPointsSortTemp);
@@ -150,7 +149,7 @@ namespace Quantum.Physics2D {
     /// Releases only the sort buffer; the radix and box pointers are left untouched and are not
     /// freed here.
     /// </summary>
-    public unsafe void Free(Allocator allocator) {
+    public unsafe void Free(Native.Allocator allocator) {
       if (EndPointsSortTemp != null) {
         allocator.Free(EndPointsSortTemp);
         EndPointsSortTemp = null;

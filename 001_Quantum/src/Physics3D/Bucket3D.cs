@@ -3,7 +3,7 @@ namespace Quantum.Physics3D
   using System.Runtime.CompilerServices;
   using System.Runtime.InteropServices;
   using System.Threading;
-  using Photon.Deterministic.Native;
+  using static Photon.Deterministic.Native;
 
   /// <summary>
   /// Holds broadphase and temporary data for each 3D bucket.

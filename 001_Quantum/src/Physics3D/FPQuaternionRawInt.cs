@@ -47,7 +47,7 @@ namespace Quantum.Physics3D {
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static explicit operator FPQuaternion(FPQuaternionRawInt raw) {
+    public static implicit operator FPQuaternion(FPQuaternionRawInt raw) {
       FPQuaternion ret = default;
       ret.X.RawValue = raw.RawIntX;
       ret.Y.RawValue = raw.RawIntY;

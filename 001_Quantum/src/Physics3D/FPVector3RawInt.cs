@@ -52,7 +52,7 @@ namespace Quantum.Physics3D
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static explicit operator FPVector3(FPVector3RawInt raw) {
+    public static implicit operator FPVector3(FPVector3RawInt raw) {
       FPVector3 ret = default;
       ret.X.RawValue = raw.RawIntX;
       ret.Y.RawValue = raw.RawIntY;
@@ -61,7 +61,7 @@ namespace Quantum.Physics3D
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static explicit operator FPVector3RawInt(FPVector3 fp) {
+    public static implicit operator FPVector3RawInt(FPVector3 fp) {
       FPVector3RawInt ret;
       // Casting the 64-bit raw value to int keeps only its low 32 bits, so values outside the int
       // range do not survive a round trip.

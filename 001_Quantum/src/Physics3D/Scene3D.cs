@@ -3,14 +3,12 @@ namespace Quantum.Physics3D {
   using System.Diagnostics;
   using System.Runtime.CompilerServices;
   using System.Threading;
-  using Native;
   using Photon.Deterministic;
   using Quantum;
   using Quantum.Collections;
   using Quantum.Core;
   using Quantum.Task;
   using CollisionInfo3D = Quantum.CollisionInfo3D;
-  using static Native.Constants;
   using static PhysicsCommon;
 
 

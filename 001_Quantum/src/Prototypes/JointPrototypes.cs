@@ -4,7 +4,6 @@ namespace Quantum.Prototypes {
   using Quantum.Physics2D;
   using System.Runtime.CompilerServices;
   using System;
-  using static Native;
   using static Quantum.CustomViewAttribute;
   
   /// <summary>

@@ -3,7 +3,6 @@ namespace Quantum.Prototypes {
   using Photon.Deterministic;
   using System;
   using System.Runtime.CompilerServices;
-  using static Native;
   using static Quantum.CustomViewAttribute;
 
   // Avoidance agent

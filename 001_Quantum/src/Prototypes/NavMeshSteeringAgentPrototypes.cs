@@ -2,7 +2,6 @@ namespace Quantum.Prototypes {
   using Quantum.Core;
   using Photon.Deterministic;
   using System;
-  using static Native;
   using static Quantum.CustomViewAttribute;
 
   [Serializable]

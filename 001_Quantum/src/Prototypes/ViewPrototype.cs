@@ -3,7 +3,6 @@ namespace Quantum.Prototypes {
   using Photon.Deterministic;
   using System.Runtime.CompilerServices;
   using System;
-  using static Native;
   using static Quantum.CustomViewAttribute;
   
   /// <summary>

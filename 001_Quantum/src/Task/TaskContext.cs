@@ -4,7 +4,7 @@ namespace Quantum.Task {
   using System.Runtime.CompilerServices;
   using System.Runtime.InteropServices;
   using System.Threading;
-  using Photon.Deterministic.Native;
+  using static Photon.Deterministic.Native;
   using Photon.Deterministic;
   using Profiling;
   using Quantum.Core;

@@ -1,4 +1,4 @@
-using System.Runtime.CompilerServices;
+using Photon.Deterministic;
 
 namespace Quantum.Task {
   /// <summary>
