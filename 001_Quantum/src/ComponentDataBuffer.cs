@@ -11,7 +11,7 @@ namespace Quantum {
   /// _blockCapacity, each one allocation holding the handles followed by the data. Slot 0 is never
   /// used, so a sparse value of 0 means absent.
   /// </summary>
-  internal unsafe struct ComponentDataBuffer {
+  internal unsafe partial struct ComponentDataBuffer {
     const Int32 DEFAULT_BLOCK_CAPACITY = 4;
 
     internal UInt16 _flags;

@@ -5,7 +5,7 @@ namespace Quantum {
   /// A filter that produces a struct of type T instead of separate out values. Like the generic
   /// filters, it is a ref struct and cannot outlive its method.
   /// </summary>
-  public ref struct ComponentFilterStruct<T> where T : unmanaged
+  public ref partial struct ComponentFilterStruct<T> where T : unmanaged
    {
      private ComponentFilterState _state;
      private ComponentFilterStructMeta _meta;

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace Quantum {
-  using static Interop;
 
   [Serializable]
   [StructLayout(LayoutKind.Explicit)]

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using Quantum.Core;
 
 namespace Quantum {
-  using static Interop;
 
   [StructLayout(LayoutKind.Explicit)]
   [Serializable]

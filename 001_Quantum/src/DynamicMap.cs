@@ -5,8 +5,7 @@ namespace Quantum {
   using Physics3D;
   using Photon.Deterministic;
   using System.Linq;
-  using PhysicsCommon;
-  using Log;
+  using static PhysicsCommon;
 
   /// <summary>
   /// A dynamic map that can be modified at run time after assets are loaded.
@@ -698,7 +697,7 @@ namespace Quantum {
         var collider = newMap.StaticColliders3D[i];
         // Mesh colliders marked Disabled become ToggleableStartOn. The struct copy must be written
         // back to take effect.
-        if (collider.ShapeType == Shape3DType.Mesh && collider.StaticData.MutableMode == StaticColliderMutableMode.Disabled) {
+        if (collider.ShapeType == Shape3DType.Mesh && collider.StaticData.MutableMode == StaticColliderMutableMode.Immutable) {
           collider.StaticData.MutableMode = StaticColliderMutableMode.ToggleableStartOn;
           newMap.StaticColliders3D[i] = collider;
         }

@@ -5,8 +5,6 @@ namespace Quantum {
   using Photon.Analyzer;
   using Photon.Deterministic;
   using Quantum.Core;
-  using Quantum.Physics2D.PhysicsEngine2D.Api;
-  using Quantum.Physics3D.PhysicsEngine3D.Api;
 
   /// <summary>
   /// Worker-thread view of one simulation step. Wraps a FrameBase plus a thread index; every member

@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 namespace Quantum {
-  public class HashCodeUtils {
+  public partial class HashCodeUtils {
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static int CombineHashCodes(int a, int b) {
       // The djb2-style step, a * 33 XOR b. Overflow wraps silently, which is fine for hashing.

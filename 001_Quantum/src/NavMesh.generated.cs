@@ -6,12 +6,9 @@ namespace Quantum
   using Core;
   using Collections;
   using Quantum.Inspector;
-  using Quantum.Systems;
   using Quantum.Physics2D;
   using Quantum.Physics3D;
   using Quantum.Collections;
-  using static Quantum.Collections.QuantumCollectionUtilities;
-  using Quantum.Geometry;
 
   [System.Serializable]
     public partial struct NavMeshPortal

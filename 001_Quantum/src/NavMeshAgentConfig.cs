@@ -1,7 +1,7 @@
 namespace Quantum {
   using System;
   using Photon.Deterministic;
-  using Navigation;
+  using static Navigation;
 
   /// <summary>
   /// The runtime <see cref="NavMeshAgentConfig"/> instance.

@@ -27,7 +27,7 @@ namespace Quantum {
       }
     }
     public FP CurrentSpeed {
-      readonly get {
+      get {
         // The square root is taken on the raw value, so it never goes through a separate FP
         // conversion step.
         return FP.FromRaw(FPMath.SqrtRaw(_velocity.SqrMagnitude.RawValue));

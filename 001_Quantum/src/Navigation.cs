@@ -176,7 +176,7 @@ namespace Quantum
 		/// Capacity doubles on demand. The memory comes from the given Allocator and must be
 		/// released with Free().
 		/// </summary>
-		unsafe private class ActiveHeap
+		unsafe private partial class ActiveHeap
 		{
 			private int _size;
 			private int _heapLength;

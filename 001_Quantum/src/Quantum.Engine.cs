@@ -5,15 +5,9 @@ namespace Quantum {
   using Photon.Deterministic;
   using Quantum;
   using Quantum.Profiling;
-  using Scripting;
   using Quantum.Core;
-  using Quantum.Commands;
-  using Quantum.Systems;
   using Quantum.Inspector;
   using Quantum.Collections;
-  using Quantum.Physics2D.Systems;
-  using Quantum.Chronometer;
-  using Quantum.Physics3D.Systems;
   /// <summary>
   /// DynamicAssetDB serves as a secondary database, added together with the static (ROM) database, for the purposes
   /// of storing and accessing asset objects and components that are created at the application runtime (dynamically)
@@ -696,15 +690,9 @@ namespace Quantum {
   using Photon.Deterministic;
   using Quantum;
   using Quantum.Profiling;
-  using Scripting;
   using Quantum.Core;
-  using Quantum.Commands;
-  using Quantum.Systems;
   using Quantum.Inspector;
   using Quantum.Collections;
-  using Quantum.Physics2D.Systems;
-  using Quantum.Chronometer;
-  using Quantum.Physics3D.Systems;
   public static class IResourceManagerExtensions {
     public static AssetObject GetAsset<TResourceManager>(this TResourceManager resourceManager, AssetRef assetRef) where TResourceManager : IResourceManager {
       return resourceManager.GetAsset(assetRef.Id);

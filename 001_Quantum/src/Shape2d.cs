@@ -12,7 +12,7 @@ namespace Quantum
 	/// primitive struct must therefore keep its broad radius as its first field.
 	/// </summary>
 	[StructLayout(LayoutKind.Explicit)]
-	public struct Shape2D
+	public partial struct Shape2D
 	{
 		public const int SIZE = 72;
 
@@ -26,14 +26,14 @@ namespace Quantum
 		/// Compound shares offset 8 with LocalTransform and Centroid, so a compound has no
 		/// transform of its own, and writing one corrupts the compound data.
 		/// </summary>
-		[FieldOffset(8)]   [FieldOverlap(8)] [FramePrinter.PrintIf("_type", (long)Shape2DType.Compound, FramePrinter.PrintIfAttribute.CompareOperator.Equal)] public CompoundShape2D Compound;
+		[FieldOffset(8)]   [FieldOverlap(8)] [FramePrinter.PrintIf("_type", (int)Shape2DType.Compound, FramePrinter.PrintIfAttribute.CompareOperator.Equal)] public CompoundShape2D Compound;
 		internal const int SHAPE_DATA = 40;
 		[FieldOffset(40)]  [FieldOverlap(8)] public FP BroadRadius;
-		[FieldOffset(40)]  [FieldOverlap(8)] [FramePrinter.PrintIf("_type", (long)Shape2DType.Circle, FramePrinter.PrintIfAttribute.CompareOperator.Equal)] public CircleShape Circle;
-		[FieldOffset(40)]  [FieldOverlap(8)] [FramePrinter.PrintIf("_type", (long)Shape2DType.Box, FramePrinter.PrintIfAttribute.CompareOperator.Equal)] public BoxShape Box;
-		[FieldOffset(40)]  [FieldOverlap(8)] [FramePrinter.PrintIf("_type", (long)Shape2DType.Polygon, FramePrinter.PrintIfAttribute.CompareOperator.Equal)] public PolygonShape Polygon;
-		[FieldOffset(40)]  [FieldOverlap(8)] [FramePrinter.PrintIf("_type", (long)Shape2DType.Edge, FramePrinter.PrintIfAttribute.CompareOperator.Equal)] public EdgeShape Edge;
-		[FieldOffset(40)]  [FieldOverlap(8)] [FramePrinter.PrintIf("_type", (long)Shape2DType.Capsule, FramePrinter.PrintIfAttribute.CompareOperator.Equal)] public CapsuleShape Capsule;
+		[FieldOffset(40)]  [FieldOverlap(8)] [FramePrinter.PrintIf("_type", (int)Shape2DType.Circle, FramePrinter.PrintIfAttribute.CompareOperator.Equal)] public CircleShape Circle;
+		[FieldOffset(40)]  [FieldOverlap(8)] [FramePrinter.PrintIf("_type", (int)Shape2DType.Box, FramePrinter.PrintIfAttribute.CompareOperator.Equal)] public BoxShape Box;
+		[FieldOffset(40)]  [FieldOverlap(8)] [FramePrinter.PrintIf("_type", (int)Shape2DType.Polygon, FramePrinter.PrintIfAttribute.CompareOperator.Equal)] public PolygonShape Polygon;
+		[FieldOffset(40)]  [FieldOverlap(8)] [FramePrinter.PrintIf("_type", (int)Shape2DType.Edge, FramePrinter.PrintIfAttribute.CompareOperator.Equal)] public EdgeShape Edge;
+		[FieldOffset(40)]  [FieldOverlap(8)] [FramePrinter.PrintIf("_type", (int)Shape2DType.Capsule, FramePrinter.PrintIfAttribute.CompareOperator.Equal)] public CapsuleShape Capsule;
 
 		public readonly Shape2DType Type
 		{
@@ -361,7 +361,7 @@ namespace Quantum
 		}
 
 		[StructLayout(LayoutKind.Explicit)]
-		public struct CompoundShape2D {
+		public partial struct CompoundShape2D {
 			public const int SIZE = 64;
 			const int DEFAULT_CAPACITY = 4;	// Copied from List<T> implementation.
 

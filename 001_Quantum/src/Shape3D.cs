@@ -4,11 +4,10 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Photon.Deterministic;
 using Quantum.Core;
-using FramePrinter;
 
 namespace Quantum {
   [StructLayout(LayoutKind.Explicit)]
-  public struct Shape3D {
+  public partial struct Shape3D {
 
     /// <summary>
     /// A shape is 8 header bytes followed by the compound payload, the largest member of the
@@ -334,7 +333,7 @@ namespace Quantum {
     }
 
     [StructLayout(LayoutKind.Explicit)]
-    public struct CompoundShape3D {
+    public partial struct CompoundShape3D {
       public const int SIZE = 96;
       private const int DEFAULT_CAPACITY = 4;
 

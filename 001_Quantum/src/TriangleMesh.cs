@@ -1,9 +1,9 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Physics = PhysicsCommon;
+using static Quantum.PhysicsCommon;
 using Quantum.Collections;
 using Quantum.Physics3D;
-using static PhysicsCommon.Utils;
+using static Quantum.PhysicsCommon.Utils;
 using Quantum.Core;
 using Photon.Deterministic;
 

@@ -8,7 +8,7 @@ using Photon.Deterministic;
 /// direct reference.
 /// </summary>
 [Preserve]
-public unsafe class PlayerSystem : SystemMainThreadFilter<PlayerSystem.Filter>, ISignalOnGroundEnter, ISignalOnGroundExit, ISignalForceMove, ISignalDamage, ISignalParrying
+public unsafe partial class PlayerSystem : SystemMainThreadFilter<PlayerSystem.Filter>, ISignalOnGroundEnter, ISignalOnGroundExit, ISignalForceMove, ISignalDamage, ISignalParrying
 {
     /// <summary>
     /// Only entities with all five of these components are updated by this system.

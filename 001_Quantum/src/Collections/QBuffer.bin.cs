@@ -177,7 +177,7 @@ namespace Quantum.Collections {
   /// _valueOffset (4 bytes) plus the 32-byte QHashCollection at offset 4 gives SIZE 36.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  unsafe struct QDictionaryInternal {
+  unsafe partial struct QDictionaryInternal {
     public const Int32 SIZE = 36;
 
     [FieldOffset(0)] public Int32 _valueOffset;

@@ -60,7 +60,7 @@ namespace Quantum.Core {
 		/// Single-component filter: the component index is split into a 64-bit block and a bit. For
 		/// example, index 70 gives block 1, bit 6.
 		/// </summary>
-		public ComponentFilterState(FrameBase f, int with, ComponentSet any, ComponentSet without, ComponentBlockIterator blockIterator) : this(f, default, any, without, blockIterator) {
+		public ComponentFilterState(FrameBase f, int with, ComponentSet any, ComponentSet without, ComponentBlockIterator blockIterator) : this(f, default(ComponentSet), any, without, blockIterator) {
 			_t0BlockIndex = with / 64;
 			_t0BitIndex   = with % 64;
 		}

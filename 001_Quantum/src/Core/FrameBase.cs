@@ -1805,7 +1805,7 @@ namespace Quantum.Core {
     internal bool IsSupersetOf(EntityRef entityRef, ComponentSet64 componentMask) {
       ulong* componentMaskPtr = _componentMasks + (entityRef.Index << _componentMaskIndexShift);
       // This compares only the first 64-bit block of the entity's mask.
-      return (*componentMaskPtr & componentMask.Set.FixedElementField) == componentMask.Set.FixedElementField;
+      return (*componentMaskPtr & componentMask.Set[0]) == componentMask.Set[0];
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -4,7 +4,6 @@ namespace Quantum.Physics2D {
   using System.Runtime.CompilerServices;
   using System.Runtime.InteropServices;
   using Photon.Deterministic;
-  using static PhysicsCommon.PhysicsMath;
 
   /// <summary>
   /// Representation of a collison between two entries.
@@ -13,7 +12,7 @@ namespace Quantum.Physics2D {
   /// manually verified and added to <see cref="CollisionManifold2D"/>.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  unsafe struct CollisionManifold2D {
+  unsafe partial struct CollisionManifold2D {
     /// <summary>
     /// Maximum number of contact points in a shape collision manifold. 
     /// Note that this is always limited to 2D no matter what type of shape collides. 

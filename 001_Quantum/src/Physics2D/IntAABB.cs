@@ -2,7 +2,7 @@ namespace Quantum.Physics2D {
   using System.Runtime.CompilerServices;
   using System.Runtime.InteropServices;
   using Photon.Deterministic;
-  using PhysicsCommon;
+  using static PhysicsCommon;
 
   /// <summary>
   /// Raw int bounds.

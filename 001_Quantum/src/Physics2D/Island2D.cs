@@ -5,9 +5,7 @@ namespace Quantum.Physics2D
   using System.Runtime.InteropServices;
   using Photon.Deterministic;
   using Native = Photon.Deterministic.Native;
-  using Monitor = Quantum.Profiling.Monitor;
-  using PhysicsCommon;
-  using static PhysicsCommon.PhysicsMath;
+  using static PhysicsCommon;
 
   /// <summary>
   /// Layout is fixed by explicit offsets so SIZE must equal the last field offset plus its size: 48
@@ -81,9 +79,9 @@ namespace Quantum.Physics2D
       JointConstraintHeadAdr = 0;
       // Clearing with reset and then resetting both buffers leaves them empty while keeping their
       // allocated storage for reuse.
-      CollisionManifolds.Clear(reset: true);
+      CollisionManifolds.Clear(true);
       CollisionManifolds.Reset();
-      Entries.Clear(reset: true);
+      Entries.Clear(true);
       Entries.Reset();
     }
 

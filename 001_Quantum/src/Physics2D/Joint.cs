@@ -40,7 +40,7 @@ namespace Quantum.Physics2D {
     /// </summary>
     public JointType Type {
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      readonly get => _type;
+      get => _type;
     }
 
     /// <summary>

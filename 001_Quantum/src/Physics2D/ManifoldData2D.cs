@@ -4,7 +4,6 @@ namespace Quantum.Physics2D {
   using System.Runtime.CompilerServices;
   using System.Runtime.InteropServices;
   using Photon.Deterministic;
-  using static PhysicsCommon.PhysicsMath;
 
   /// <summary>
   /// Memory layout shared by both <see cref="ManifoldData2D"/> and <see cref="CollisionManifold2D"/>.

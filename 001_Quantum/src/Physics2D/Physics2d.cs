@@ -423,15 +423,15 @@ namespace Quantum.Physics2D {
       return Interlocked.Increment(ref TriggerManifoldsProcessCount) - 1;
     }
     public void ClearAndResetBuffers() {
-      CollisionManifoldsBuffer.Clear(checkState: true);
+      CollisionManifoldsBuffer.Clear(true);
       CollisionManifoldsBuffer.Reset();
       CollisionManifoldsProcessCount = 0;
-      TriggerManifoldsBuffer.Clear(checkState: true);
+      TriggerManifoldsBuffer.Clear(true);
       TriggerManifoldsBuffer.Reset();
       TriggerManifoldsProcessCount = 0;
-      SolverManifoldsBuffer.Clear(checkState: true);
+      SolverManifoldsBuffer.Clear(true);
       SolverManifoldsBuffer.Reset();
-      QueryManifoldsBuffer.Clear(checkState: true);
+      QueryManifoldsBuffer.Clear(true);
       QueryManifoldsBuffer.Count = 1;
     }
   }

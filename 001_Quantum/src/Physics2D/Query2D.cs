@@ -3,8 +3,7 @@ namespace Quantum.Physics2D {
   using System.Runtime.CompilerServices;
   using Quantum;
   using Photon.Deterministic;
-  using static PhysicsCommon.PhysicsMath;
-  using PhysicsCommon;
+  using static PhysicsCommon;
 
   /// <summary>
   /// This struct contains all relevant information for a physics collision check (raycast, line check or shapecast).

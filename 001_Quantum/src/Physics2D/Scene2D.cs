@@ -3,7 +3,7 @@ namespace Quantum.Physics2D
     using System;
     using System.Diagnostics;
     using System.Runtime.CompilerServices;
-    using PhysicsCommon;
+    using static PhysicsCommon;
     using Photon.Deterministic;
     using Native = Photon.Deterministic.Native;
     using Quantum.Collections;
@@ -1801,7 +1801,7 @@ namespace Quantum.Physics2D
 
             if (entryA->Callbacks != null && aFlags->Flags != 0)
             {
-                var info = new TriggerInfo2D(manifold, entryA, entryB);
+                var info = new TriggerInfo2D(manifold, entryA, entryB, null, false, false);
 
                 // Handle first entity event.
                 aTestFirst = (aFlags->Flags & (CallbackFlags.OnDynamicTriggerEnter | CallbackFlags.OnDynamicTriggerExit)) > 0;
@@ -1835,7 +1835,7 @@ namespace Quantum.Physics2D
 
             if (entryB->Callbacks != null && bFlags->Flags != 0)
             {
-                var info = new TriggerInfo2D(manifold, entryA, entryB, flip: true);
+                var info = new TriggerInfo2D(manifold, entryA, entryB, null, false, true);
 
                 // Handle second entity event.
                 bTestFirst = (bFlags->Flags & (CallbackFlags.OnDynamicTriggerEnter | CallbackFlags.OnDynamicTriggerExit)) > 0;
@@ -1979,7 +1979,7 @@ namespace Quantum.Physics2D
 
             if (entryA->Callbacks != null && aFlags->Flags != 0)
             {
-                var info = new CollisionInfo2D(manifold, entryA, entryB);
+                var info = new CollisionInfo2D(manifold, entryA, entryB, null, false, false);
 
                 // Handle first entity event.
                 aTestFirst = (aFlags->Flags & (CallbackFlags.OnDynamicCollisionEnter | CallbackFlags.OnDynamicCollisionExit)) > 0;
@@ -2013,7 +2013,7 @@ namespace Quantum.Physics2D
 
             if (entryB->Callbacks != null && bFlags->Flags != 0)
             {
-                var info = new CollisionInfo2D(manifold, entryA, entryB, flip: true);
+                var info = new CollisionInfo2D(manifold, entryA, entryB, null, false, true);
 
                 // Handle second entity event.
                 bTestFirst = (bFlags->Flags & (CallbackFlags.OnDynamicCollisionEnter | CallbackFlags.OnDynamicCollisionExit)) > 0;
@@ -2344,7 +2344,7 @@ namespace Quantum.Physics2D
                             FP angular = default;
                             var i = (EntrySolverImpulses*)e->SolverImpulsesAdr;
                             PhysicsBody2D* body = e->Body;
-                            bool applyAngular = useAngularVelocity && (body->Config & PhysicsBody2D.ConfigFlags.FreezeRotation) == PhysicsBody2D.ConfigFlags.None;
+                            bool applyAngular = useAngularVelocity && (body->Config & PhysicsBody2D.ConfigFlags.FreezeRotation) == 0;
                             body->WakeUpInternal();
 
                             // The entry is marked so that velocity integration processes this body
@@ -2655,7 +2655,7 @@ namespace Quantum.Physics2D
                             // velocity solver left them.
                             var t = e->Transform2D;
                             var body = e->Body;
-                            bool applyAngular = useAngularVelocity && (body->Config & PhysicsBody2D.ConfigFlags.FreezeRotation) == PhysicsBody2D.ConfigFlags.None;
+                            bool applyAngular = useAngularVelocity && (body->Config & PhysicsBody2D.ConfigFlags.FreezeRotation) == 0;
 
                             while (i != null)
                             {

@@ -5,8 +5,8 @@ using System;
 namespace Quantum.Physics3D {
   using System.Runtime.CompilerServices;
   using Photon.Deterministic;
-  using NarrowChecks;
-  using Shape3D;
+  using static NarrowChecks;
+  using static Shape3D;
 
   /// <summary>
   /// Typed entry points for narrow-phase tests. Each wraps a core routine that expects a fixed

@@ -51,7 +51,7 @@ namespace Quantum.Physics3D {
   /// then 96 for the contact points.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  unsafe struct CollisionManifold3D {
+  unsafe partial struct CollisionManifold3D {
     /// <summary>
     /// Four contact points of 24 bytes each give the 96-byte contact block.
     /// </summary>

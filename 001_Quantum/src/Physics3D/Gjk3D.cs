@@ -23,10 +23,10 @@ namespace Quantum.Physics3D {
 
       if ((*shapeA)._type == Shape3DType.Mesh) {
         vertex->SupportA = tri->Center;
-        tri->GetSupportOffset(in worldDir, out localSupportOffsetA);
+        tri->GetSupportOffset(worldDir, out localSupportOffsetA);
       } else {
         vertex->SupportA = entryA->Narrow.Position;
-        Entry3D.GetSupportOffset(entryA, in worldDir, out localSupportOffsetA, deltaTime, dtShift);
+        Entry3D.GetSupportOffset(entryA, worldDir, out localSupportOffsetA, deltaTime, dtShift);
       }
 
       // Flips worldDir in place on raw values; it is a by-value copy, so the caller's vector keeps
@@ -37,10 +37,10 @@ namespace Quantum.Physics3D {
 
       if ((*shapeB)._type == Shape3DType.Mesh) {
         vertex->SupportB = tri->Center;
-        tri->GetSupportOffset(in worldDir, out localSupportOffsetB);
+        tri->GetSupportOffset(worldDir, out localSupportOffsetB);
       } else {
         vertex->SupportB = entryB->Narrow.Position;
-        Entry3D.GetSupportOffset(entryB, in worldDir, out localSupportOffsetB, deltaTime, dtShift);
+        Entry3D.GetSupportOffset(entryB, worldDir, out localSupportOffsetB, deltaTime, dtShift);
       }
 
       vertex->SupportA.X.RawValue += localSupportOffsetA.X.RawValue;
@@ -224,14 +224,14 @@ namespace Quantum.Physics3D {
             facePoint.Y.RawValue += faceComOffsetPoint.Y.RawValue;
             facePoint.Z.RawValue += faceComOffsetPoint.Z.RawValue;
             if ((*_entry->Shape)._type == Shape3DType.Mesh) {
-              _mInfo.Tri->GetSupportOffset(in separationAxis, out var localOffset);
+              _mInfo.Tri->GetSupportOffset(separationAxis, out var localOffset);
               // The mesh support is built from the triangle's raw integer centre plus the offset.
               pointSupport.X.RawValue = _mInfo.Tri->RawCenter.RawIntX + localOffset.X.RawValue;
               pointSupport.Y.RawValue = _mInfo.Tri->RawCenter.RawIntY + localOffset.Y.RawValue;
               pointSupport.Z.RawValue = _mInfo.Tri->RawCenter.RawIntZ + localOffset.Z.RawValue;
             } else {
               pointSupport = _entry->Narrow.Position;
-              Entry3D.GetSupportOffset(_entry, in separationAxis, out var localSupportOffset, deltaTime, dtBitshift);
+              Entry3D.GetSupportOffset(_entry, separationAxis, out var localSupportOffset, deltaTime, dtBitshift);
               pointSupport.X.RawValue += localSupportOffset.X.RawValue;
               pointSupport.Y.RawValue += localSupportOffset.Y.RawValue;
               pointSupport.Z.RawValue += localSupportOffset.Z.RawValue;

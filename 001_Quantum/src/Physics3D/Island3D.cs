@@ -3,7 +3,7 @@ namespace Quantum.Physics3D {
   using System.Runtime.InteropServices;
   using System.Runtime.CompilerServices;
   using Photon.Deterministic;
-  using PhysicsCommon;
+  using static PhysicsCommon;
   using Allocator = Photon.Deterministic.Native.Allocator;
   using Iterator = PhysicsCommon.UnsafePointerBuffer<CollisionManifold3D>.Iterator;
 

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using Photon.Deterministic;
 using Quantum;
 using Quantum.Core;
-using Quantum.Tweak;
 
 namespace Quantum.Physics3D
 {

@@ -1,6 +1,5 @@
 using Photon.Deterministic;
 using Quantum;
-using Quantum.Tweak;
 using Quantum.Core;
 
 namespace Quantum.Physics3D

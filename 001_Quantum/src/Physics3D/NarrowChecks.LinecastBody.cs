@@ -5,7 +5,6 @@ namespace Quantum.Physics3D
     using Photon.Deterministic;
     using Quantum;
     using Quantum.Core;
-    using Quantum.Tweak;
     using Photon.Analyzer;
 
     partial class NarrowChecks

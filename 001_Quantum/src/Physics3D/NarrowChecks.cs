@@ -1,7 +1,6 @@
 using Photon.Deterministic;
 using Quantum;
 using Quantum.Core;
-using Quantum.Tweak;
 
 namespace Quantum.Physics3D
 {

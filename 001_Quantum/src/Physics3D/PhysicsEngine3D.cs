@@ -90,7 +90,7 @@ namespace Quantum.Physics3D
 		void ResetMap(FrameBase f)
 		{
 			// Load the new map
-			_scene3D->ResetCurrentMap(f);
+			_scene3D->ResetCurrentMap(f, f.Map);
 			
 			// Reset mesh data reference
 			f.Context.Physics3D._sceneMesh.ResetCurrentMap();
@@ -243,11 +243,11 @@ namespace Quantum.Physics3D
 				if (invert)
 				{
 					info.InvertNormal = !info.InvertNormal;
-					inside = NarrowChecks.Check(shapeA, shapeB, &dataA, &dataB, computeInside: true, &info);
+					inside = NarrowChecks.Check(shapeA, shapeB, &dataA, &dataB, detailed: true, &info);
 				}
 				else
 				{
-					inside = NarrowChecks.Check(shapeB, shapeA, &dataB, &dataA, computeInside: true, &info);
+					inside = NarrowChecks.Check(shapeB, shapeA, &dataB, &dataA, detailed: true, &info);
 				}
 
 				if (inside == true)
@@ -282,7 +282,7 @@ namespace Quantum.Physics3D
 				NarrowData3D.InitFromTransform(&dataA, shape, transform->Position, transform->Rotation);
 				// The triangle check always runs uninverted, so the normal is flipped after
 				// conversion below to match the shape-versus-shape direction.
-				bool inside = NarrowChecks.Check(shape, &dataA, tri, computeInside: true, invert: false, &info);
+				bool inside = NarrowChecks.Check(shape, &dataA, tri, detailed: true, useSmoothSphereMeshCollision: false, &info);
 				if (inside == true)
 				{
 					// Convert to HitInfo
@@ -397,7 +397,7 @@ namespace Quantum.Physics3D
 
 			// The index is not range checked here; an out-of-range index fails inside the map's
 			// collider array.
-			if (map.StaticColliders3D[staticColliderIndex].StaticData.MutableMode == MapStaticCollider.MutableModes.Immutable)
+			if (map.StaticColliders3D[staticColliderIndex].StaticData.MutableMode == PhysicsCommon.StaticColliderMutableMode.Immutable)
 			{
 				throw new System.InvalidOperationException($"Can't enable or disable static collider at index {staticColliderIndex} as it's marked as Immutable.");
 			}

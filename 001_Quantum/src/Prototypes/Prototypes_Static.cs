@@ -237,7 +237,7 @@ namespace Quantum.Prototypes {
   [System.Serializable]
   [Prototype(typeof(PhysicsBody3D))]
   public class PhysicsBody3DPrototype : ComponentPrototype<PhysicsBody3D> {
-    public QEnum8<PhysicsBody3D.ConfigFlags> Config = PhysicsBody3D.ConfigFlags.IsAllowedToSleep | PhysicsBody3D.ConfigFlags.ResetInertiaTensorOnAdded | PhysicsBody3D.ConfigFlags.IsAwakenedByKinematics | PhysicsBody3D.ConfigFlags.ResetCenterOfMassOnAdded;
+    public QEnum8<PhysicsBody3D.ConfigFlags> Config = PhysicsBody3D.ConfigFlags.IsAllowedToSleep | PhysicsBody3D.ConfigFlags.ResetInertiaOnAdded | PhysicsBody3D.ConfigFlags.IsAwakenedByKinematics | PhysicsBody3D.ConfigFlags.ResetCenterOfMassOnAdded;
     public FP       Mass = 1;
     public FP       Drag = FP._0_50;
     public FP       AngularDrag = FP._0_50;
@@ -272,11 +272,11 @@ namespace Quantum.Prototypes {
           inertiaTensor = Mass * ParametricInertiaShape.CreateShape(frame).CalculateInertiaTensorFactor(frame, CenterOfMass);
           // Unlike the 2D mask, this clears only ResetInertiaTensorOnAdded and keeps every other
           // flag.
-          flags &= ~PhysicsBody3D.ConfigFlags.ResetInertiaTensorOnAdded;
+          flags &= ~PhysicsBody3D.ConfigFlags.ResetInertiaOnAdded;
           break;
         case PhysicsBodyInertiaMode.Explicit:
           inertiaTensor = ExplicitInertiaTensor;
-          flags &= ~PhysicsBody3D.ConfigFlags.ResetInertiaTensorOnAdded;
+          flags &= ~PhysicsBody3D.ConfigFlags.ResetInertiaOnAdded;
           break;
         default:
           inertiaTensor = null;

@@ -5,7 +5,7 @@ namespace Quantum.Task {
   /// Per-task scheduling record. It lives in a block that is cleared once and reused each frame,
   /// indexed by Id.
   /// </summary>
-  internal unsafe struct TaskStruct {
+  internal unsafe partial struct TaskStruct {
     public const int MAX_SLICES   = 32;
     public const int MAX_TASKS    = 1024;
     public const int MAX_CHILDREN = 8;
