@@ -7,7 +7,7 @@ namespace Quantum {
   using System.Runtime.InteropServices;
 
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct CharacterController2D : IComponent {
+  public unsafe partial struct CharacterController2D : IComponent {
 
     public const Int32 SIZE = 48;
 

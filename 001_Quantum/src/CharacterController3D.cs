@@ -8,7 +8,7 @@ using static Quantum.Physics3D.PhysicsEngine3D;
 
 namespace Quantum {
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct CharacterController3D : IComponent {
+  public unsafe partial struct CharacterController3D : IComponent {
     public const int SIZE = 56;
     [FieldOffset(0)]
     private byte _grounded;

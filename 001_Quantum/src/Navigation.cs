@@ -2321,7 +2321,7 @@ namespace Quantum
 			}
 
 			static void Task_IntegrateAvoidanceData(FrameThreadSafe f, int start, int count, void* arg)
-			{}
+			{ f.Context.Navigation._updater.IntegrateAvoidanceData(); }
 
 			static void Task_UpdateAgents(FrameThreadSafe f, int start, int count, void* arg)
 			{

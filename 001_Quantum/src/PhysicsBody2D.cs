@@ -10,7 +10,7 @@ namespace Quantum
     /// and four FPVector2s, and SIZE must match the total.
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
-    public unsafe struct PhysicsBody2D : IComponent
+    public unsafe partial struct PhysicsBody2D : IComponent
     {
         [Flags]
         public enum ConfigFlags : byte

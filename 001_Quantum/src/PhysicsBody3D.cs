@@ -12,7 +12,7 @@ namespace Quantum
   /// changes the struct's size and layout, and SIZE has to stay equal to it.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct PhysicsBody3D: IComponent
+  public unsafe partial struct PhysicsBody3D: IComponent
   {
     /// <summary>
     /// SIZE has to match the explicit layout: the four FPVector3 fields start at 88 and take 24

@@ -8,7 +8,7 @@ namespace Quantum {
   /// For user code.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct PhysicsCallbacks2D : Quantum.IComponent {
+  public unsafe partial struct PhysicsCallbacks2D : Quantum.IComponent {
     /// <summary>
     /// The as bytes size.
     /// </summary>

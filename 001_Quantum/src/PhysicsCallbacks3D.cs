@@ -9,7 +9,7 @@ namespace Quantum {
     /// wide. Any new field must keep the offsets and SIZE consistent.
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
-    public unsafe struct PhysicsCallbacks3D : IComponent {
+    public unsafe partial struct PhysicsCallbacks3D : IComponent {
         public const Int32 SIZE = 20;
         private const Int32 DEFAULT_LIST_CAPACITY = 4;
         

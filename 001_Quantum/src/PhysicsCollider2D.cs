@@ -9,7 +9,7 @@ namespace Quantum {
   /// The PhysicsCollider used in 2D games.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  public struct PhysicsCollider2D : Quantum.IComponent {
+  public partial struct PhysicsCollider2D : Quantum.IComponent {
     /// <summary>
     /// The as bytes size.
     /// </summary>

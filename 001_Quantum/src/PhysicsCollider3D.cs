@@ -9,7 +9,7 @@ namespace Quantum {
     /// Explicit layout of SIZE 120. Shape starts at offset 16 and fills the rest.
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
-    public unsafe struct PhysicsCollider3D : IComponent {
+    public unsafe partial struct PhysicsCollider3D : IComponent {
         public const Int32 SIZE = 120;
         
         [FieldOffset(0)]

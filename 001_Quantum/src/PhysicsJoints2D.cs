@@ -12,7 +12,7 @@ namespace Quantum {
   /// Component to add joints to an entity.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct PhysicsJoints2D : IComponent {
+  public unsafe partial struct PhysicsJoints2D : IComponent {
     /// <summary>
     /// The component as bytes size.
     /// </summary>

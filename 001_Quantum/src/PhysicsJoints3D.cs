@@ -13,7 +13,7 @@ namespace Quantum {
     /// Explicit layout of SIZE 8: a 4-byte Ptr followed by two UInt16 counters.
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
-    public unsafe struct PhysicsJoints3D : IComponent {
+    public unsafe partial struct PhysicsJoints3D : IComponent {
         public const Int32 SIZE = 8;
         private const Int32 DEFAULT_CAPACITY = 4;
         

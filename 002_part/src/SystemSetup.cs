@@ -10,10 +10,10 @@ public static class SystemSetup
     {
         return new List<SystemBase>
         {
-            // MISSING engine system: the 2D physics step (with its collision callbacks raised as signals); none exists in 001_Quantum/src yet.
-            // MISSING engine system: the 3D physics step; none exists in 001_Quantum/src yet.
-            // MISSING engine system: the navigation step; none exists in 001_Quantum/src yet.
             new Quantum.Core.PlayerConnectedSystem(),
+            new Quantum.Physics2D.Systems.PhysicsSystem2D(),
+            new Quantum.Physics3D.Systems.PhysicsSystem3D(),
+            new Quantum.Systems.NavigationSystem(),
 
             new MainSystem(),
             new PlayerSystem(),

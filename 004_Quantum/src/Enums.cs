@@ -52,7 +52,8 @@ namespace Quantum {
     Stun,
     Disarmed,
     Dead,
-    CUT,
+    /// <summary>Cut down: a kill sets Dead, the match's stages read it as CUT.</summary>
+    CUT = Dead,
   }
 
   /// <summary>

@@ -93,7 +93,7 @@ namespace Quantum.Physics2D
           }
         }
 
-        struct SeparationFunction2D {
+        partial struct SeparationFunction2D {
           enum ClosestFeatures { PointPoint, PointEdge }
 
           ClosestFeatures _closestFeatures;

@@ -9,7 +9,7 @@ namespace Quantum.Physics3D
 	using static FP;
 
 	[StructLayout(LayoutKind.Explicit)]
-	  internal unsafe struct Entry3D
+	  internal unsafe partial struct Entry3D
 	  {
 		  /// <summary>
 		  /// This must equal the explicit layout's total size. The fields are grouped by width,

@@ -51,7 +51,7 @@ namespace Quantum.Physics3D
 
                 case (int)Shape3DType.Capsule | (int)Shape3DType.Box << 16:
                     // The capsule must be shape A and the box shape B.
-                    hasCollision = CapsuleBox.Check(shapeA->Capsule.Extent, shapeA->Capsule.Radius, shapeB->Box.Extents, aNarrow, bNarrow, detailed, result);
+                    hasCollision = CapsuleBox.Check(shapeA->Capsule.Radius, shapeA->Capsule.Extent, shapeB->Box.Extents, aNarrow, bNarrow, detailed, result);
                     break;
             }
 

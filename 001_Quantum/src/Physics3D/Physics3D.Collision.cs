@@ -16,7 +16,7 @@ namespace Quantum.Physics3D {
   /// step by hand.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  unsafe struct Tls {
+  unsafe partial struct Tls {
     public  const int SIZE                    = 3408;
     /// <summary>
     /// Pointers are kept as longs so each address slot is 8 bytes on both 32- and 64-bit targets.

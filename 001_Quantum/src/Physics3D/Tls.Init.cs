@@ -1,0 +1,15 @@
+namespace Quantum.Physics3D {
+  using Photon.Deterministic;
+
+  unsafe partial struct Tls {
+    /// <summary>
+    /// Readies a thread's scratch memory (allocated cleared): the temporary end point buffer of the
+    /// broad phase sort for endPointCapacity end points and the two tables of the radix sort.
+    /// </summary>
+    public static void Init(Tls* tls, Native.Allocator allocator, int endPointCapacity) {
+      tls->EnsureTempEndPointsCapacity(allocator, endPointCapacity);
+      tls->RadixPref = (int*)allocator.AllocAndClear(sizeof(int) * Radix.BUCKETS);
+      tls->RadixCount = (int*)allocator.AllocAndClear(sizeof(int) * Radix.BUCKETS);
+    }
+  }
+}

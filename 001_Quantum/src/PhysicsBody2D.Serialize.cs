@@ -1,0 +1,10 @@
+namespace Quantum {
+  public unsafe partial struct PhysicsBody2D {
+    /// <summary>
+    /// A body holds plain values only, so it goes as its bytes.
+    /// </summary>
+    public static void Serialize(void* ptr, FrameSerializer serializer) {
+      serializer.Stream.SerializeBuffer((byte*)ptr, SIZE);
+    }
+  }
+}
