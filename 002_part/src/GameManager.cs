@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using DG.Tweening;
 using Quantum;
 using UnityEngine;
-using UnityEngine.Assertions;
+using Assert = UnityEngine.Assertions.Assert;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Input = UnityEngine.Input;

@@ -17,7 +17,14 @@ namespace Quantum.Physics3D {
         var settings = &scene->CachedSettings;
         var joints = settings->UseJoints;
         var h = taskHandle;
+        // The step's counters and islands start over even when the scene was not reset for this
+        // frame (as when older ticks are simulated again).
         Reset();
+        scene->_islands.Reset();
+        scene->_bucketsProcessedBroadPhase = 0;
+        scene->_islandsProcessedCorrection = 0;
+        scene->_islandsProcessedSleepDetection = 0;
+        scene->_queriesProcessed = 1;
 
         h = tasks.AddMainThreadTask(_taskCreateEntries, scene, h);
         h = tasks.AddMainThreadTask(_taskCreateEntriesMapping, scene, h);

@@ -339,6 +339,17 @@ namespace Quantum.Physics3D {
           var point = CollisionManifold3D.GetContactPoint(m, p);
           ComputeImpulse(scene, cst + p, m, a, b, ref point, useRotation, ref solved);
         }
+        if (m->ContactPointsCount > 1) {
+          // The points' turning impulses are averaged later; their pushing impulse is the one at
+          // the average contact, so a face contact stops the approach as a whole.
+          var average = cst + m->ContactPointsCount;
+          var point = CollisionManifold3D.GetAverageContactPoint(m);
+          ComputeImpulse(scene, average, m, a, b, ref point, useRotation, ref solved);
+          for (var p = 0; p < m->ContactPointsCount; p++) {
+            cst[p].ImpulsesA.Linear = average->ImpulsesA.Linear;
+            cst[p].ImpulsesB.Linear = average->ImpulsesB.Linear;
+          }
+        }
         m->Solved = solved;
       }
     }
