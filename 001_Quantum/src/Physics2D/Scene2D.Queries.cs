@@ -70,7 +70,6 @@ namespace Quantum.Physics2D {
       tls->Transform.Position = query->Parameters.ShapeOverlap.Position;
       tls->Transform.Rotation = query->Parameters.ShapeOverlap.Rotation;
       qEntry->Transform2D = &tls->Transform;
-      qEntry->Collider = &tls->Collider;
       qEntry->Shape = shape;
       qEntry->StaticColliderIndex = -1;
       qEntry->Body = null;

@@ -22,7 +22,6 @@ namespace Quantum.Physics3D {
         Reset();
         scene->_islands.Reset();
         scene->_bucketsProcessedBroadPhase = 0;
-        scene->_islandsProcessedCorrection = 0;
         scene->_islandsProcessedSleepDetection = 0;
         scene->_queriesProcessed = 1;
 

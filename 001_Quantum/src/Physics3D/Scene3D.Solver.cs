@@ -238,7 +238,6 @@ namespace Quantum.Physics3D {
       }
       EnsurePerceivedMassInverseRawIsWithinRange(&scene->CachedSettings, a, b, ref inverse, true);
       cc->NormalMass.RawValue = (1L << 32) / inverse;
-      cc->TangentMass = cc->NormalMass;
     }
 
     private static void Task_CollisionSolverCacheManifolds(FrameThreadSafe frame, Int32 start, Int32 count, void* arg) {
