@@ -1,7 +1,7 @@
-// Stand-in for the engine's host-side runtime: the game a session runs. It builds the game's frame and
-// systems from the runtime config and the asset database, steps the frame one tick at a time (every
-// frame of this session is final, so it is verified and predicted at once), takes the players' input
-// and joins, and hands the simulation's events to the views.
+// Stand-in for the engine's host-side runtime: the game a session runs. It builds the game's frame,
+// systems and map entities from the runtime config and the asset database, steps the frame one tick
+// at a time (every frame of this session is final, so it is verified and predicted at once), takes
+// the players' input and joins, and hands the simulation's events to the views.
 using Photon.Deterministic;
 using Quantum.Allocator;
 using Quantum.Core;
@@ -46,6 +46,7 @@ namespace Quantum {
             var frame = new Frame(_context, args.RuntimeConfig, args.PlayerCount, args.SessionConfig.UpdateFPS) { IsVerified = true };
             Frames.Verified = Frames.Predicted = frame;
             _context.OnGameStart(frame);
+            if (frame.Map != null) frame.Create(frame.Map.MapEntities, frame.Map);
             frame.InitSystems();
         }
 

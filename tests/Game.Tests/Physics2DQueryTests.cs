@@ -67,5 +67,17 @@ namespace Game.Tests {
       Assert.Equal(new FPVector2(-1, 0), hits[0].Normal);
       Assert.Equal(FP._0_50, hits[0].OverlapPenetration);
     }
+
+    [Fact]
+    public void RaycastReportsTheNearestHitPointAndNormal() {
+      var t = Start(new Run(), new Run());
+      var box = Collider(t.F, 3, 0, Shape2D.CreateBox(new FPVector2(FP._0_50, FP._0_50)), 0);
+      Collider(t.F, 6, 0, Shape2D.CreateCircle(1), 0);
+      t.Step();
+      var hit = t.F.Physics2D.Raycast(FPVector2.Zero, FPVector2.Right, 10, options: QueryOptions.HitAll | QueryOptions.ComputeDetailedInfo).Value;
+      Assert.Equal(box, hit.Entity);
+      Assert.Equal(new FPVector2(FP._2 + FP._0_50, 0), hit.Point);
+      Assert.Equal(new FPVector2(-1, 0), hit.Normal);
+    }
   }
 }

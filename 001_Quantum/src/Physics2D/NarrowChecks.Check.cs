@@ -6,7 +6,7 @@ namespace Quantum.Physics2D {
     /// The narrow phase of a manifold's two entries: true when their shapes overlap, with the
     /// normal (from A to B), penetration and contact points written when detailed. A pair using CCD
     /// that does not overlap yet is a hit too when the bodies meet within the step, with the time
-    /// of impact (0 to 1) and the contact at that moment.
+    /// of impact (in seconds into the step) and the contact at that moment.
     /// </summary>
     public static unsafe bool Check(FrameThreadSafe frame, Scene2D* scene, CollisionManifoldInfo2D* info, bool detailed = true) {
       var m = info->Manifold;

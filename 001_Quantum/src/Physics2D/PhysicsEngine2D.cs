@@ -89,6 +89,26 @@ namespace Quantum.Physics2D {
       return collection;
     }
 
+    PhysicsQueryRef AddLinecastQuery(FrameBase frame, FPVector2* start, FPVector2* end, bool firstHitOnly, int layerMask, QueryOptions options) {
+      return _scene->AddBroadphaseLinecast(frame, start, end, firstHitOnly, layerMask, options);
+    }
+
+    HitCollection Linecast(FrameThreadSafe frame, FPVector2* start, FPVector2* end, bool firstHitOnly, int layerMask, QueryOptions options) {
+      var collection = new HitCollection(frame.Context._physicsConfig.DefaultHitCollectionItemsCapacity, HitCollection.Modes.Temp, frame.Context);
+      Scene2D.Linecast(frame, _scene, &collection, start, end, firstHitOnly, layerMask, options);
+      return collection;
+    }
+
+    PhysicsQueryRef AddShapeCastQuery(FrameBase frame, FPVector2* start, FP* rotation, Shape2D* shape, FPVector2* translation, bool firstHitOnly, int layerMask, QueryOptions options) {
+      return _scene->AddBroadphaseShapeCast(frame, start, rotation, shape, translation, firstHitOnly, layerMask, options);
+    }
+
+    HitCollection ShapeCast(FrameThreadSafe frame, FPVector2* start, FP* rotation, Shape2D* shape, FPVector2* translation, bool firstHitOnly, int layerMask, QueryOptions options) {
+      var collection = new HitCollection(frame.Context._physicsConfig.DefaultHitCollectionItemsCapacity, HitCollection.Modes.Temp, frame.Context);
+      Scene2D.ShapeCast(frame, _scene, &collection, start, rotation, shape, translation, firstHitOnly, layerMask, options);
+      return collection;
+    }
+
     /// <summary>
     /// API of the PhysicsEngine2D instance accessible from the user code.
     /// </summary>
@@ -115,6 +135,33 @@ namespace Quantum.Physics2D {
         public HitCollection OverlapShape(FPVector2 realPosition, FP realRotation, Shape2D shape, int layerMask = ~0, QueryOptions options = QueryOptions.HitAll, FP? position = null, FP? height = null) {
           return PhysicsEngine2D.OverlapShape(Frame, &realPosition, &realRotation, &shape, layerMask, options, position, height);
         }
+
+        /// <summary>
+        /// The nearest hit of the ray from origin along direction over distance, or null.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public Hit? Raycast(FPVector2 origin, FPVector2 direction, FP distance, int layerMask = ~0, QueryOptions options = QueryOptions.HitAll) {
+          return Linecast(origin, origin + direction * distance, layerMask, options);
+        }
+
+        /// <summary>
+        /// The hit nearest start on the line from start to end, or null.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public Hit? Linecast(FPVector2 start, FPVector2 end, int layerMask = ~0, QueryOptions options = QueryOptions.HitAll) {
+          return First(PhysicsEngine2D.Linecast(Frame, &start, &end, true, layerMask, options));
+        }
+
+        /// <summary>
+        /// The first hit of the shape moved from start along translation, or null; its
+        /// CastDistanceNormalized is the fraction of the translation at contact.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public Hit? ShapeCast(FPVector2 start, FP rotation, Shape2D shape, FPVector2 translation, int layerMask = ~0, QueryOptions options = QueryOptions.HitAll) {
+          return First(PhysicsEngine2D.ShapeCast(Frame, &start, &rotation, &shape, &translation, true, layerMask, options));
+        }
+
+        static Hit? First(HitCollection hits) => hits.Count > 0 ? hits[0] : null;
       }
 
       ThreadSafeApi _mainThread;
@@ -213,6 +260,41 @@ namespace Quantum.Physics2D {
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
       public HitCollection OverlapShape(FPVector2 realPosition, FP realRotation, Shape2D shape, int layerMask = ~0, QueryOptions options = QueryOptions.HitAll, FP? position = null, FP? height = null) {
         return _mainThread.OverlapShape(realPosition, realRotation, shape, layerMask, options, position, height);
+      }
+
+      [MethodImpl(MethodImplOptions.AggressiveInlining)]
+      public Hit? Raycast(FPVector2 origin, FPVector2 direction, FP distance, int layerMask = ~0, QueryOptions options = QueryOptions.HitAll) {
+        return _mainThread.Raycast(origin, direction, distance, layerMask, options);
+      }
+
+      [MethodImpl(MethodImplOptions.AggressiveInlining)]
+      public Hit? Linecast(FPVector2 start, FPVector2 end, int layerMask = ~0, QueryOptions options = QueryOptions.HitAll) {
+        return _mainThread.Linecast(start, end, layerMask, options);
+      }
+
+      [MethodImpl(MethodImplOptions.AggressiveInlining)]
+      public Hit? ShapeCast(FPVector2 start, FP rotation, Shape2D shape, FPVector2 translation, int layerMask = ~0, QueryOptions options = QueryOptions.HitAll) {
+        return _mainThread.ShapeCast(start, rotation, shape, translation, layerMask, options);
+      }
+
+      /// <summary>
+      /// The deferred forms of the casts: the next physics step resolves them (keeping only the
+      /// nearest hit with firstHitOnly), and their hits are read like an overlap query's.
+      /// </summary>
+      [MethodImpl(MethodImplOptions.AggressiveInlining)]
+      public PhysicsQueryRef AddRaycastQuery(FPVector2 origin, FPVector2 direction, FP distance, bool firstHitOnly = false, int layerMask = ~0, QueryOptions options = QueryOptions.HitAll) {
+        var end = origin + direction * distance;
+        return _mainThread.PhysicsEngine2D.AddLinecastQuery(_mainThread.Frame, &origin, &end, firstHitOnly, layerMask, options);
+      }
+
+      [MethodImpl(MethodImplOptions.AggressiveInlining)]
+      public PhysicsQueryRef AddLinecastQuery(FPVector2 start, FPVector2 end, bool firstHitOnly = false, int layerMask = ~0, QueryOptions options = QueryOptions.HitAll) {
+        return _mainThread.PhysicsEngine2D.AddLinecastQuery(_mainThread.Frame, &start, &end, firstHitOnly, layerMask, options);
+      }
+
+      [MethodImpl(MethodImplOptions.AggressiveInlining)]
+      public PhysicsQueryRef AddShapeCastQuery(FPVector2 start, FP rotation, Shape2D shape, FPVector2 translation, bool firstHitOnly = false, int layerMask = ~0, QueryOptions options = QueryOptions.HitAll) {
+        return _mainThread.PhysicsEngine2D.AddShapeCastQuery(_mainThread.Frame, &start, &rotation, &shape, &translation, firstHitOnly, layerMask, options);
       }
 
       /// <summary>

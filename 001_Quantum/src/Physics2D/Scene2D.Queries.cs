@@ -53,6 +53,101 @@ namespace Quantum.Physics2D {
       }
     }
 
+    /// <summary>
+    /// Registers a line cast from start to end that the next step resolves.
+    /// </summary>
+    internal PhysicsQueryRef AddBroadphaseLinecast(Core.FrameBase f, FPVector2* start, FPVector2* end, Boolean firstHitOnly, Int32 layerMask, QueryOptions options) {
+      GetNextHitCollection(f, out var queryRef);
+      var q = GetNextQuery(f.Context.Allocator, out _);
+      InitLinecast(q, start, end, firstHitOnly, layerMask, options);
+      q->HitCollectionRef = queryRef;
+      GetNextEntry(f.Context.Allocator, out q->EntryIndex);
+      return queryRef;
+    }
+
+    /// <summary>
+    /// Registers a cast of the shape along translation that the next step resolves; a compound
+    /// shape gives one sub query per leaf.
+    /// </summary>
+    internal PhysicsQueryRef AddBroadphaseShapeCast(Core.FrameBase f, FPVector2* position, FP* rotation, Shape2D* shape, FPVector2* translation, Boolean firstHitOnly, Int32 layerMask, QueryOptions options) {
+      GetNextHitCollection(f, out var queryRef);
+      var q = GetNextQuery(f.Context.Allocator, out var index);
+      InitShapeCast(q, position, rotation, shape, translation, firstHitOnly, layerMask, options);
+      q->HitCollectionRef = queryRef;
+      if (shape->_type == Shape2DType.Compound) {
+        q->EntryIndex = -1;
+        AddBroadphaseCompoundShapeCast(f, index, shape);
+      } else {
+        GetNextEntry(f.Context.Allocator, out q->EntryIndex);
+      }
+      return queryRef;
+    }
+
+    /// <summary>
+    /// Immediate line cast: adds to hits every entry the line from start to end meets (only the
+    /// nearest with firstHitOnly).
+    /// </summary>
+    internal static void Linecast(FrameThreadSafe f, Scene2D* scene, HitCollection* hits, FPVector2* start, FPVector2* end, Boolean firstHitOnly, Int32 layerMask, QueryOptions options) {
+      Query2D query;
+      InitLinecast(&query, start, end, firstHitOnly, layerMask, options);
+      var qEntry = &scene->GetTLS(f.Thread)->Entry;
+      *qEntry = default;
+      InitLinecastEntry(&query, qEntry);
+      ResolveQuery(f, scene, hits, &query, qEntry);
+    }
+
+    /// <summary>
+    /// Immediate shape cast: adds to hits every entry the shape meets moving from position along
+    /// translation, with the fraction of the translation at first contact.
+    /// </summary>
+    internal static void ShapeCast(FrameThreadSafe f, Scene2D* scene, HitCollection* hits, FPVector2* position, FP* rotation, Shape2D* shape, FPVector2* translation, Boolean firstHitOnly, Int32 layerMask, QueryOptions options) {
+      Query2D query;
+      InitShapeCast(&query, position, rotation, shape, translation, firstHitOnly, layerMask, options);
+      var qEntry = &scene->GetTLS(f.Thread)->Entry;
+      *qEntry = default;
+      if (shape->_type == Shape2DType.Compound) {
+        CompoundShapeCast(f, scene, &query, qEntry, hits, shape);
+      } else {
+        InitShapeCastEntry(f, scene, &query, &query.Parameters.Shape, qEntry);
+        ResolveQuery(f, scene, hits, &query, qEntry);
+      }
+    }
+
+    static void InitLinecast(Query2D* q, FPVector2* start, FPVector2* end, Boolean firstHitOnly, Int32 layerMask, QueryOptions options) {
+      *q = default;
+      q->Type = QueryType.Linecast;
+      q->Options = options;
+      q->LayerMask = layerMask;
+      q->FirstHitOnly = firstHitOnly;
+      SetVerticalRange(q, null, null);
+      q->Parameters.Linecast.Start = *start;
+      q->Parameters.Linecast.End = *end;
+    }
+
+    static void InitShapeCast(Query2D* q, FPVector2* position, FP* rotation, Shape2D* shape, FPVector2* translation, Boolean firstHitOnly, Int32 layerMask, QueryOptions options) {
+      *q = default;
+      q->Type = QueryType.ShapeCast;
+      q->Options = options;
+      q->LayerMask = layerMask;
+      q->FirstHitOnly = firstHitOnly;
+      SetVerticalRange(q, null, null);
+      q->Parameters.ShapeCast.Shape = *shape;
+      q->Parameters.ShapeCast.Position = *position;
+      q->Parameters.ShapeCast.Rotation = *rotation;
+      q->Parameters.ShapeCast.Translation = *translation;
+    }
+
+    /// <summary>
+    /// A line's query entry only bounds the line.
+    /// </summary>
+    static void InitLinecastEntry(Query2D* query, Entry2D* qEntry) {
+      var line = &query->Parameters.Linecast;
+      qEntry->AABB.MinX = (Int32)Math.Min(line->Start.X.RawValue, line->End.X.RawValue);
+      qEntry->AABB.MaxX = (Int32)Math.Max(line->Start.X.RawValue, line->End.X.RawValue);
+      qEntry->AABB.MinY = (Int32)Math.Min(line->Start.Y.RawValue, line->End.Y.RawValue);
+      qEntry->AABB.MaxY = (Int32)Math.Max(line->Start.Y.RawValue, line->End.Y.RawValue);
+    }
+
     static void SetVerticalRange(Query2D* q, FP? verticalPosition, FP? height) {
       if (verticalPosition.HasValue && height.HasValue) {
         q->VPositionRaw = verticalPosition.Value.RawValue;
@@ -95,7 +190,8 @@ namespace Quantum.Physics2D {
     /// <summary>
     /// Tests the query entry against the map's statics and the dynamic entries (refreshed to their
     /// transforms) that pass the layer mask, the options and the vertical range, adding a hit for
-    /// each overlap (or, for a shape cast, each entry the swept shape reaches).
+    /// each overlap (or, for a shape cast, each entry the swept shape reaches; for a line cast, each
+    /// entry the line meets). With FirstHitOnly only the hit nearest the cast's start is kept.
     /// </summary>
     static void ResolveQuery(FrameThreadSafe f, Scene2D* scene, HitCollection* hits, Query2D* query, Entry2D* qEntry) {
       var detailed = (query->Options & QueryOptions.ComputeDetailedInfo) == QueryOptions.ComputeDetailedInfo;
@@ -124,7 +220,11 @@ namespace Quantum.Physics2D {
         }
         Hit hit = default;
         CollisionResultInfo2D result = default;
-        if (isCast) {
+        if (query->Type == QueryType.Linecast) {
+          if (!NarrowChecks.LinecastBody.Check(f, scene->CurrentMap.Id, &target, ref query->Parameters.Linecast.Start, ref query->Parameters.Linecast.End, detailed, out hit, query->DetectOverlapsAtCastOrigin)) {
+            continue;
+          }
+        } else if (isCast) {
           target.HasDynamicBody = false;
           CollisionManifold2D m = default;
           var toiResult = Gjk2D.ComputeTimeOfImpact(f, qEntry, &target, &m, FP._1, out var toi);
@@ -157,6 +257,10 @@ namespace Quantum.Physics2D {
       }
       qEntry->Body = null;
       qEntry->HasDynamicBody = false;
+      if (query->FirstHitOnly && hits->Count > 1) {
+        hits->SortCastDistance();
+        hits->Count = 1;
+      }
     }
 
     static Boolean QueryAccepts(FrameThreadSafe f, Query2D* query, Entry2D* e, Boolean vertical) {
@@ -199,7 +303,9 @@ namespace Quantum.Physics2D {
         var hits = scene->HitCollections + q->HitCollectionRef.Index;
         while (true) {
           var qEntry = scene->_entries + q->EntryIndex;
-          if (q->Type == QueryType.ShapeCast) {
+          if (q->Type == QueryType.Linecast) {
+            InitLinecastEntry(q, qEntry);
+          } else if (q->Type == QueryType.ShapeCast) {
             InitShapeCastEntry(frame, scene, q, &q->Parameters.Shape, qEntry);
           } else {
             InitShapeOverlapEntry(frame, scene, q, &q->Parameters.Shape, qEntry);

@@ -59,7 +59,7 @@ namespace Quantum.Physics2D {
         var body = e->Body;
         e->UseCCD = ccd.AllowCCD && e->HasDynamicBody && body->UseContinuousCollisionDetection &&
           (body->Velocity.SqrMagnitude >= ccd._linearVelocityThresholdSqr || body->AngularVelocity * body->AngularVelocity >= ccd._angularVelocityThresholdSqr);
-        e->FirstTimeOfImpact = FP._1;
+        e->FirstTimeOfImpact = scene->_deltaTime;
         if (e->Shape->_type == Shape2DType.Compound) {
           continue;
         }
@@ -407,10 +407,10 @@ namespace Quantum.Physics2D {
       for (var i = 0; i < entryCount; i++) {
         var e = entries[i];
         var toi = e->FirstTimeOfImpact;
-        if (!e->UsesCcd || toi.RawValue <= 0 || toi >= FP._1 || e->Body->IsSleeping) {
+        if (!e->UsesCcd || toi.RawValue <= 0 || toi >= scene->_deltaTime || e->Body->IsSleeping) {
           continue;
         }
-        var dt = scene->_deltaTime * toi;
+        var dt = toi;
         e->Transform2D->Position += e->Body->Velocity * dt;
         if (rotate && !e->Body->FreezeRotation) {
           e->Transform2D->Rotation += e->Body->AngularVelocity * dt;
@@ -466,8 +466,8 @@ namespace Quantum.Physics2D {
           continue;
         }
         var dt = scene->_deltaTime;
-        if (e->UsesCcd && e->FirstTimeOfImpact < FP._1) {
-          dt *= FP._1 - e->FirstTimeOfImpact;
+        if (e->UsesCcd && e->FirstTimeOfImpact < dt) {
+          dt -= e->FirstTimeOfImpact;
         }
         e->IntegrateVelocity(dt, settings, true, settings->UseAngularVelocity);
       }
