@@ -22,7 +22,9 @@ public static class SystemSetup
 
             new TutorialSystem(nameof(TutorialSystem), new TutorialSystem_Start(), new TutorialSystem_Play(), new TutorialSystem_End()) { StartEnabled = false },
             new LobbySystem(nameof(LobbySystem), new LobbySystem_Ready(), new LobbySystem_Play(), new LobbySystem_Match()) { StartEnabled = false },
-            new GameSystem(nameof(GameSystem), new GameSystem_Init(), new GameSystem_Ready(), new GameSystem_Get(), new GameSystem_Set(),
+            // The search stage starts off, so outside a match GameManager sees it off and Escape opens the menu;
+            // GameSystem.OnEnabled enables it.
+            new GameSystem(nameof(GameSystem), new GameSystem_Init { StartEnabled = false }, new GameSystem_Ready(), new GameSystem_Get(), new GameSystem_Set(),
                 new GameSystem_Start(), new GameSystem_End(), new GameSystem_Cancel(), new GameSystem_Runaway()) { StartEnabled = false },
         };
     }
