@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Photon.Deterministic;
 using Quantum;
@@ -12,11 +13,26 @@ namespace Game.Tests {
   /// navigation, one simulation thread, one player at 60 ticks a second. The first map among the
   /// assets is the frame's map. Step simulates ticks as the runner does.
   /// </summary>
-  public sealed class TestFrame : IDisposable {
+  public sealed unsafe class TestFrame : IDisposable {
     public readonly FrameContextUser Context;
     public readonly Frame F;
 
-    public TestFrame(SimulationConfig simulation, AssetObject[] assets, params SystemBase[] systems) {
+    public TestFrame(SimulationConfig simulation, AssetObject[] assets, params SystemBase[] systems)
+      : this(simulation, assets, null, systems) { }
+
+    /// <summary>
+    /// The game as the runner starts a session of it: GameData's assets and runtime config, the
+    /// system list of SystemSetup, and the map's entities made before the systems start.
+    /// </summary>
+    public static TestFrame Game() {
+      var assets = GameData.CreateAssets();
+      var config = GameData.CreateRuntimeConfig();
+      var simulation = assets.OfType<SimulationConfig>().Single();
+      return new TestFrame(simulation, assets.Where(a => a != simulation).ToArray(), config,
+        SystemSetup.CreateSystems(config, simulation).ToArray());
+    }
+
+    TestFrame(SimulationConfig simulation, AssetObject[] assets, RuntimeConfig game, SystemBase[] systems) {
       var allocator = new Native.Allocator();
       var resources = new ResourceManagerStatic(assets.Append(simulation).ToArray(), allocator);
       Context = new FrameContextUser(new FrameContext.Args {
@@ -31,12 +47,13 @@ namespace Game.Tests {
         UseNavigation = true,
       }, systems);
       var map = assets.OfType<Map>().FirstOrDefault();
-      var config = new RuntimeConfig {
+      var config = game ?? new RuntimeConfig {
         SimulationConfig = new AssetRef<SimulationConfig>(simulation.Guid),
         Map = map == null ? default : new AssetRef<Map>(map.Guid),
       };
       F = new Frame(Context, config, 1, 60) { IsVerified = true };
       Context.OnGameStart(F);
+      if (game != null) F.Create(F.Map.MapEntities, F.Map);
       F.InitSystems();
     }
 
@@ -49,6 +66,29 @@ namespace Game.Tests {
         Context.OnFrameSimulationEnd();
         Context.OnSimulationEnd();
       }
+    }
+
+    /// <summary>
+    /// Steps with player 0 holding the buttons of <paramref name="input"/>; a plain Step keeps
+    /// the input given last.
+    /// </summary>
+    public void Step(Input input, int ticks = 1) {
+      for (var i = 0; i < ticks; i++) {
+        F.SetRawInput(0, 0, (byte*)&input);
+        Step();
+      }
+    }
+
+    /// <summary>
+    /// The events raised since the last call, taken out as the runner hands them out.
+    /// </summary>
+    public List<EventBase> TakeEvents() {
+      var taken = new List<EventBase>();
+      for (var e = Context.Events.Head; e != null; e = Context.Events.Head) {
+        Context.Events.Remove(e);
+        taken.Add(e);
+      }
+      return taken;
     }
 
     public void Dispose() {
