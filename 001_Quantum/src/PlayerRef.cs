@@ -27,9 +27,5 @@ namespace Quantum {
     public override readonly int GetHashCode() => _index;
 
     public override readonly string ToString() => _index > 0 ? $"[Player {_index - 1}]" : "[Player None]";
-
-    public static unsafe void Serialize(void* ptr, FrameSerializer serializer) {
-      serializer.Stream.Serialize(ref ((PlayerRef*)ptr)->_index);
-    }
   }
 }

@@ -136,22 +136,6 @@ namespace Quantum {
       return inputs + index;
     }
 
-    /// <summary>
-    /// Makes this frame a copy of <paramref name="frame"/>, a frame of the same context: inputs,
-    /// entities, heap, globals, assets and players.
-    /// </summary>
-    public override void CopyFrom(DeterministicFrame frame) {
-      var from = (Frame)frame;
-      base.CopyFrom(from);
-      Copy(this, from);
-      Quantum.Allocator.Heap.Copy(Context.Allocator, _frameHeap.HeapUnsafe, from._frameHeap.HeapUnsafe);
-      *_globals = *from._globals;
-      DynamicAssetDB.CopyFrom(from.DynamicAssetDB);
-      _runtimeConfig = from._runtimeConfig;
-      Array.Copy(from._playerData, _playerData, _playerData.Length);
-      _map = from._map;
-    }
-
     public override void Free() {
       base.Free();
       Context.Allocator.Free(_globals);

@@ -70,15 +70,5 @@ namespace Photon.Deterministic {
       Number = number;
       serializer.Stream.SerializeBuffer(_inputs, _playerCount * (_inputSize + 1));
     }
-
-    /// <summary>
-    /// Makes this frame equal to <paramref name="frame"/>, which has the same player count and
-    /// input size; the game's frame adds its state.
-    /// </summary>
-    public virtual void CopyFrom(DeterministicFrame frame) {
-      Number = frame.Number;
-      IsVerified = frame.IsVerified;
-      Native.Utils.Copy(_inputs, frame._inputs, _playerCount * (_inputSize + 1));
-    }
   }
 }

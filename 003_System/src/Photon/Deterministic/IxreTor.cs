@@ -123,9 +123,6 @@ namespace Photon.Deterministic {
     public long ReadLong() => (long)ReadBits(64);
     public void WriteULong(ulong v) => WriteBits(v, 64);
     public ulong ReadULong() => ReadBits(64);
-    public void WriteFP(FP v) => WriteLong(v.RawValue);
-
-    public FP ReadFP() => FP.FromRaw(ReadLong());
 
     /// <summary>
     /// A presence bit, then for a non-null string its UTF-8 byte count and bytes.
