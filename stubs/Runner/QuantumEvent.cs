@@ -1,9 +1,5 @@
 // Stand-in for the engine's host-side runtime: the static dispatcher of the simulation's events, to
 // which view scripts subscribe; a session publishes a tick's events after it.
-using System;
-using System.Collections.Generic;
-using System.Reflection;
-
 namespace Quantum {
     public static class QuantumEvent {
         static EventDispatcher _dispatcher;
@@ -18,17 +14,7 @@ namespace Quantum {
         public static bool UnsubscribeListener(object listener) => Dispatcher.UnsubscribeListener(listener);
 
         sealed class HostDispatcher : EventDispatcher {
-            internal HostDispatcher() : base(EventIds()) {
-            }
-
-            static Dictionary<Type, int> EventIds() {
-                var ids = new Dictionary<Type, int>();
-                foreach (var type in typeof(Frame).Assembly.GetTypes()) {
-                    if (type.IsSubclassOf(typeof(EventBase)) && !type.IsAbstract) {
-                        ids.Add(type, (int)type.GetField("ID", BindingFlags.Public | BindingFlags.Static).GetValue(null));
-                    }
-                }
-                return ids;
+            internal HostDispatcher() : base(Frame.FrameEvents.TypeToId) {
             }
 
             protected override ListenerStatus GetListenerStatus(object listener, uint flags) => QuantumCallback.Status(listener);
