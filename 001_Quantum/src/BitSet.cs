@@ -36,7 +36,7 @@ namespace Quantum {
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     unsafe public void ClearAll() {
       // Rounds up to whole words. For example, 100 bits clear 2 words.
-      Native.Utils.Clear(this.Bits, (this.BitsSize + 63) / 64);
+      Native.Utils.Clear(this.Bits, ((this.BitsSize + 63) / 64) * sizeof(UInt64));
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -79,8 +79,8 @@ namespace Quantum {
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public unsafe void ClearAll() {
       fixed (UInt64* bits = this.Bits) {
-        // The count passed here is SIZE, which is 128, whereas BitSetRef.ClearAll passes a count
-        // of 64-bit words.
+        // The count passed here is SIZE, which is 128, a count of bytes like the one
+        // BitSetRef.ClearAll passes.
         Native.Utils.Clear(bits, SIZE);
       }
     }
