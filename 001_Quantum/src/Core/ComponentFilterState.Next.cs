@@ -5,6 +5,10 @@ namespace Quantum.Core {
     // TSet is the frame's component mask type; its size gives the number of mask blocks per entity.
 
     unsafe bool NextUnsafeMany256<TSet>(out EntityRef entity) where TSet : unmanaged {
+      return NextMatching(out entity, Math.Min(4, sizeof(TSet) / sizeof(ulong)), false);
+    }
+
+    unsafe bool NextUnsafeMany512<TSet>(out EntityRef entity) where TSet : unmanaged {
       return NextMatching(out entity, sizeof(TSet) / sizeof(ulong), false);
     }
 

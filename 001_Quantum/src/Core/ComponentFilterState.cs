@@ -69,7 +69,7 @@ namespace Quantum.Core {
 		public bool NextUnsafe(out EntityRef entity) {
 			if (_useFullComponentSet)
 				return _use256Path ? NextUnsafeMany256<ComponentSet         >(out entity) :
-					                 NextUnsafeMany256<ComponentSet         >(out entity);
+					                 NextUnsafeMany512<ComponentSet         >(out entity);
 			else
 				return                NextUnsafeMany256<ComponentSet256       >(out entity);
 		}
