@@ -238,7 +238,6 @@ namespace Quantum.Core {
       }
 
       _assetObjectCache = null;
-      _taskRunner?.Dispose();
       _taskContext?.Dispose();
       _taskContext      = null;
 
