@@ -10,7 +10,10 @@ namespace Quantum.Core {
       }
 
       Byte[] bytes = new byte[4];
-      var bytesRead = reader.Read(bytes, offset, 4);
+      if (offset != 0) {
+        reader.BaseStream.Seek(offset, SeekOrigin.Current);
+      }
+      var bytesRead = reader.Read(bytes, 0, 4);
 
       if (bytesRead != 4) {
         throw new Exception($"Failed to read 4 bytes (bytesRead {bytesRead})");
@@ -35,7 +38,10 @@ namespace Quantum.Core {
       }
       
       Byte[] bytes = new byte[4];
-      var bytesRead = stream.Read(bytes, offset, 4);
+      if (offset != 0) {
+        stream.Seek(offset, SeekOrigin.Current);
+      }
+      var bytesRead = stream.Read(bytes, 0, 4);
 
       if (bytesRead != 4) {
         throw new Exception($"Failed to read 4 bytes (bytesRead {bytesRead})");
