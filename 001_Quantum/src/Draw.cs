@@ -145,13 +145,18 @@ namespace Quantum {
       if (shape.Type != Shape2DType.Compound) {
         var rot = rotation ?? FP._0;
         // The local offset is rotated by the caller's rotation before it is added to the center.
-        // For example, offset (1, 0) at a rotation of pi/2 moves the center by (0, 1).
-        if (shape.LocalTransform.Position != default) {
+        // For example, offset (1, 0) at a rotation of pi/2 moves the center by (0, 1). A polygon
+        // is placed at its centroid, as the physics places it (Entry2D.Place).
+        var localPosition = shape.LocalTransform.Position;
+        if (shape.Type == Shape2DType.Polygon) {
+          localPosition += shape.Polygon.Centroid;
+        }
+        if (localPosition != default) {
           var cos = FPMath.Cos(rot);
           var sin = FPMath.Sin(rot);
           var rotatedLocalPosition = new FPVector2(
-            cos * shape.LocalTransform.Position.X - sin * shape.LocalTransform.Position.Y,
-            sin * shape.LocalTransform.Position.X + cos * shape.LocalTransform.Position.Y);
+            cos * localPosition.X - sin * localPosition.Y,
+            sin * localPosition.X + cos * localPosition.Y);
           center += rotatedLocalPosition;
         }
 
@@ -175,10 +180,16 @@ namespace Quantum {
             FPVector2* vertices = polygon.RuntimeData.VerticesBuffer;
 
             // Each vertex is joined to the next, and the modulo joins the last vertex back to the
-            // first so the outline is closed. The vertices come straight from the runtime buffer,
-            // so center and rotation are not applied to them here.
+            // first so the outline is closed. The vertices come from the runtime buffer in local
+            // space, so they are rotated and offset by center here.
+            var polygonRotation = rotation ?? FP._0;
+            var polygonCos = FPMath.Cos(polygonRotation);
+            var polygonSin = FPMath.Sin(polygonRotation);
             for (Int32 i = 0; i < polygon.Vertices.Length; ++i) {
-              Line(vertices[i], vertices[(i + 1) % polygon.Vertices.Length], color);
+              var a = vertices[i];
+              var b = vertices[(i + 1) % polygon.Vertices.Length];
+              Line(center + new FPVector2(polygonCos * a.X - polygonSin * a.Y, polygonSin * a.X + polygonCos * a.Y),
+                   center + new FPVector2(polygonCos * b.X - polygonSin * b.Y, polygonSin * b.X + polygonCos * b.Y), color);
             }
             break;
           }
@@ -188,7 +199,8 @@ namespace Quantum {
           break;
         case Shape2DType.Edge: {
             var rotationValue = rotation ?? FP._0;
-            FPVector2 extent = rotationValue * FPVector2.Right * shape.Edge.Extent;
+            // Extent is half the edge's length, while Rectangle takes the full size.
+            FPVector2 extent = FPVector2.Right * shape.Edge.Extent * 2;
             Rectangle(center, extent, rotationValue, color, wire);
             break;
           }
@@ -197,9 +209,10 @@ namespace Quantum {
             break;
           }
 
-          // The child shapes are only copied here and are not drawn.
+          // Each child shape is copied and drawn with its own local transform.
           for (Int32 i = 0; i < length; ++i) {
             Shape2D shapeCopy = shapes[i];
+            Shape(f, ref shapeCopy, center, rotation, color, wire);
           }
           break;
         case Shape2DType.Capsule:
@@ -226,7 +239,7 @@ namespace Quantum {
         }
         // The order of the product arguments matters, because quaternion multiplication is not
         // commutative.
-        rotation = FPQuaternion.Product(shape.LocalTransform.Rotation, rot);
+        rotation = FPQuaternion.Product(rot, shape.LocalTransform.Rotation);
       }
 
       switch (shape.Type) {
@@ -239,7 +252,7 @@ namespace Quantum {
         case Shape3DType.Capsule:
           Capsule(center, shape.Capsule.Extent, shape.Capsule.Radius, rotation, color, wire);
           break;
-        // Child shapes are read but not drawn, as in the 2D overload.
+        // Child shapes are read and drawn, as in the 2D overload.
         case Shape3DType.Compound:
           if (!shape.Compound.GetShapes(f, out Shape3D* shapes, out Int32 length)) {
             break;
@@ -247,6 +260,7 @@ namespace Quantum {
 
           for (Int32 i = 0; i < length; ++i) {
             Shape3D shapeCopy = shapes[i];
+            Shape(f, ref shapeCopy, center, rotation, color, wire);
           }
           break;
         case Shape3DType.Mesh:
