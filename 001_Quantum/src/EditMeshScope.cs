@@ -99,6 +99,7 @@ namespace Quantum
       // Reuses a free range first, which avoids growing the shared array.
       if (_map.TryGetAvailableTriangles(requestedCapacity, out var freeTriangle))
       {
+        _map.FreeTrianglePool.Add(new FreeTriangle(_editData.First, _editData.Capacity));
         MoveUnchecked(freeTriangle.Start, freeTriangle.Count);
 
         return freeTriangle.Count;
