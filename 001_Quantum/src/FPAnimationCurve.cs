@@ -53,8 +53,8 @@ namespace Quantum
 						break;
 					case (int)WrapMode.Loop:
 						// In 16.16 fixed point, masking with 0xFFFF keeps only the fractional
-						// part. For example, -1.25 becomes 0.25.
-						time.RawValue = (time.RawValue < 0 ? -time.RawValue : time.RawValue) & 0xFFFF;
+						// part. For example, -1.25 becomes 0.75.
+						time.RawValue = time.RawValue & 0xFFFF;
 						break;
 					case (int)WrapMode.PingPong:
 						time.RawValue = (time.RawValue < 0 ? -time.RawValue : time.RawValue) & 0xFFFF;
