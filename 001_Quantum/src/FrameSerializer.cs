@@ -477,6 +477,7 @@ namespace Quantum {
         throw new InvalidOperationException($"{key} has already been resolved");
       }
       if (Writing) {
+        _mapping.ResolveKey(key);
         return _frame.Heap.Void(ptr);
       } else {
         // On read, the block already exists at the given pointer; only the key is bound to it, and
