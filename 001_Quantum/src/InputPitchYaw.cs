@@ -41,9 +41,9 @@ namespace Quantum {
     public FP Yaw {
       readonly get => (FP)_encodedYaw / YAW_MULT;
       set {
-        // The remainder keeps the sign, so yaw stays within -180..180 exclusive, and 180 * 45 =
-        // 8100 fits in a short. Precision is 1/45 degree.
-        var clampedYaw = value % 180;
+        // The remainder keeps the sign, so yaw stays within -360..360 exclusive, and 360 * 45 =
+        // 16200 fits in a short. Precision is 1/45 degree.
+        var clampedYaw = value % 360;
         _encodedYaw = (short)(clampedYaw * YAW_MULT).AsInt;
       }
     }
