@@ -171,7 +171,9 @@ namespace Quantum
       var managedTriangles = new MeshTriangleVerticesCcw();
       // Every triangle in a range written by AddMeshCollider carries the same StaticDataIndex, so
       // the first one names the collider.
-      managedTriangles.MeshColliderIndex = trisPtr[0].StaticDataIndex;
+      if (usedCount > 0) {
+        managedTriangles.MeshColliderIndex = trisPtr[0].StaticDataIndex;
+      }
       // Vertices are merged only when exactly equal. The triangles then refer to them by index, in
       // the order each vertex is first seen.
       var vertexMap = new Dictionary<Photon.Deterministic.FPVector3, int>(usedCount * 3);
