@@ -492,11 +492,11 @@ namespace Quantum {
             }
             
             // The height is solved at the query point on the triangle's plane, using its center as
-            // the plane point. It is compared as an absolute raw height against the radius.
+            // the plane point. Its vertical distance to the query point is compared against the radius.
             var height = GetHeightAtTriangleRaw(position, Triangles[triangleIndex].Normal, Triangles[triangleIndex].Center);
 
             // out of bounds if true
-            if (height > radius.RawValue) {
+            if (System.Math.Abs(position.Y.RawValue - height) > radius.RawValue) {
               continue;
             }
 
