@@ -127,8 +127,8 @@ namespace Quantum.Physics2D {
       }
 
       // Motor and limit torques also move the anchor points; a compensating linear impulse keeps
-      // the pin. It is skipped when A has zero inverse mass.
-      if ((impulseA.RawValue | impulseB.RawValue) != 0 && massInverseA != 0) {
+      // the pin. It is skipped when both bodies have zero inverse mass.
+      if ((impulseA.RawValue | impulseB.RawValue) != 0 && (massInverseA != 0 || massInverseB != 0)) {
         // adjust changes in velocity due to solving limits and motor
         var impulse1 = invInertiaA * impulseA;
         var adjR = new FPVector2(-impulse1 * JointConstraint.Ra.Y, impulse1 * JointConstraint.Ra.X);
@@ -149,9 +149,11 @@ namespace Quantum.Physics2D {
           adjImpulse = new FPVector2(adjR.X / massInverse, adjR.Y / massInverse);
         }
 
-        cst->ImpulsesA.Linear.X -= adjImpulse.X;
-        cst->ImpulsesA.Linear.Y -= adjImpulse.Y;
-        cst->ImpulsesA.Angular += impulseA;
+        if (massInverseA != 0) {
+          cst->ImpulsesA.Linear.X -= adjImpulse.X;
+          cst->ImpulsesA.Linear.Y -= adjImpulse.Y;
+          cst->ImpulsesA.Angular += impulseA;
+        }
         if (massInverseB != 0) {
           cst->ImpulsesB.Linear.X += adjImpulse.X;
           cst->ImpulsesB.Linear.Y += adjImpulse.Y;
