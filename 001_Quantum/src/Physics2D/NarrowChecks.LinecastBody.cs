@@ -380,16 +380,17 @@ namespace Quantum.Physics2D {
                 }
               }
 
-              // Each later cap hit overwrites hitT even when its point is farther than the one
-              // already held, so hitT follows the last test that hit.
+              // A later cap hit replaces hitT and the held point only when its point is nearer
+              // than the one already held.
               if (FPCollision.LineIntersectsCircle(start, end, top, shape->Capsule.Radius, out FPVector2 hitCircle, out FP circleT, !detectOverlapsAtCastOrigin)) {
                 success = true;
-                hitT    = circleT;
 
                 if (computeDetailedInfo) {
                   var newDist = (hitCircle - start).SqrMagnitude;
 
-                  if (newDist < distance) {
+                  if (newDist <= distance) {
+                    hitT    = circleT;
+                    distance = newDist;
                     pointCapsule = hitCircle;
                     normalCapsule = pointCapsule - top;
                     normalCapsule = FPVector2.Normalize(normalCapsule);
@@ -401,12 +402,13 @@ namespace Quantum.Physics2D {
 
               if (FPCollision.LineIntersectsCircle(start, end, bottom, shape->Capsule.Radius, out FPVector2 hitLine, out FP lineT, !detectOverlapsAtCastOrigin)) {
                 success = true;
-                hitT = lineT;
 
                 if (computeDetailedInfo) {
                   var newDist = (hitLine - start).SqrMagnitude;
 
-                  if (newDist < distance) {
+                  if (newDist <= distance) {
+                    hitT = lineT;
+                    distance = newDist;
                     pointCapsule = hitLine;
                     normalCapsule = pointCapsule - bottom;
                     normalCapsule = FPVector2.Normalize(normalCapsule);
