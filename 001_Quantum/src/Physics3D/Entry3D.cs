@@ -268,9 +268,9 @@ namespace Quantum.Physics3D
 						var w = body->AngularVelocity;
 						// The shift amount is 16 + dtShift, because + binds tighter than >>. The
 						// same grouping holds on every shift line below.
-						w.X.RawValue *= deltaTime.Value.RawValue >> 16 + dtShift;
-						w.Y.RawValue *= deltaTime.Value.RawValue >> 16 + dtShift;
-						w.Z.RawValue *= deltaTime.Value.RawValue >> 16 + dtShift;
+						w.X.RawValue = w.X.RawValue * deltaTime.Value.RawValue >> 16 + dtShift;
+						w.Y.RawValue = w.Y.RawValue * deltaTime.Value.RawValue >> 16 + dtShift;
+						w.Z.RawValue = w.Z.RawValue * deltaTime.Value.RawValue >> 16 + dtShift;
 						var angularRotation = FPQuaternion.CreateFromYawPitchRoll(w.Y, w.X, w.Z);
 						// The offset is the center of mass minus its rotated copy. It is how far
 						// the shape's origin moves when the body turns about its center of mass
@@ -299,9 +299,9 @@ namespace Quantum.Physics3D
 					if (applyAngularMovement)
 					{
 						var w = body->AngularVelocity;
-						w.X.RawValue *= deltaTime.Value.RawValue >> 16 + dtShift;
-						w.Y.RawValue *= deltaTime.Value.RawValue >> 16 + dtShift;
-						w.Z.RawValue *= deltaTime.Value.RawValue >> 16 + dtShift;
+						w.X.RawValue = w.X.RawValue * deltaTime.Value.RawValue >> 16 + dtShift;
+						w.Y.RawValue = w.Y.RawValue * deltaTime.Value.RawValue >> 16 + dtShift;
+						w.Z.RawValue = w.Z.RawValue * deltaTime.Value.RawValue >> 16 + dtShift;
 						angularRotation = FPQuaternion.CreateFromYawPitchRoll(w.Y, w.X, w.Z);
 						// The direction is taken back by the inverse rotation so the current axes
 						// can be used. The result is turned forward again after the extents are
@@ -364,9 +364,9 @@ namespace Quantum.Physics3D
 					if (applyAngularMovement)
 					{
 						var w = body->AngularVelocity;
-						w.X.RawValue *= deltaTime.Value.RawValue >> 16 + dtShift;
-						w.Y.RawValue *= deltaTime.Value.RawValue >> 16 + dtShift;
-						w.Z.RawValue *= deltaTime.Value.RawValue >> 16 + dtShift;
+						w.X.RawValue = w.X.RawValue * deltaTime.Value.RawValue >> 16 + dtShift;
+						w.Y.RawValue = w.Y.RawValue * deltaTime.Value.RawValue >> 16 + dtShift;
+						w.Z.RawValue = w.Z.RawValue * deltaTime.Value.RawValue >> 16 + dtShift;
 						angularRotation = FPQuaternion.CreateFromYawPitchRoll(w.Y, w.X, w.Z);
 
 						var centerOfMass = entry->RotatedCenterOfMass;
