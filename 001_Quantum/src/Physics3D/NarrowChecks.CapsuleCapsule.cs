@@ -38,8 +38,25 @@ namespace Quantum.Physics3D
                     if (detailed)
                     {
                         // The normal points from A's segment toward B's. If the segments meet,
-                        // this difference is zero.
-                        var n = (pointOnB - pointOnA).Normalized;
+                        // a direction across both segments, oriented from A toward B, is used instead.
+                        var n = pointOnB - pointOnA;
+                        if (n == FPVector3.Zero)
+                        {
+                            n = FPVector3.Cross(pA1 - pA0, pB1 - pB0);
+                            if (n == FPVector3.Zero)
+                            {
+                                n = bNarrow->Position - aNarrow->Position;
+                            }
+                            if (n == FPVector3.Zero)
+                            {
+                                n = FPVector3.Up;
+                            }
+                            if (FPVector3.Dot(n, bNarrow->Position - aNarrow->Position) < FP._0)
+                            {
+                                n = -n;
+                            }
+                        }
+                        n = n.Normalized;
                         // The contact is placed on B's surface, facing A.
                         var p = pointOnB - n * radiusB;
                         CollisionResultInfo3D.AddContactPoint(result, p);
