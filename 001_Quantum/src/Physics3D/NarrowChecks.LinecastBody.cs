@@ -397,8 +397,9 @@ namespace Quantum.Physics3D
                 // Entry distance: from the point of closest approach, step back by half the chord
                 // through the cylinder.
                 var t = t1 - ptt0t1;
-                // An entry behind p1 is a miss, apart from a tolerance of FP.Epsilon.
-                if (t < -FP.Epsilon)
+                // An entry behind p1 is a miss, apart from a tolerance of FP.Epsilon, and so is an
+                // entry past p2.
+                if (t < -FP.Epsilon || t > FPVector3.Distance(p2, p1))
                 {
                     return false;
                 }
@@ -407,8 +408,8 @@ namespace Quantum.Physics3D
                 intersection = p1 + (w * dist);
 
                 var w_pp = intersection - position;
-                var dp = FPVector3.Dot(w_pp, v);
-                normal = (w_pp - (v * dp)).Normalized;
+                var dp = FPVector3.Dot(w_pp, v.Normalized);
+                normal = (w_pp - (v.Normalized * dp)).Normalized;
 
                 var proj1 = FPCollision.ClosestPointInSegment(intersection, top, bottom);
                 if (FPVector3.Distance(proj1, intersection) - FP.EN3 > radius)
