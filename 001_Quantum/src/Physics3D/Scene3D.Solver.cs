@@ -312,11 +312,11 @@ namespace Quantum.Physics3D {
       c->ImpulsesB.Linear = impulse;
       if (entryA->HasDynamicBody) {
         c->ImpulsesA.Angular = useRotation ? FPVector3.Cross(cc->Ra, impulseA) : default;
-        result.A.Integrate(entryA->Body3D, ref impulseA, ref cc->Ra, useRotation);
+        result.A.Integrate(entryA, ref impulseA, ref cc->Ra, useRotation);
       }
       if (entryB->HasDynamicBody) {
         c->ImpulsesB.Angular = useRotation ? FPVector3.Cross(cc->Rb, impulse) : default;
-        result.B.Integrate(entryB->Body3D, ref impulse, ref cc->Rb, useRotation);
+        result.B.Integrate(entryB, ref impulse, ref cc->Rb, useRotation);
       }
       return result;
     }

@@ -309,7 +309,8 @@ namespace Quantum.Physics3D {
         }
       }
 
-      public void Integrate(PhysicsBody3D* body, ref FPVector3 im, ref FPVector3 cv, bool useRotation) {
+      public void Integrate(Entry3D* entry, ref FPVector3 im, ref FPVector3 cv, bool useRotation) {
+        var body = entry->Body3D;
         Velocity.X.RawValue += im.X.RawValue * body->_massInverseRawInt >> 16;
         Velocity.Y.RawValue += im.Y.RawValue * body->_massInverseRawInt >> 16;
         Velocity.Z.RawValue += im.Z.RawValue * body->_massInverseRawInt >> 16;
@@ -321,11 +322,9 @@ namespace Quantum.Physics3D {
           temp.Y.RawValue = (cv.Z.RawValue * im.X.RawValue >> 16) - (cv.X.RawValue * im.Z.RawValue >> 16);
           temp.Z.RawValue = (cv.X.RawValue * im.Y.RawValue >> 16) - (cv.Y.RawValue * im.X.RawValue >> 16);
 
-          // Only the X component of the inverse inertia tensor scales all three axes, so the
-          // torque is treated as if the body's inertia were isotropic.
-          AngularVelocity.X.RawValue += body->_inertiaTensorInverse.RawIntX * temp.X.RawValue >> 16;
-          AngularVelocity.Y.RawValue += body->_inertiaTensorInverse.RawIntX * temp.Y.RawValue >> 16;
-          AngularVelocity.Z.RawValue += body->_inertiaTensorInverse.RawIntX * temp.Z.RawValue >> 16;
+          // The torque is in world space, so the world inverse inertia tensor turns it into
+          // angular velocity.
+          AngularVelocity += entry->WorldInertiaTensorInverse * temp;
         }
       }
 
