@@ -74,9 +74,9 @@ namespace Quantum.Profiling {
       if (RawValue == 0)
         return default;
 
-      // Impl is not null-checked here. A non-zero marker implies it came from a host. After Reset,
+      // Impl is null-checked here. A non-zero marker implies it came from a host. After Reset,
       // markers held elsewhere still point at the cleared Impl.
-      HostProfiler.Impl.StartMarker(this);
+      HostProfiler.Impl?.StartMarker(this);
       return new HostProfilerMarkerScope(this);
     }
 
@@ -85,7 +85,7 @@ namespace Quantum.Profiling {
       if (RawValue == 0)
         return;
 
-      HostProfiler.Impl.EndMarker(this);
+      HostProfiler.Impl?.EndMarker(this);
     }
   }
 
