@@ -12,14 +12,14 @@ namespace Quantum
     public Int64 Value;
     
     /// <summary>
-    /// Writes all 8 bytes into T through a pointer, so T must be no larger than 8 bytes or the
-    /// write runs past it; a smaller T gets only its own low-address bytes.
+    /// Reads T from the start of Value through a pointer, so T must be no larger than 8 bytes or the
+    /// read runs past it; a smaller T gets only the low-address bytes of Value.
     /// </summary>
     public static unsafe implicit operator T(QEnum64<T> value)
     {
       T explicitlyTypedValue = default;
 
-      *(Int64*)&explicitlyTypedValue = value.Value;
+      explicitlyTypedValue = *(T*)&value.Value;
 
       return explicitlyTypedValue;
     }
