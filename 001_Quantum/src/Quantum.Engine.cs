@@ -453,12 +453,10 @@ namespace Quantum {
     /// Clears the database, removing all assets.
     /// </summary>
     public void Dispose() {
-      // Legacy mode never disposes assets, so the head and its assets stay in place.
-      if (IsLegacyModeEnabled) {
-        return;
+      // Legacy mode never disposes assets, but the head is still cleared.
+      if (!IsLegacyModeEnabled) {
+        CheckedDisposeAllAssets();
       }
-
-      CheckedDisposeAllAssets();
       _head = new Head();
     }
 
