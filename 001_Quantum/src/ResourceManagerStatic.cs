@@ -96,6 +96,8 @@ namespace Quantum {
           // reentrant. The half-initialised asset is returned to break the recursion.
           case AssetObjectState.Loading:
             return entry.Asset;
+          case AssetObjectState.Loaded:
+            return entry.Asset;
           // A disposal still waiting in the queue is cancelled by marking the entry Loaded again.
           // ProcessDisposals then skips it because it only acts on Disposing.
           case AssetObjectState.Disposing:
