@@ -332,7 +332,7 @@ namespace Quantum
 					var vertices = frame.FindAsset<PolygonCollider>(Polygon.AssetRef).Vertices;
 					return FPVector2.CalculatePolygonArea(vertices);
 				case Shape2DType.Capsule:
-					return (Capsule.Radius * Capsule.Radius) * FP.Pi + Capsule.Radius * Capsule.Extent * 2;
+					return (Capsule.Radius * Capsule.Radius) * FP.Pi + Capsule.Radius * Capsule.Extent * 4;
 				case Shape2DType.Edge:
 					// An edge has no real area, so this is a small value proportional to Extent
 					// (6554 >> 15 is about 0.2). It keeps compound weighting from dropping edges.
@@ -366,8 +366,8 @@ namespace Quantum
 			const int DEFAULT_CAPACITY = 4;	// Copied from List<T> implementation.
 
 			[FieldOffset(0)]  internal FPVector2 _centroid;
-			[FieldOffset(32)] internal FP        _area;
-			[FieldOffset(40)] internal FP        _broadRadius;
+			[FieldOffset(40)] internal FP        _area;
+			[FieldOffset(32)] internal FP        _broadRadius;
 			// Not api of list, just buffer and accessors
 			[FieldOffset(48)] [FramePrinter.Ptr(typeof(Shape2D))] internal Ptr _shapesBuffer;
 			[FieldOffset(52)] internal ushort    _count;
@@ -572,9 +572,11 @@ namespace Quantum
 						}
 					}
 
-					// With a non-empty list whose areas sum to zero, this divides by zero.
-					_centroid.X.RawValue = (combinedCentroid.X.RawValue << FP.FRACTIONAL_BITS) / _area.RawValue;
-					_centroid.Y.RawValue = (combinedCentroid.Y.RawValue << FP.FRACTIONAL_BITS) / _area.RawValue;
+					// With a non-empty list whose areas sum to zero, the centroid stays at its default.
+					if (_area.RawValue != 0) {
+						_centroid.X.RawValue = (combinedCentroid.X.RawValue << FP.FRACTIONAL_BITS) / _area.RawValue;
+						_centroid.Y.RawValue = (combinedCentroid.Y.RawValue << FP.FRACTIONAL_BITS) / _area.RawValue;
+					}
 				}
 			}
 
@@ -604,8 +606,7 @@ namespace Quantum
 					}
 				}
 				
-				// A non-persistent buffer is left to the frame heap. Its fields stay set, and
-				// _area is not cleared even in the persistent case.
+				// A non-persistent buffer is left to the frame heap. Its fields stay set.
 				if (_isPersistent == 1) {
 					f.Heap.Free(_shapesBuffer);
 					_shapesBuffer = default;
@@ -613,6 +614,7 @@ namespace Quantum
 					_capacity = 0;
 					_broadRadius = default;
 					_centroid = default;
+					_area = default;
 				}
 			}
 
