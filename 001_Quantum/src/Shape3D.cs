@@ -250,8 +250,8 @@ namespace Quantum {
       var factor = new FPVector3(offsetSqr.Y + offsetSqr.Z, offsetSqr.X + offsetSqr.Z, offsetSqr.X + offsetSqr.Y);
 
       switch (_type) {
-        // The capsule returns without adding the parallel axis factor computed above, so its
-        // offset term does not enter the result.
+        // The capsule adds its own factor to the parallel axis factor computed above, so its
+        // offset term enters the result.
         case Shape3DType.Capsule: {
             FP twelve = FP._10 + FP._2;
             FP radiusSqr = Capsule.Radius * Capsule.Radius;
@@ -262,9 +262,10 @@ namespace Quantum {
             // radius; a capsule with zero radius and zero extent divides by zero here.
             FP cylinderRatio = cylinderPart / (cylinderPart + spheresPart);
             FP spheresRatio = spheresPart / (cylinderPart + spheresPart);
-            factor.X = cylinderRatio * ((extentSqr + FP._3 * radiusSqr) / twelve) + FP._2 * spheresRatio * (FP._2 * radiusSqr / FP._5 + extentSqr / FP._2 + cylinderPart * Capsule.Radius / FP._8);
-            factor.Y = cylinderRatio * (radiusSqr / FP._2) + FP._2 * spheresRatio * (FP._2 * radiusSqr / FP._5);
-            factor.Z = factor.X;
+            FP capsuleX = cylinderRatio * ((extentSqr + FP._3 * radiusSqr) / twelve) + FP._2 * spheresRatio * (FP._2 * radiusSqr / FP._5 + extentSqr / FP._2 + cylinderPart * Capsule.Radius / FP._8);
+            factor.X += capsuleX;
+            factor.Y += cylinderRatio * (radiusSqr / FP._2) + FP._2 * spheresRatio * (FP._2 * radiusSqr / FP._5);
+            factor.Z += capsuleX;
             return factor;
           }
         case Shape3DType.Sphere: {
@@ -556,6 +557,7 @@ namespace Quantum {
             _count = default;
             _capacity = default;
             _broadRadius = default;
+            _volume = default;
             _centroid = default;
           }
         }
