@@ -107,15 +107,15 @@ namespace Quantum {
       // Without indices, every three consecutive vertices form one triangle; any trailing one or
       // two vertices are transformed but belong to no triangle.
       var trianglesCount   = indices != null ? indices.Count / 3 : vertices.Count / 3;
-      var indicesCount     = indices != null ? indices.Count : vertices.Count;
+      var indicesCount     = trianglesCount * 3;
       data.Triangles       = new TriangleVerticesCcw[trianglesCount];
       
       for (var i = 0; i < vertices.Count; i++) {
         data.Vertices[i] = matrix4.MultiplyPoint(vertices[i]);
       }
 
-      // When indices are given, a count that is not a multiple of three reads past the end on the
-      // last step, because the loop only checks the first index of each group.
+      // Any trailing one or two indices that do not complete a group of three are ignored, since
+      // the loop only walks whole triangles.
       for (var i = 0; i < indicesCount; i += 3) {
         Int32 index0, index1, index2;
         if (indices != null) {
