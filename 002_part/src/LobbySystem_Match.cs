@@ -32,7 +32,7 @@ public unsafe class LobbySystem_Match : SystemMainThread
     }
 
     /// <summary>
-    /// isReady stays true only if every player has a PlayerForceMove. If no players match the
+    /// isReady stays true only if no player still has a PlayerForceMove. If no players match the
     /// filter, the stage ends on the first update.
     /// </summary>
     public override void Update(Frame f)
@@ -44,7 +44,7 @@ public unsafe class LobbySystem_Match : SystemMainThread
         Filter filterData = default;
         while(filter.Next(&filterData) == true)
         {
-            if(f.Unsafe.TryGetPointer<PlayerForceMove>(filterData.entityRef, out var playerForceMove) == false)
+            if(f.Unsafe.TryGetPointer<PlayerForceMove>(filterData.entityRef, out var playerForceMove) == true)
             {
                 isReady = false;
             }

@@ -212,6 +212,13 @@ namespace Game.Tests {
         Assert.True(FPMath.Abs(f.Get<Transform2D>(player).Position.X + FP._1 * 5) < FP._0_10);
         Assert.False(f.SystemIsEnabledSelf<LobbySystem_Ready>());
         Assert.True(GameManager.instance.isControllerable);
+        // The match stage walks the player to the match point (3.5 units) before the match starts.
+        f.SystemEnable<LobbySystem_Match>();
+        Host.Step(30);
+        Assert.True(f.SystemIsEnabledSelf<LobbySystem_Match>());
+        Assert.Equal(nameof(LobbySystem), QuantumRunner.Default.Id);
+        Host.Step(40);
+        Assert.Equal(nameof(GameSystem), QuantumRunner.Default.Id);
       } finally {
         QuantumRunner.ShutdownAll();
         File.Delete(PlayerPrefs.FilePath);
