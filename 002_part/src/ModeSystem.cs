@@ -9,12 +9,13 @@ public abstract class ModeSystem : SystemMainThreadGroup
 {
     IDisposable _disposableGameStarted;
     IDisposable _disposableGameDestroyed;
+    QuantumGame _game;
 
     public string gameKey => GetType().ToString();
 
     protected ModeSystem(string name, params SystemMainThread[] children) : base(name, children)
     {
-        // Subscriptions live as long as the instance. They are released only in the finalizer.
+        // Subscriptions are released when this instance's session is destroyed, or in the finalizer.
         _disposableGameStarted = QuantumCallback.SubscribeManual<CallbackGameStarted>(OnGameStarted);
         _disposableGameDestroyed = QuantumCallback.SubscribeManual<CallbackGameDestroyed>(OnGameDestoryed);
     }
@@ -28,9 +29,12 @@ public abstract class ModeSystem : SystemMainThreadGroup
     void OnGameStarted(CallbackGameStarted callback)
     {
         QuantumGame game = callback.Game;
+        // Instances are made with their session, just before its start is raised, so the first
+        // start seen is this instance's own session.
+        _game ??= game;
         // All mode instances receive every callback, so the runner id filters for sessions this
         // mode started.
-        if((game.Session.Runner as SessionRunner).Id != gameKey)
+        if(game != _game || (game.Session.Runner as SessionRunner).Id != gameKey)
         {
             return;
         }
@@ -47,6 +51,15 @@ public abstract class ModeSystem : SystemMainThreadGroup
     void OnGameDestoryed(CallbackGameDestroyed callback)
     {
         QuantumGame game = callback.Game;
+        if(game != _game)
+        {
+            return;
+        }
+        _disposableGameStarted?.Dispose();
+        _disposableGameDestroyed?.Dispose();
+        _disposableGameStarted = null;
+        _disposableGameDestroyed = null;
+
         if((game.Session.Runner as SessionRunner).Id != gameKey)
         {
             return;
