@@ -234,9 +234,9 @@ public unsafe partial class PlayerSystem : SystemMainThreadFilter<PlayerSystem.F
         var component = filter.component;
         var move = (*forceMove).position - filter.transform->Position;
         FP distance = _config.speed * f.DeltaTime;
-        // Only X velocity is driven, so a target off the player's height is reached once the gap
-        // shrinks below one step.
-        if (move.Magnitude < distance)
+        // Only X velocity is driven, so arrival is judged on the horizontal gap shrinking below
+        // one step.
+        if (FPMath.Abs(move.X) < distance)
         {
             var vel = filter.physicsBody->Velocity;
             vel.X = 0;

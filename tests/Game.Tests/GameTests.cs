@@ -43,6 +43,16 @@ namespace Game.Tests {
     }
 
     [Fact]
+    public void AForcedMoveEndsAtTheTargetsXEvenWhenTheTargetIsOffTheGround() {
+      using var t = TestFrame.Game();
+      var p = Player(t, 0, -35);
+      t.F.Signals.ForceMove(p, new FPVector2(2, 0), false);
+      t.Step(Idle, 60);
+      Assert.False(t.F.Has<PlayerForceMove>(p));
+      Assert.True(Near(Position(t, p).X, 2));
+    }
+
+    [Fact]
     public void AFallingPlayerLandsOnTheGround() {
       using var t = TestFrame.Game();
       var p = Player(t, 0, 0);
