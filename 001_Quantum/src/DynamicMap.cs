@@ -402,7 +402,7 @@ namespace Quantum {
       // write tris
       var colTris = triRef.GetTriangles(out _);
       bool hasIndices = indices != null;
-      int triNodeCount = hasIndices ? indices.Count : vertices.Count;
+      int triNodeCount = verticesTriangleCount * 3;
       var transform = Transform3D.Create(position ?? FPVector3.Zero, rotation ?? FPQuaternion.Identity);
       // Vertices are transformed only when a position or rotation is given; otherwise they are
       // stored as passed.
