@@ -87,6 +87,55 @@ namespace Game.Tests {
     }
 
     [Fact]
+    public void AMeshColliderIgnoresATrailingVertexThatMakesNoTriangle() {
+      var map = new DynamicMap { Guid = 302 };
+      var t = Start(false, new Listener(), map);
+      var vertices = new[] { new FPVector3(-5, 0, -5), new FPVector3(5, 0, 5), new FPVector3(-5, 0, 5), new FPVector3(9, 9, 9) };
+      map.AddMeshCollider(t.F, vertices);
+      Assert.True(t.F.Physics3D.Raycast(new FPVector3(-1, 5, 2), FPVector3.Down, 10).HasValue);
+    }
+
+    [Fact]
+    public void LinecastsOnACapsuleHitItsSideWithAHorizontalNormalAndStopAtTheirEnd() {
+      var t = Start(false, new Listener());
+      var capsule = t.F.Create();
+      t.F.Set(capsule, Transform3D.Create(FPVector3.Zero, FPQuaternion.Identity));
+      t.F.Set(capsule, PhysicsCollider3D.Create(t.F, Shape3D.CreateCapsule(FP._0_50, 1)));
+      var hit = t.F.Physics3D.Linecast(new FPVector3(-5, FP._0_50, 0), new FPVector3(5, FP._0_50, 0), options: QueryOptions.HitAll | QueryOptions.ComputeDetailedInfo);
+      Assert.True(hit.HasValue);
+      Assert.True((hit.Value.Normal - FPVector3.Left).Magnitude < FP.EN2, $"normal {hit.Value.Normal}");
+      Assert.False(t.F.Physics3D.Linecast(new FPVector3(-5, FP._0_50, 0), new FPVector3(-1, FP._0_50, 0)).HasValue);
+    }
+
+    [Fact]
+    public void CapsulesWhoseAxesCrossArePushedApart() {
+      var t = Start(false, new Listener(), Floor());
+      var a = Body(t.F, new FPVector3(0, 3, 0), Shape3D.CreateCapsule(FP._0_50, 1));
+      var b = Body(t.F, new FPVector3(0, 3 + FP._0_50, 0), Shape3D.CreateCapsule(FP._0_50, 1));
+      t.F.Unsafe.GetPointer<Transform3D>(b)->Rotation = FPQuaternion.Euler(0, 0, 90);
+      t.Step(30);
+      var gap = FPMath.Abs(t.F.Get<Transform3D>(a).Position.Z - t.F.Get<Transform3D>(b).Position.Z);
+      Assert.True(gap > FP._0_50, $"axes {gap} apart");
+    }
+
+    [Fact]
+    public void ATurnedLongBoxLandingOnItsEndDoesNotSpinUpUnderTheGaussSeidelSolver() {
+      var simulation = new SimulationConfig { Guid = 301 };
+      simulation.Physics.Layers = new[] { "Default" };
+      simulation.Physics.LayerMatrix = new[] { 1 };
+      simulation.Physics.SolverType = PhysicsCommon.ConstraintsSolverType.LegacyGaussSeidel;
+      var t = new TestFrame(simulation, new AssetObject[] { Floor() }, new PhysicsSystem3D());
+      var body = Body(t.F, new FPVector3(0, 1, 0), Shape3D.CreateBox(new FPVector3(2, FP._0_25, FP._0_25)));
+      t.F.Unsafe.GetPointer<Transform3D>(body)->Rotation = FPQuaternion.Euler(10, 90, 0);
+      var fastest = FP._0;
+      for (var i = 0; i < 60; i++) {
+        t.Step();
+        fastest = FPMath.Max(fastest, t.F.Get<PhysicsBody3D>(body).AngularVelocity.Magnitude);
+      }
+      Assert.True(fastest < 5, $"spun at {fastest} rad/s");
+    }
+
+    [Fact]
     public void HingeJointKeepsItsAnchorWhileTheBodySwings() {
       var t = Start(true, new Listener(), Floor());
       var body = Body(t.F, new FPVector3(1, 5, 0), Shape3D.CreateBox(FPVector3.One * FP._0_25));
