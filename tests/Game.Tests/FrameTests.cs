@@ -185,5 +185,14 @@ namespace Game.Tests {
       other.F.Set(e, new PlayerForceMove());
       Assert.NotEqual(f.CalculateChecksum(), other.F.CalculateChecksum());
     }
+
+    [Fact]
+    public void AHeapBlockThatTwoPointersShareIsWrittenOnce() {
+      using var t = Game();
+      var block = t.F.Heap.AllocateAndClear(16);
+      var write = new FrameSerializer(DeterministicFrameSerializeMode.Serialize, t.F, 64) { Writing = true };
+      Assert.True(write.PointerSerializeVoid(block));
+      Assert.False(write.PointerSerializeVoid(block));
+    }
   }
 }

@@ -79,6 +79,16 @@ namespace Game.Tests {
     }
 
     [Fact]
+    public void ARandomPointIsFoundOnAFloorAboveZeroWhenQueriedAtItsHeight() {
+      var navmesh = new NavMesh { Guid = 100, Name = "Raised" };
+      var vertices = new[] { new FPVector3(-2, 5, -2), new FPVector3(2, 5, -2), new FPVector3(2, 5, 2), new FPVector3(-2, 5, 2) };
+      NavMeshBaker.BakeIntoExistingNavMesh(new NavMeshBakeData { Vertices = vertices, Triangles = new[] { 0, 1, 2, 0, 2, 3 } }, navmesh);
+      var rng = new RNGSession(1);
+      Assert.True(navmesh.FindAnyRandomPointOnNavmesh(new FPVector3(0, 5, 0), FP._1, &rng, NavMeshRegionMask.Default, out var point));
+      Assert.Equal(FP._5, point.Y);
+    }
+
+    [Fact]
     public void AgentWalksAroundTheHoleToItsTargetAndItsSystemHearsIt() {
       var (t, navmesh, listener) = Start();
       var e = Agent(t.F, navmesh, -FP._2 - FP._0_50, -FP._2 - FP._0_50, FP._2 + FP._0_50, FP._2 + FP._0_50);
