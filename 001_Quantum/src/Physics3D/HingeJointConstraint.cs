@@ -321,8 +321,8 @@ namespace Quantum.Physics3D {
       FPVector3 numerator,
         impulseA;
 
-      // Skipped when there is no accumulated torque or body A has zero inverse mass (static).
-      if ((accTorqueA.X.RawValue | accTorqueA.Y.RawValue | accTorqueA.Z.RawValue) != 0 && massInvA.RawValue != 0) {
+      // Skipped when there is no accumulated torque or both bodies have zero inverse mass.
+      if ((accTorqueA.X.RawValue | accTorqueA.Y.RawValue | accTorqueA.Z.RawValue) != 0 && (massInvA.RawValue != 0 || massInvB.RawValue != 0)) {
         var inertiaTorque = new FPVector3 {
           X = FP.FromRaw((invInertiaA.M00.RawValue * accTorqueA.X.RawValue + FP._0_50.RawValue >> 16) + (invInertiaA.M01.RawValue * accTorqueA.Y.RawValue + FP._0_50.RawValue >> 16) + (invInertiaA.M02.RawValue * accTorqueA.Z.RawValue + FP._0_50.RawValue >> 16)),
           Y = FP.FromRaw((invInertiaA.M10.RawValue * accTorqueA.X.RawValue + FP._0_50.RawValue >> 16) + (invInertiaA.M11.RawValue * accTorqueA.Y.RawValue + FP._0_50.RawValue >> 16) + (invInertiaA.M12.RawValue * accTorqueA.Z.RawValue + FP._0_50.RawValue >> 16)),
@@ -364,13 +364,15 @@ namespace Quantum.Physics3D {
         }
 
         // Accumulates onto the impulses already written above, rather than overwriting them.
-        cst->ImpulsesA.Linear.X.RawValue -= impulseA.X.RawValue;
-        cst->ImpulsesA.Linear.Y.RawValue -= impulseA.Y.RawValue;
-        cst->ImpulsesA.Linear.Z.RawValue -= impulseA.Z.RawValue;
+        if (massInvA.RawValue != 0) {
+          cst->ImpulsesA.Linear.X.RawValue -= impulseA.X.RawValue;
+          cst->ImpulsesA.Linear.Y.RawValue -= impulseA.Y.RawValue;
+          cst->ImpulsesA.Linear.Z.RawValue -= impulseA.Z.RawValue;
 
-        cst->ImpulsesA.Angular.X.RawValue += accTorqueA.X.RawValue;
-        cst->ImpulsesA.Angular.Y.RawValue += accTorqueA.Y.RawValue;
-        cst->ImpulsesA.Angular.Z.RawValue += accTorqueA.Z.RawValue;
+          cst->ImpulsesA.Angular.X.RawValue += accTorqueA.X.RawValue;
+          cst->ImpulsesA.Angular.Y.RawValue += accTorqueA.Y.RawValue;
+          cst->ImpulsesA.Angular.Z.RawValue += accTorqueA.Z.RawValue;
+        }
 
         if (massInvB.RawValue != 0) {
           cst->ImpulsesB.Linear.X.RawValue += impulseA.X.RawValue;
