@@ -79,5 +79,37 @@ namespace Game.Tests {
       Assert.Equal(new FPVector2(FP._2 + FP._0_50, 0), hit.Point);
       Assert.Equal(new FPVector2(-1, 0), hit.Normal);
     }
+
+    [Fact]
+    public void LinecastsAlongACapsulesAxisHitItsNearCapOrTheirEndOnIt() {
+      var t = Start(new Run(), new Run());
+      Collider(t.F, 0, 0, Shape2D.CreateCapsule(FP._0_50, 1), 0);
+      t.Step();
+      var options = QueryOptions.HitAll | QueryOptions.ComputeDetailedInfo;
+      var hit = t.F.Physics2D.Linecast(new FPVector2(0, -5), new FPVector2(0, 5), options: options).Value;
+      Assert.True((hit.Point - new FPVector2(0, -FP._1 - FP._0_50)).Magnitude < FP.EN3, $"point {hit.Point}");
+      Assert.True(FPMath.Abs(hit.CastDistanceNormalized - FP._0_25 - FP._0_10) < FP.EN3, $"fraction {hit.CastDistanceNormalized}");
+      hit = t.F.Physics2D.Linecast(new FPVector2(0, -5), new FPVector2(0, -FP._1 - FP._0_50), options: options).Value;
+      Assert.Equal(FP._1, hit.CastDistanceNormalized);
+      Assert.Equal(new FPVector2(0, -FP._1 - FP._0_50), hit.Point);
+    }
+
+    [Fact]
+    public void ACompoundsCentroidWeighsACapsuleByItsAreaAndItsBroadRadiusCoversANestedCompound() {
+      var t = Start(new Run(), new Run());
+      var compound = Shape2D.CreatePersistentCompound();
+      var capsule = Shape2D.CreateCapsule(1, 1);
+      var circle = Shape2D.CreateCircle(1, new FPVector2(4, 0));
+      compound.Compound.AddShape(t.F, ref capsule);
+      compound.Compound.AddShape(t.F, ref circle);
+      // Areas pi + 4 and pi: x = 4 pi / (2 pi + 4) = 1.222.
+      Assert.True(FPMath.Abs(compound.Centroid.X - FP.FromRaw(80085)) < FP.EN2, $"centroid {compound.Centroid}");
+      var inner = Shape2D.CreatePersistentCompound();
+      var far = Shape2D.CreateCircle(1, new FPVector2(3, 0));
+      inner.Compound.AddShape(t.F, ref far);
+      var outer = Shape2D.CreatePersistentCompound();
+      outer.Compound.AddShape(t.F, ref inner);
+      Assert.Equal(FP._4, outer.BroadRadius);
+    }
   }
 }

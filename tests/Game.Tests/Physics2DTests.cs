@@ -79,6 +79,20 @@ namespace Game.Tests {
     }
 
     [Fact]
+    public void HingeMotorOnAKinematicBodyTurnsTheConnectedBody() {
+      var t = Start(false, new Listener(), Floor());
+      var a = Body(t.F, 0, 3, Shape2D.CreateCircle(FP._0_25));
+      t.F.Set(a, PhysicsBody2D.CreateKinematic());
+      var b = Body(t.F, 3, 3, Shape2D.CreateCircle(FP._0_25));
+      var joint = HingeJoint.CreateJoint(null, null, FP._2, FP._10 * 10, b, anchor: new FPVector2(3, 0));
+      t.F.Set(a, new PhysicsJoints2D());
+      t.F.Unsafe.GetPointer<PhysicsJoints2D>(a)->AddJoint(t.F, ref joint);
+      t.Step(30);
+      var spin = t.F.Get<PhysicsBody2D>(b).AngularVelocity;
+      Assert.True(FPMath.Abs(spin - 2) < FP._0_10, $"spins at {spin}");
+    }
+
+    [Fact]
     public void DistanceJointKeepsTwoBodiesAtItsLength() {
       var t = Start(false, new Listener(), Floor());
       var a = Body(t.F, 0, 3, Shape2D.CreateCircle(FP._0_25));
