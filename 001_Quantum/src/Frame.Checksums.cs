@@ -7,7 +7,7 @@ namespace Quantum {
   /// This class is an encoder for writing to the native CRC64 implementation 
   /// using the same serializer interface as third party data structures.
   /// </summary>
-  public unsafe class FrameChecksumerIxreTor : IIxreTor {
+  public unsafe class FrameChecksumerBitStream : IBitStream {
 
     /// <summary>
     /// Running CRC64 state. Every value written is folded into it in call order, so two streams
@@ -51,14 +51,14 @@ namespace Quantum {
     /// <summary>
     /// Initializes the class with a starting checksum.
     /// </summary>
-    public FrameChecksumerIxreTor() {
+    public FrameChecksumerBitStream() {
       this._crc = 0;
     }
 
     /// <summary>
     /// Initializes the class with a given checksum.
     /// </summary>
-    public FrameChecksumerIxreTor(ulong crc) {
+    public FrameChecksumerBitStream(ulong crc) {
       this._crc = crc;
     }
 
@@ -536,7 +536,7 @@ namespace Quantum {
     /// <param name="array">The array to compute a CRC64 for.</param>
     /// <param name="serializer">Called for each element.</param>
     /// <param name="maxLength">The largest number of elements taken into account.</param>
-    public void SerializeArray<T>(ref T[] array, IxreTor.ArrayElementSerializer<T> serializer, int maxLength = int.MaxValue) {
+    public void SerializeArray<T>(ref T[] array, BitStream.ArrayElementSerializer<T> serializer, int maxLength = int.MaxValue) {
       // The length is written before any element, so elements hashed in order cannot be confused
       // with a shorter array followed by other data.
       var length = this.SerializeArrayLength(ref array, maxLength);

@@ -14,7 +14,7 @@ namespace Quantum {
 
     bool IDeterministicFrameSerializer.Writing => Writing;
     bool IDeterministicFrameSerializer.Reading => Reading;
-    IIxreTor IDeterministicFrameSerializer.Stream => Stream;
+    IBitStream IDeterministicFrameSerializer.Stream => Stream;
 
     /// <summary>
     /// Records one pointer field awaiting resolution while reading, so its offset can be patched
@@ -246,9 +246,9 @@ namespace Quantum {
     private bool _checksum;
 
     /// <summary>
-    /// The ixretor to use to write or read.
+    /// The bit stream to use to write or read.
     /// </summary>
-    public readonly IIxreTor Stream;
+    public readonly IBitStream Stream;
 
     /// <summary>
     /// The frame instance to resolve the pointers with.
@@ -261,7 +261,7 @@ namespace Quantum {
     private readonly PtrKeyMapping _mapping;
 
     /// <summary>
-    /// Check if <see cref="Stream"/> is a <see cref="FrameChecksumerIxreTor"/>.
+    /// Check if <see cref="Stream"/> is a <see cref="FrameChecksumerBitStream"/>.
     /// </summary>
     public bool IsChecksum => _checksum;
 
@@ -326,35 +326,35 @@ namespace Quantum {
     public FrameSerializer(DeterministicFrameSerializeMode mode, byte[] data)
       : this() {
       this.Mode = mode;
-      this.Stream = new IxreTor(data);
+      this.Stream = new BitStream(data);
     }
 
     public FrameSerializer(DeterministicFrameSerializeMode mode, int size)
       : this() {
       this.Mode = mode;
-      this.Stream = new IxreTor(size);
+      this.Stream = new BitStream(size);
     }
 
     public FrameSerializer(DeterministicFrameSerializeMode mode, Core.FrameBase frame, byte[] data) 
       : this() {
       _frame = frame;
       this.Mode = mode;
-      this.Stream = new IxreTor(data);
+      this.Stream = new BitStream(data);
     }
 
     public FrameSerializer(DeterministicFrameSerializeMode mode, Core.FrameBase frame, int size) 
       : this() {
       _frame = frame;
       this.Mode = mode;
-      this.Stream = new IxreTor(size);
+      this.Stream = new BitStream(size);
     }
 
-    public FrameSerializer(DeterministicFrameSerializeMode mode, Core.FrameBase frame, IIxreTor stream)
+    public FrameSerializer(DeterministicFrameSerializeMode mode, Core.FrameBase frame, IBitStream stream)
       : this() {
       _frame = frame;
-      // Only this constructor detects a checksum stream. The others build a plain IxreTor, so
+      // Only this constructor detects a checksum stream. The others build a plain BitStream, so
       // IsChecksum stays false for them.
-      _checksum = (stream is FrameChecksumerIxreTor);
+      _checksum = (stream is FrameChecksumerBitStream);
       this.Mode = mode;
       this.Stream = stream;
     }

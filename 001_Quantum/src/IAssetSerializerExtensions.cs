@@ -3,20 +3,20 @@ namespace Quantum {
   using Photon.Deterministic;
 
   public static class IAssetSerializerExtensions {
-     public static void SerializeConfig<T>(this IAssetSerializer serializer, IxreTor ixreTor, T config) where T : IRuntimeConfig {
+     public static void SerializeConfig<T>(this IAssetSerializer serializer, BitStream bitStream, T config) where T : IRuntimeConfig {
       // A null config is written as a single false bit. This relies on ReadByteArrayLengthPrefixed
       // returning null for that same bit.
       if (config != null) {
         using var stream = new MemoryStream();
         serializer.SerializeConfig(stream, config);
-        ixreTor.WriteByteArrayLengthPrefixed(stream.ToArray());
+        bitStream.WriteByteArrayLengthPrefixed(stream.ToArray());
       } else {
-        ixreTor.WriteBool(false);
+        bitStream.WriteBool(false);
       }
     }
 
-    public static T DeserializeConfig<T>(this IAssetSerializer serializer, IxreTor ixreTor) where T : IRuntimeConfig {
-      var raw = ixreTor.ReadByteArrayLengthPrefixed();
+    public static T DeserializeConfig<T>(this IAssetSerializer serializer, BitStream bitStream) where T : IRuntimeConfig {
+      var raw = bitStream.ReadByteArrayLengthPrefixed();
       if (raw != null) {
         using var stream = new MemoryStream(raw);
         return (T)serializer.DeserializeConfig(stream);
@@ -74,20 +74,20 @@ namespace Quantum {
 
     // PLAYER
 
-    public static void SerializePlayer<T>(this IAssetSerializer serializer, IxreTor ixreTor, T player) where T : IRuntimePlayer {
+    public static void SerializePlayer<T>(this IAssetSerializer serializer, BitStream bitStream, T player) where T : IRuntimePlayer {
       // Uses the same null encoding as SerializeConfig, so DeserializePlayer returns default for a
       // null player.
       if (player != null) {
         using var stream = new MemoryStream();
         serializer.SerializePlayer(stream, player);
-        ixreTor.WriteByteArrayLengthPrefixed(stream.ToArray());
+        bitStream.WriteByteArrayLengthPrefixed(stream.ToArray());
       } else {
-        ixreTor.WriteBool(false);
+        bitStream.WriteBool(false);
       }
     }
 
-    public static T DeserializePlayer<T>(this IAssetSerializer serializer, IxreTor ixreTor) where T : IRuntimePlayer {
-      var raw = ixreTor.ReadByteArrayLengthPrefixed();
+    public static T DeserializePlayer<T>(this IAssetSerializer serializer, BitStream bitStream) where T : IRuntimePlayer {
+      var raw = bitStream.ReadByteArrayLengthPrefixed();
       if (raw != null) {
         using var stream = new MemoryStream(raw);
         return (T)serializer.DeserializePlayer(stream);

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Game.Tests {
   public unsafe class DeterministicTests {
-    static void RoundTrip(IxreTor s, ref bool b, ref byte u8, ref short i16, ref ushort u16, ref int i32, ref uint u32,
+    static void RoundTrip(BitStream s, ref bool b, ref byte u8, ref short i16, ref ushort u16, ref int i32, ref uint u32,
       ref long i64, ref ulong u64, ref FP fp, ref string str, ref string nullStr, ref byte[] bytes, ref int[] ints) {
       s.Serialize(ref b);
       s.Serialize(ref u8);
@@ -26,10 +26,10 @@ namespace Game.Tests {
       bool b = true; byte u8 = 0xAB; short i16 = -12345; ushort u16 = 54321; int i32 = int.MinValue + 7; uint u32 = 0xDEADBEEF;
       long i64 = -1234567890123L; ulong u64 = ulong.MaxValue - 5; FP fp = FP.FromRaw(-98765);
       string str = "héllo", nullStr = null; byte[] bytes = { 1, 2, 255 }; int[] ints = { -1, 0, 42 };
-      var writer = new IxreTor(4) { Writing = true };
+      var writer = new BitStream(4) { Writing = true };
       RoundTrip(writer, ref b, ref u8, ref i16, ref u16, ref i32, ref u32, ref i64, ref u64, ref fp, ref str, ref nullStr, ref bytes, ref ints);
 
-      var reader = new IxreTor(writer.ToArray());
+      var reader = new BitStream(writer.ToArray());
       Assert.True(reader.Reading);
       bool rb = false; byte ru8 = 0; short ri16 = 0; ushort ru16 = 0; int ri32 = 0; uint ru32 = 0; long ri64 = 0; ulong ru64 = 0;
       FP rfp = default; string rstr = null, rnull = "x"; byte[] rbytes = null; int[] rints = null;
@@ -42,14 +42,14 @@ namespace Game.Tests {
 
     [Fact]
     public void BitStreamPacksBoolsAsBitsAndRefusesToReadPastTheEnd() {
-      var writer = new IxreTor(1);
+      var writer = new BitStream(1);
       writer.WriteBool(true);
       writer.WriteBool(false);
       writer.WriteBool(true);
       writer.WriteBits(0b101, 3);
       Assert.Equal(new byte[] { 0b101101 }, writer.ToArray());
 
-      var reader = new IxreTor(writer.ToArray());
+      var reader = new BitStream(writer.ToArray());
       Assert.Equal(0b101101UL, reader.ReadBits(6));
       reader.ReadBits(2);
       Assert.Throws<InvalidOperationException>(() => reader.ReadBool());

@@ -10,7 +10,7 @@ namespace Quantum.Core {
 
     public List<DeterministicCommand> Commands = new List<DeterministicCommand>();
 
-    public override void Serialize(IxreTor stream, DeterministicCommandSerializer cmdSerializer) {
+    public override void Serialize(BitStream stream, DeterministicCommandSerializer cmdSerializer) {
       int n = Commands.Count;
       // The count comes first. On read, commands that ReadNext rejects are skipped, so the list
       // may end up shorter than n.
@@ -32,7 +32,7 @@ namespace Quantum.Core {
       }
     }
 
-    public override void Serialize(IxreTor stream) {
+    public override void Serialize(BitStream stream) {
     }
 
     public override void Dispose() {

@@ -71,11 +71,11 @@ namespace Quantum.Core {
       using (HostProfiler.Markers.CalculateChecksumInternal.Start()) {
         var s = Context.UseSharedChecksumSerializer
           ? Context.SharedChecksumSerializer
-          : new FrameSerializer(DeterministicFrameSerializeMode.Serialize, this, new FrameChecksumerIxreTor());
+          : new FrameSerializer(DeterministicFrameSerializeMode.Serialize, this, new FrameChecksumerBitStream());
         s.Reset();
         s.Writing = true;
         Serialize(s);
-        return ((FrameChecksumerIxreTor)s.Stream).Checksum;
+        return ((FrameChecksumerBitStream)s.Stream).Checksum;
       }
     }
 

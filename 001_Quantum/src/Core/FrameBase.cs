@@ -2539,10 +2539,10 @@ namespace Quantum.Core {
     /// </summary>
     public static void Print(FrameBase r, FramePrinter printer, bool printComponentsChecksum = false) {
       printer.ScopeBegin();
-      FrameChecksumerIxreTor checksumer = null;
+      FrameChecksumerBitStream checksumer = null;
       FrameSerializer checksumerSerializer = null;
       if (printComponentsChecksum) {
-        checksumer = new FrameChecksumerIxreTor();
+        checksumer = new FrameChecksumerBitStream();
         checksumerSerializer = new FrameSerializer(DeterministicFrameSerializeMode.Blit, r, checksumer) { Writing = true };
       }
       // Slot 0 is included here, unlike in GetAllEntityRefs, and it prints as inactive.

@@ -127,7 +127,7 @@ namespace Quantum.Core {
       IsServer                       = args.IsServer;
       UseSharedChecksumSerializer    = args.UseSharedChecksumSerialized;
 
-      _sharedChecksumSerializer = new FrameSerializer(DeterministicFrameSerializeMode.Serialize, null, new FrameChecksumerIxreTor());
+      _sharedChecksumSerializer = new FrameSerializer(DeterministicFrameSerializeMode.Serialize, null, new FrameChecksumerBitStream());
     }
 
     public bool IsLocalPlayer(PlayerRef player) {

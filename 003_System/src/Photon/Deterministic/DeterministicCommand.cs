@@ -10,11 +10,11 @@ namespace Photon.Deterministic {
     /// Commands holding other commands override this to stream them with
     /// <paramref name="cmdSerializer"/>.
     /// </summary>
-    public virtual void Serialize(IxreTor stream, DeterministicCommandSerializer cmdSerializer) {
+    public virtual void Serialize(BitStream stream, DeterministicCommandSerializer cmdSerializer) {
       Serialize(stream);
     }
 
-    public abstract void Serialize(IxreTor stream);
+    public abstract void Serialize(BitStream stream);
 
     /// <summary>
     /// The base holds nothing to release; commands that own resources override this.

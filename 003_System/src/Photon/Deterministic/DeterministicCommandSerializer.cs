@@ -13,12 +13,12 @@ namespace Photon.Deterministic {
       .OrderBy(t => t.FullName, StringComparer.Ordinal)
       .ToArray();
 
-    public void PackNext(IxreTor stream, DeterministicCommand cmd) {
+    public void PackNext(BitStream stream, DeterministicCommand cmd) {
       var index = Array.IndexOf(_types, cmd.GetType());
       if (index < 0) {
         throw new ArgumentException($"{cmd.GetType()} is not a command type with a parameterless constructor", nameof(cmd));
       }
-      var data = new IxreTor(64);
+      var data = new BitStream(64);
       cmd.Serialize(data, this);
       stream.WriteInt(index);
       stream.WriteByteArrayLengthPrefixed(data.ToArray());
@@ -28,7 +28,7 @@ namespace Photon.Deterministic {
     /// False, with <paramref name="cmd"/> null, when the stream names no known command type; its
     /// data is skipped.
     /// </summary>
-    public bool ReadNext(IxreTor stream, out DeterministicCommand cmd) {
+    public bool ReadNext(BitStream stream, out DeterministicCommand cmd) {
       var index = stream.ReadInt();
       var data = stream.ReadByteArrayLengthPrefixed();
       if (index < 0 || index >= _types.Length || data == null) {
@@ -36,7 +36,7 @@ namespace Photon.Deterministic {
         return false;
       }
       cmd = (DeterministicCommand)Activator.CreateInstance(_types[index]);
-      cmd.Serialize(new IxreTor(data), this);
+      cmd.Serialize(new BitStream(data), this);
       return true;
     }
   }

@@ -5,6 +5,6 @@ namespace Photon.Deterministic {
   public interface IDeterministicFrameSerializer {
     bool Writing { get; }
     bool Reading { get; }
-    IIxreTor Stream { get; }
+    IBitStream Stream { get; }
   }
 }

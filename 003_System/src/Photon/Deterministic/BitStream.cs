@@ -7,7 +7,7 @@ namespace Photon.Deterministic {
   /// first. The same Serialize calls write while <see cref="Writing"/> and read while
   /// <see cref="Reading"/>, so one method describes both directions.
   /// </summary>
-  public unsafe class IxreTor : IIxreTor {
+  public unsafe class BitStream : IBitStream {
     public delegate void ArrayElementSerializer<T>(ref T element);
 
     byte[] _data;
@@ -25,7 +25,7 @@ namespace Photon.Deterministic {
     /// <summary>
     /// An empty stream for writing; <paramref name="size"/> is the initial capacity in bytes.
     /// </summary>
-    public IxreTor(int size) {
+    public BitStream(int size) {
       _data = new byte[Math.Max(size, 1)];
       Writing = true;
     }
@@ -33,7 +33,7 @@ namespace Photon.Deterministic {
     /// <summary>
     /// A stream for reading a copy of <paramref name="data"/>.
     /// </summary>
-    public IxreTor(byte[] data) {
+    public BitStream(byte[] data) {
       _data = new byte[1];
       CopyFromArray(data);
     }

@@ -3,7 +3,7 @@ namespace Photon.Deterministic {
   /// A stream that frame state is serialized through: each Serialize call writes while
   /// <see cref="Writing"/> and reads while <see cref="Reading"/>.
   /// </summary>
-  public unsafe interface IIxreTor {
+  public unsafe interface IBitStream {
     bool Writing { get; set; }
     bool Reading { get; set; }
 
