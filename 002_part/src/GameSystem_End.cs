@@ -84,7 +84,7 @@ public unsafe class GameSystem_End : SystemMainThread
         GameComponent game = f.GetOrAddSingleton<GameComponent>();
         QList<IngameEntity> ingameEntityList = f.ResolveList(game.ingameEntityList);
         // The entity taken is the first one found in Status.CUT, in player-index order.
-        EntityRef winner = default;
+        EntityRef cutPlayer = default;
         for (int playerIndex = 0; playerIndex < f.PlayerCount; playerIndex++)
         {
             EntityRef playerEntity = ingameEntityList[playerIndex].playerEntity;
@@ -94,13 +94,13 @@ public unsafe class GameSystem_End : SystemMainThread
             }
             if(playerComponent->status == Status.CUT)
             {
-                winner = playerEntity;
+                cutPlayer = playerEntity;
                 break;
             }
         }
 
         // If no player is in Status.CUT, the highlight stops at once.
-        if(winner == EntityRef.None)
+        if(cutPlayer == EntityRef.None)
         {
             f.SystemDisable<GameSystem_End>();
             return;
@@ -110,7 +110,7 @@ public unsafe class GameSystem_End : SystemMainThread
         // landed. Until then the close-up keeps running.
         if(_exitFrame <= 0)
         {
-            if(f.Unsafe.TryGetPointer<PlayerComponent>(winner, out var playerComponent) == true 
+            if(f.Unsafe.TryGetPointer<PlayerComponent>(cutPlayer, out var playerComponent) == true 
             && playerComponent->status == Status.CUT 
             && playerComponent->isGrounded == true)
             {

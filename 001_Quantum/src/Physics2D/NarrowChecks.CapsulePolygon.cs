@@ -13,16 +13,16 @@ namespace Quantum.Physics2D {
         var polyPos = (*polygon).Position;
         var verts = (*polygon).Vertices;
         var polyNormals = (*polygon).Normals;
-        // The name aside, this holds the polygon angle recovered with Atan2.
-        var polyRotSin = FPMath.Atan2((*polygon).RotSin, (*polygon).RotCos);
+        // The polygon angle, recovered with Atan2.
+        var polyAngle = FPMath.Atan2((*polygon).RotSin, (*polygon).RotCos);
 
         var capsulePosRelative = (*capsuleNarrow).Position;
         capsulePosRelative -= polyPos;
-        capsulePosRelative = FPVector2.Rotate(capsulePosRelative, -polyRotSin);
+        capsulePosRelative = FPVector2.Rotate(capsulePosRelative, -polyAngle);
 
         var up = FPVector2.Up * capsuleExtent;
         up = -FPVector2.Rotate(up, (*capsuleNarrow).RotSin, (*capsuleNarrow).RotCos);
-        up = FPVector2.Rotate(up, -polyRotSin);
+        up = FPVector2.Rotate(up, -polyAngle);
 
         var capsuleTop = capsulePosRelative + up;
         var capsuleBottom = capsulePosRelative - up;
@@ -87,7 +87,7 @@ namespace Quantum.Physics2D {
           // With the centre inside, the normal comes from the edge nearest the centre and the
           // penetration is reported as the full radius.
           if (detailed) {
-            (*result).Normal = FPVector2.Rotate(-normal, polyRotSin);
+            (*result).Normal = FPVector2.Rotate(-normal, polyAngle);
             (*result).Penetration = capsuleRadius;
 
             CollisionResultInfo2D.AddContactPoint(result, (*capsuleNarrow).Position);
@@ -115,9 +115,9 @@ namespace Quantum.Physics2D {
               normalSum = -relVelocity.Normalized;
             }
 
-            (*result).Normal = FPVector2.Rotate(normalSum, polyRotSin);
+            (*result).Normal = FPVector2.Rotate(normalSum, polyAngle);
 
-            FPVector2 worldContactPoint = FPVector2.Rotate(contactPoint, polyRotSin) + (*polygon).Position;
+            FPVector2 worldContactPoint = FPVector2.Rotate(contactPoint, polyAngle) + (*polygon).Position;
             CollisionResultInfo2D.AddContactPoint(result, worldContactPoint);
           }
           return true;

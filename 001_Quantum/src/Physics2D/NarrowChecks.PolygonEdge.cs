@@ -20,17 +20,17 @@ namespace Quantum.Physics2D {
         localMiddlePoint.Y.RawValue = ((middlePoint.Y.RawValue * (*polygon).RotCos.RawValue + FP._0_50.RawValue) >> 16) - ((middlePoint.X.RawValue * (*polygon).RotSin.RawValue + FP._0_50.RawValue) >> 16);
 
         //Compute edge direction
-        FPVector2 Derp;
-        // The edge direction rotated into polygon space, the name aside. normal is perpendicular
+        FPVector2 edgeDirection;
+        // The edge direction rotated into polygon space. normal is perpendicular
         // to it.
-        Derp.X.RawValue = ((-(*edgeNarrow).RotCos.RawValue * (*polygon).RotCos.RawValue + FP._0_50.RawValue) >> 16) - (((*edgeNarrow).RotSin.RawValue * (*polygon).RotSin.RawValue + FP._0_50.RawValue) >> 16);
-        Derp.Y.RawValue = (((*edgeNarrow).RotCos.RawValue * (*polygon).RotSin.RawValue + FP._0_50.RawValue) >> 16) - (((*edgeNarrow).RotSin.RawValue * (*polygon).RotCos.RawValue + FP._0_50.RawValue) >> 16);
+        edgeDirection.X.RawValue = ((-(*edgeNarrow).RotCos.RawValue * (*polygon).RotCos.RawValue + FP._0_50.RawValue) >> 16) - (((*edgeNarrow).RotSin.RawValue * (*polygon).RotSin.RawValue + FP._0_50.RawValue) >> 16);
+        edgeDirection.Y.RawValue = (((*edgeNarrow).RotCos.RawValue * (*polygon).RotSin.RawValue + FP._0_50.RawValue) >> 16) - (((*edgeNarrow).RotSin.RawValue * (*polygon).RotCos.RawValue + FP._0_50.RawValue) >> 16);
 
-        FPVector2 localLf = localMiddlePoint + (Derp * edgeExtent);
-        FPVector2 localLt = localMiddlePoint - (Derp * edgeExtent);
+        FPVector2 localLf = localMiddlePoint + (edgeDirection * edgeExtent);
+        FPVector2 localLt = localMiddlePoint - (edgeDirection * edgeExtent);
         FPVector2 normal;
-        normal.X = -Derp.Y;
-        normal.Y = Derp.X;
+        normal.X = -edgeDirection.Y;
+        normal.Y = edgeDirection.X;
 
         // Quick reject: both ends lie outside the polygon's bounding radius and the segment misses
         // that circle.
@@ -42,8 +42,8 @@ namespace Quantum.Physics2D {
 
         // lf and lt extend the edge by the polygon diameter each way, so a line through the
         // polygon always crosses two sides.
-        FPVector2 lf = localLf + (Derp * 2 * (*polygon).Radius);
-        FPVector2 lt = localLt - (Derp * 2 * (*polygon).Radius);
+        FPVector2 lf = localLf + (edgeDirection * 2 * (*polygon).Radius);
+        FPVector2 lt = localLt - (edgeDirection * 2 * (*polygon).Radius);
 
         bool clip0            = false;
         bool clip1            = false;
@@ -109,7 +109,7 @@ namespace Quantum.Physics2D {
                 result->Normal        = (*polygon).Normals[i0];
               }
 
-              FP valI = FPVector2.Dot(Derp, tmp - localMiddlePoint);
+              FP valI = FPVector2.Dot(edgeDirection, tmp - localMiddlePoint);
               if (valI > 0) {
                 clip0                 = true;
               } else {
@@ -142,7 +142,7 @@ namespace Quantum.Physics2D {
 
         // Compute collision normal
         if (result->ContactPointsCount == 1) {
-          FP d0             = FPVector2.Dot(Derp, (*result).Normal);
+          FP d0             = FPVector2.Dot(edgeDirection, (*result).Normal);
           
           if (d0 < 0) {
             t2               = localLf;

@@ -240,12 +240,12 @@ namespace Quantum.Physics2D {
 
 
 
-          FPVector2 merp;
-          merp.X.RawValue                    = supportPoint.X.RawValue - localPointB.X.RawValue;
-          merp.Y.RawValue                    = supportPoint.Y.RawValue - localPointB.Y.RawValue;
+          FPVector2 pointBToSupport;
+          pointBToSupport.X.RawValue         = supportPoint.X.RawValue - localPointB.X.RawValue;
+          pointBToSupport.Y.RawValue         = supportPoint.Y.RawValue - localPointB.Y.RawValue;
 
-          long determinant = (merp.X.RawValue * localPointA.X.RawValue + FP._0_50.RawValue) >> 16;
-          determinant += (merp.Y.RawValue * localPointA.Y.RawValue + FP._0_50.RawValue) >> 16;
+          long determinant = (pointBToSupport.X.RawValue * localPointA.X.RawValue + FP._0_50.RawValue) >> 16;
+          determinant += (pointBToSupport.Y.RawValue * localPointA.Y.RawValue + FP._0_50.RawValue) >> 16;
 
           long val = Math.Abs(determinant);
           // Separations within 0.001 are treated as ties and are broken by the smaller value of

@@ -216,7 +216,7 @@ namespace Quantum.Physics3D {
     /// SIZE ends at the last field, BoxPlanesRotated. Adding a field after it requires updating
     /// this expression.
     /// </summary>
-    public  const       int SIZE                 = OFFSET_T_RLBBE + CustomPlanesBox.SIZE;
+    public  const       int SIZE                 = OFFSET_BOX_PLANES_ROTATED + CustomPlanesBox.SIZE;
     
     private const       int OFFSET_POSITION      = 0;
     private const       int OFFSET_R             = OFFSET_POSITION + FPVector3.SIZE;
@@ -225,8 +225,8 @@ namespace Quantum.Physics3D {
     private const       int OFFSET_ROT_INV       = OFFSET_F        + FPVector3.SIZE;
     private const       int OFFSET_BOX_EDGES      = OFFSET_ROT_INV  + FPQuaternion.SIZE;
     private const       int OFFSET_BOX_PLANES     = OFFSET_BOX_EDGES + CustomEdgesBox.SIZE;
-    private const       int OFFSET_T_RBE         = OFFSET_BOX_PLANES + CustomPlanesBox.SIZE;
-    private const       int OFFSET_T_RLBBE       = OFFSET_T_RBE      + CustomEdgesBox.SIZE;
+    private const       int OFFSET_BOX_EDGES_ROTATED = OFFSET_BOX_PLANES + CustomPlanesBox.SIZE;
+    private const       int OFFSET_BOX_PLANES_ROTATED = OFFSET_BOX_EDGES_ROTATED + CustomEdgesBox.SIZE;
 
     [FieldOffset(OFFSET_POSITION)]
     public FPVector3 Position;
@@ -249,10 +249,10 @@ namespace Quantum.Physics3D {
     [FieldOffset(OFFSET_BOX_PLANES)]
     public CustomPlanesBox BoxPlanes;
 
-    [FieldOffset(OFFSET_T_RBE)]
+    [FieldOffset(OFFSET_BOX_EDGES_ROTATED)]
     public CustomEdgesBox BoxEdgesRotated;
 
-    [FieldOffset(OFFSET_T_RLBBE)]
+    [FieldOffset(OFFSET_BOX_PLANES_ROTATED)]
     public CustomPlanesBox BoxPlanesRotated;
 
     /// <summary>

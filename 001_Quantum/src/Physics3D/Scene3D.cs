@@ -1199,7 +1199,7 @@ namespace Quantum.Physics3D {
 
     private static void TraverseSceneMeshLinecast(ref QueryContextInfo3D info, TriTraversalDelegate triDelegate) {
       FPVector3 min = default;
-      FPVector3 ddda = default;
+      FPVector3 tDelta = default;
       var p0 = info.Query->Parameters.Linecast.Start;
       var p1 = info.Query->Parameters.Linecast.End;
       // The per-thread sequence number works as a mailbox stamp. A triangle stored in several grid
@@ -1229,7 +1229,7 @@ namespace Quantum.Physics3D {
       if (p1.X.RawValue == p0.X.RawValue) {
         stepX = +1;
         min.X.RawValue = long.MaxValue;
-        ddda.X.RawValue = long.MaxValue;
+        tDelta.X.RawValue = long.MaxValue;
       } else if (p1.X.RawValue > p0.X.RawValue) {
         stepX = +1;
         // cellCount starts at 1 for the start cell and adds the number of cell boundaries crossed
@@ -1238,49 +1238,49 @@ namespace Quantum.Physics3D {
         cellCount += x1 - x0;
         // 2^32 divided by a raw 16.16 value gives the raw 16.16 reciprocal. This is the parametric
         // step between two boundaries on this axis.
-        ddda.X.RawValue = 0x1_0000_0000L / (p1.X.RawValue - p0.X.RawValue);
+        tDelta.X.RawValue = 0x1_0000_0000L / (p1.X.RawValue - p0.X.RawValue);
         // Parametric distance from the start point to the first boundary in the positive
         // direction, rounded by adding 0x8000 before the shift.
-        min.X.RawValue = ((((long)(x0 + 1)) << 16) - pd0.X.RawValue) * ddda.X.RawValue + 0x8000 >> 16;
+        min.X.RawValue = ((((long)(x0 + 1)) << 16) - pd0.X.RawValue) * tDelta.X.RawValue + 0x8000 >> 16;
       } else {
         stepX = -1;
         cellCount += x0 - x1;
-        ddda.X.RawValue = 0x1_0000_0000L / (p0.X.RawValue - p1.X.RawValue);
+        tDelta.X.RawValue = 0x1_0000_0000L / (p0.X.RawValue - p1.X.RawValue);
         // In the negative direction, the first boundary crossed is the floor of the current cell,
         // so the distance is measured down to x0.
-        min.X.RawValue = ((pd0.X.RawValue - ((long)x0 << 16)) * ddda.X.RawValue + 0x8000) >> 16;
+        min.X.RawValue = ((pd0.X.RawValue - ((long)x0 << 16)) * tDelta.X.RawValue + 0x8000) >> 16;
       }
       int stepY;
       if (p1.Y.RawValue == p0.Y.RawValue) {
         stepY = +1;
         min.Y.RawValue = long.MaxValue;
-        ddda.Y.RawValue = long.MaxValue;
+        tDelta.Y.RawValue = long.MaxValue;
       } else if (p1.Y.RawValue > p0.Y.RawValue) {
         stepY = +1;
         cellCount += y1 - y0;
-        ddda.Y.RawValue = 0x1_0000_0000L / (p1.Y.RawValue - p0.Y.RawValue);
-        min.Y.RawValue = ((((long)(y0 + 1)) << 16) - pd0.Y.RawValue) * ddda.Y.RawValue + 0x8000 >> 16;
+        tDelta.Y.RawValue = 0x1_0000_0000L / (p1.Y.RawValue - p0.Y.RawValue);
+        min.Y.RawValue = ((((long)(y0 + 1)) << 16) - pd0.Y.RawValue) * tDelta.Y.RawValue + 0x8000 >> 16;
       } else {
         stepY = -1;
         cellCount += y0 - y1;
-        ddda.Y.RawValue = 0x1_0000_0000L / (p0.Y.RawValue - p1.Y.RawValue);
-        min.Y.RawValue = ((pd0.Y.RawValue - ((long)y0 << 16)) * ddda.Y.RawValue + 0x8000) >> 16;
+        tDelta.Y.RawValue = 0x1_0000_0000L / (p0.Y.RawValue - p1.Y.RawValue);
+        min.Y.RawValue = ((pd0.Y.RawValue - ((long)y0 << 16)) * tDelta.Y.RawValue + 0x8000) >> 16;
       }
       int stepZ;
       if (p1.Z.RawValue == p0.Z.RawValue) {
         stepZ = +1;
         min.Z.RawValue = long.MaxValue;
-        ddda.Z.RawValue = long.MaxValue;
+        tDelta.Z.RawValue = long.MaxValue;
       } else if (p1.Z.RawValue > p0.Z.RawValue) {
         stepZ = +1;
         cellCount += z1 - z0;
-        ddda.Z.RawValue = 0x1_0000_0000L / (p1.Z.RawValue - p0.Z.RawValue);
-        min.Z.RawValue = ((((long)(z0 + 1)) << 16) - pd0.Z.RawValue) * ddda.Z.RawValue + 0x8000 >> 16;
+        tDelta.Z.RawValue = 0x1_0000_0000L / (p1.Z.RawValue - p0.Z.RawValue);
+        min.Z.RawValue = ((((long)(z0 + 1)) << 16) - pd0.Z.RawValue) * tDelta.Z.RawValue + 0x8000 >> 16;
       } else {
         stepZ = -1;
         cellCount += z0 - z1;
-        ddda.Z.RawValue = 0x1_0000_0000L / (p0.Z.RawValue - p1.Z.RawValue);
-        min.Z.RawValue = ((pd0.Z.RawValue - ((long)z0 << 16)) * ddda.Z.RawValue + 0x8000) >> 16;
+        tDelta.Z.RawValue = 0x1_0000_0000L / (p0.Z.RawValue - p1.Z.RawValue);
+        min.Z.RawValue = ((pd0.Z.RawValue - ((long)z0 << 16)) * tDelta.Z.RawValue + 0x8000) >> 16;
       }
 
       while (cellCount > 0) {
@@ -1341,18 +1341,18 @@ namespace Quantum.Physics3D {
         if (min.X.RawValue < min.Y.RawValue) {
           if (min.X.RawValue < min.Z.RawValue) {
             x0 += stepX;
-            min.X.RawValue += ddda.X.RawValue;
+            min.X.RawValue += tDelta.X.RawValue;
           } else {
             z0 += stepZ;
-            min.Z.RawValue += ddda.Z.RawValue;
+            min.Z.RawValue += tDelta.Z.RawValue;
           }
         } else {
           if (min.Y.RawValue < min.Z.RawValue) {
             y0 += stepY;
-            min.Y.RawValue += ddda.Y.RawValue;
+            min.Y.RawValue += tDelta.Y.RawValue;
           } else {
             z0 += stepZ;
-            min.Z.RawValue += ddda.Z.RawValue;
+            min.Z.RawValue += tDelta.Z.RawValue;
           }
         }
 
