@@ -24,24 +24,24 @@ namespace Quantum {
       typeRegistry.Register(typeof(EntityFlags), 4);
 
       typeRegistry.Register(typeof(PhysicsBodyStatus), 1);
-      typeRegistry.Register(typeof(CollisionCallbackInfo), 16);
-      typeRegistry.Register(typeof(GJKSettings), 32);
-      typeRegistry.Register(typeof(CCDSettings), 40);
+      typeRegistry.Register(typeof(CollisionCallbackInfo), CollisionCallbackInfo.SIZE);
+      typeRegistry.Register(typeof(GJKSettings), GJKSettings.SIZE);
+      typeRegistry.Register(typeof(CCDSettings), CCDSettings.SIZE);
 
-      typeRegistry.Register(typeof(UnsafeBuffer), 24);
+      typeRegistry.Register(typeof(UnsafeBuffer), UnsafeBuffer.SIZE);
 
-      typeRegistry.Register(typeof(MapPhysicsData), 56);
-      typeRegistry.Register(typeof(BucketEndPointData), 32);
-      typeRegistry.Register(typeof(ActiveEntry), 12);
-      typeRegistry.Register(typeof(ActiveEntryList), 32);
-      typeRegistry.Register(typeof(StabbingList), 32);
+      typeRegistry.Register(typeof(MapPhysicsData), MapPhysicsData.SIZE);
+      typeRegistry.Register(typeof(BucketEndPointData), BucketEndPointData.SIZE);
+      typeRegistry.Register(typeof(ActiveEntry), ActiveEntry.SIZE);
+      typeRegistry.Register(typeof(ActiveEntryList), ActiveEntryList.SIZE);
+      typeRegistry.Register(typeof(StabbingList), StabbingList.SIZE);
 
-      typeRegistry.Register(typeof(PhysicsEngineState), 16);
-      typeRegistry.Register(typeof(StaticCollidersState), 16);
-      typeRegistry.Register(typeof(StaticCollidersState.Resolved), 16);
+      typeRegistry.Register(typeof(PhysicsEngineState), PhysicsEngineState.SIZE);
+      typeRegistry.Register(typeof(StaticCollidersState), StaticCollidersState.SIZE);
+      typeRegistry.Register(typeof(StaticCollidersState.Resolved), StaticCollidersState.Resolved.SIZE);
 
-      typeRegistry.Register(typeof(PhysicsMaterialData), 32);
-      typeRegistry.Register(typeof(PhysicsQueryRef), 8);
+      typeRegistry.Register(typeof(PhysicsMaterialData), PhysicsMaterialData.SIZE);
+      typeRegistry.Register(typeof(PhysicsQueryRef), PhysicsQueryRef.SIZE);
 
       // Task data types
       typeRegistry.Register(typeof(TaskDataBroadPhaseEntryPreStep), TaskDataBroadPhaseEntryPreStep.SIZE); 

@@ -353,12 +353,12 @@ namespace Quantum.Allocator
 
     internal static void RegisterInternalTypes(TypeRegistry typeRegistry) {
       typeRegistry.Register(typeof(Bin), LOB_TABLE_DEFAULT_CAPACITY);
-      typeRegistry.Register(typeof(Data), 8);
-      typeRegistry.Register(typeof(Page), 40);
-      typeRegistry.Register(typeof(Block), 4);
+      typeRegistry.Register(typeof(Data), Data.SIZE);
+      typeRegistry.Register(typeof(Page), Page.SIZE);
+      typeRegistry.Register(typeof(Block), Block.SIZE);
       
-      typeRegistry.Register(typeof(Heap.AllocationTracker), 12);
-      typeRegistry.Register(typeof(FrameMetaData), 44);
+      typeRegistry.Register(typeof(Heap.AllocationTracker), Heap.AllocationTracker.SIZE);
+      typeRegistry.Register(typeof(FrameMetaData), FrameMetaData.SIZE);
       typeRegistry.Register(typeof(FrameMetaData.QHashCollectionList), LOB_TABLE_DEFAULT_CAPACITY);
     }
 

@@ -141,14 +141,13 @@ namespace Quantum.Collections {
 
     /// TYPE REGISTRY
     internal static void RegisterTypes(TypeRegistry typeRegistry) {
-      // Each registered size must match the struct's explicit layout and its SIZE constant, e.g.
-      // QBuffer 12, QHashCollection 32, Entry 12.
-      typeRegistry.Register(typeof(PhysicsSceneSettings), 296);
-      typeRegistry.Register(typeof(QListInternal), 16);
-      typeRegistry.Register(typeof(QBuffer), 12);
+      // Each registered size must match the struct's explicit layout, as its SIZE constant does.
+      typeRegistry.Register(typeof(PhysicsSceneSettings), PhysicsSceneSettings.SIZE);
+      typeRegistry.Register(typeof(QListInternal), QListInternal.SIZE);
+      typeRegistry.Register(typeof(QBuffer), QBuffer.SIZE);
       typeRegistry.Register(typeof(QDictionaryInternal), QDictionaryInternal.SIZE);
-      typeRegistry.Register(typeof(QHashCollection), 32);
-      typeRegistry.Register(typeof(QHashCollection.Entry), 12);
+      typeRegistry.Register(typeof(QHashCollection), QHashCollection.SIZE);
+      typeRegistry.Register(typeof(QHashCollection.Entry), QHashCollection.Entry.SIZE);
       typeRegistry.Register(typeof(QHashCollection.EntryState), 4);
     }
 
