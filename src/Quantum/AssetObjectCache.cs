@@ -88,7 +88,7 @@ namespace Quantum {
         var hashCode = (uint)key.GetHashCode();
         // The hash is widened to an unsigned 64-bit value, which keeps the modulo non-negative for
         // negative hash codes.
-        var bucket   = (Int64)((UInt64)hashCode % (UInt64)state.Capacity);
+        var bucket   = (Int64)(hashCode % (UInt64)state.Capacity);
         var index    = state.Buckets[bucket];
 
         var retried = false;
@@ -174,7 +174,7 @@ namespace Quantum {
           }
 
           var hashCode = (uint)key.GetHashCode();
-          var bucket   = (Int64)((UInt64)hashCode % (UInt64)state.Capacity);
+          var bucket   = (Int64)(hashCode % (UInt64)state.Capacity);
 
           state.Entries[index].Hash  = hashCode;
           state.Entries[index].Next  = state.Buckets[bucket];
@@ -195,7 +195,7 @@ namespace Quantum {
           var state = (State)_state;
 
           var hashCode = (uint)key.GetHashCode();
-          var bucket   = (Int64)((UInt64)hashCode % (UInt64)state.Capacity);
+          var bucket   = (Int64)(hashCode % (UInt64)state.Capacity);
           var index    = state.Buckets[bucket];
           var last     = 0;
 
@@ -237,7 +237,7 @@ namespace Quantum {
 
       Boolean TryExists(State state, K key) {
         var hashCode = (uint)key.GetHashCode();
-        var bucket   = (Int64)((UInt64)hashCode % (UInt64)state.Capacity);
+        var bucket   = (Int64)(hashCode % (UInt64)state.Capacity);
         var index    = Volatile.Read(ref state.Buckets[bucket]);
 
         while (index != 0) {
@@ -264,7 +264,7 @@ namespace Quantum {
 
         // Buckets are rebuilt from the stored Hash, so keys are never re-hashed during a resize.
         for (Int32 i = 1; i < state.Count; i++) {
-          var bucket = (Int64)((UInt64)entries[i].Hash % (UInt64)capacity);
+          var bucket = (Int64)(entries[i].Hash % (UInt64)capacity);
           entries[i].Next = buckets[bucket];
           buckets[bucket] = i;
         }

@@ -20,7 +20,7 @@ namespace Quantum {
     }
 
     internal ComponentFilter(FrameBase f, ComponentSet with, ComponentSet any, ComponentSet without) {
-      _t0 = (ComponentDataBuffer*)f.GetDataBuffer<T0>();
+      _t0 = f.GetDataBuffer<T0>();
       var iterator = new ComponentBlockIterator(_t0);
       _state = new ComponentFilterState(f, ComponentTypeId<T0>.Id, any, without, iterator);
     }

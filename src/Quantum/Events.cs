@@ -51,7 +51,7 @@ namespace Quantum {
 
     public EventPlayerArm() : base(ID, EventFlags.Server | EventFlags.Client) { }
 
-    public override Int32 GetHashCode() => HashCodeUtils.CombineHashCodes(ID, entityRef.GetHashCode(), (Int32)level);
+    public override Int32 GetHashCode() => HashCodeUtils.CombineHashCodes(ID, entityRef.GetHashCode(), level);
   }
 
   /// <summary>

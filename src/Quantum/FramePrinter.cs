@@ -306,7 +306,7 @@ namespace Quantum {
     private static unsafe int ReadPrimitiveFieldValue(byte* ptr, ReflectStructField rf) {
       var type = rf.Type.IsEnum ? rf.Type.GetEnumUnderlyingType() : rf.Type;
       if (type == typeof(byte)) {
-        return ((byte*)ptr)[rf.Offset];
+        return ptr[rf.Offset];
       } else if (type == typeof(sbyte)) {
         return *(sbyte*)(ptr + rf.Offset);
       } else if (type == typeof(short)) {
@@ -771,7 +771,7 @@ namespace Quantum {
       if (printConditionals.Length != 0) {
         rf.PrintConditionals = new PrintConditional[printConditionals.Length];
         for (int i = 0; i < printConditionals.Length; i++) {
-          var attr = printConditionals[i] as PrintIfAttribute;
+          var attr = printConditionals[i];
           rf.PrintConditionals[i] = new PrintConditional() {
             Field = GetReflectStructField(type, type.GetField(attr.Field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)),
             Value = attr.Value,
@@ -794,7 +794,7 @@ namespace Quantum {
           // Sorts by descending Order so the foreach below, which prepends each buffer to the
           // chain, leaves the lowest Order at the head. Example: Orders 2, 0, 1 sort to 2, 1, 0
           // and chain as 0 -> 1 -> 2.
-          Array.Sort(ptrBufferAttributes, (a,b) => ((PtrBufferAttribute)b).Order - ((PtrBufferAttribute)a).Order);
+          Array.Sort(ptrBufferAttributes, (a,b) => b.Order - a.Order);
         }
         // Each new buffer points at the previously built one, so the last one built is the head of
         // the chain and is returned.
@@ -827,7 +827,7 @@ namespace Quantum {
       {
         var ptrAttributes = (PtrAttribute[])field.GetCustomAttributes(typeof(PtrAttribute), false);
         if (ptrAttributes.Length == 1) {
-          var attribute = ptrAttributes[0] as PtrAttribute;
+          var attribute = ptrAttributes[0];
 
           // A single pointed-to struct is modelled as a one-element buffer with IsSingle set, so
           // it prints without an [i] index scope.
@@ -842,7 +842,7 @@ namespace Quantum {
       {
         var ptrArrayAttributes = (FixedArrayAttribute[])field.GetCustomAttributes(typeof(FixedArrayAttribute), false);
         if (ptrArrayAttributes.Length == 1) {
-          var attribute = ptrArrayAttributes[0] as FixedArrayAttribute;
+          var attribute = ptrArrayAttributes[0];
 
           return new ReflectFixedArray() {
             Type = attribute.Type,
@@ -854,7 +854,7 @@ namespace Quantum {
       {
         var fixedBufferAttributes = (FixedBufferAttribute[])field.GetCustomAttributes(typeof(FixedBufferAttribute), false);
         if (fixedBufferAttributes.Length == 1) {
-          var attribute = fixedBufferAttributes[0] as FixedBufferAttribute;
+          var attribute = fixedBufferAttributes[0];
 
           return new ReflectFixedBuffer() {
             Type = attribute.ElementType,

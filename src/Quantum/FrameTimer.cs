@@ -160,19 +160,19 @@ namespace Quantum {
     public bool IsExpiredOrNotValid(Quantum.Core.FrameBase frame) => !IsSet || !IsRunning(frame);
 
     [Obsolete("Use RemainingSeconds(FrameBase)")]
-    public FP? RemainingTime(FrameBase frame) => IsSet ? (FP?)Math.Max(0, TargetFrame - frame.Number) * frame.DeltaTime : (FP?)null;
+    public FP? RemainingTime(FrameBase frame) => IsSet ? (FP?)Math.Max(0, TargetFrame - frame.Number) * frame.DeltaTime : null;
 
     [Obsolete("Use ElapsedFrames(FrameBase)")]
     public Int32? TimeInFramesSinceStart(FrameBase frame) {
       var num = frame.Number;
       // Returns null when the current frame is before StartFrame, where ElapsedFrames returns 0.
-      return num >= StartFrame ? (Int32?)(num - StartFrame) : null;
+      return num >= StartFrame ? num - StartFrame : null;
     }
 
     [Obsolete("Use ElapsedSeconds(FrameBase)")]
     public FP? TimeInSecondsSinceStart(FrameBase frame) {
       var frames = TimeInFramesSinceStart(frame);
-      return frames != null ? (FP?)(frames.Value * frame.DeltaTime) : null;
+      return frames != null ? frames.Value * frame.DeltaTime : null;
     }
 
     #endregion

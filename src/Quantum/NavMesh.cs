@@ -701,10 +701,10 @@ namespace Quantum {
       
       // Dividing the raw value by the node size before the shift yields the cell column. Negative
       // coordinates round down through the arithmetic shift and are then clamped to 0.
-      var x0 = (int) ((long) (o.X.RawValue / GridNodeSize) >> 16);
-      var y0 = (int) ((long) (o.Y.RawValue / GridNodeSize) >> 16);
-      var x1 = (int) ((long) (t.X.RawValue / GridNodeSize) >> 16);
-      var y1 = (int) ((long) (t.Y.RawValue / GridNodeSize) >> 16);
+      var x0 = (int) (o.X.RawValue / GridNodeSize >> 16);
+      var y0 = (int) (o.Y.RawValue / GridNodeSize >> 16);
+      var x1 = (int) (t.X.RawValue / GridNodeSize >> 16);
+      var y1 = (int) (t.Y.RawValue / GridNodeSize >> 16);
       
       // Only the bounding rectangle of the segment's cells is scanned and clamped to the grid, so
       // long rays touch many cells that the line never crosses.
@@ -762,7 +762,7 @@ namespace Quantum {
             var sub2 = hit.Y.RawValue - origin.Y.RawValue;
 
             // FPVector2.DistanceSquared(hit, origin)
-            var estimatedDistDist = (long) ((sub1 * sub1 + 32768L >> 16) + (sub2 * sub2 + 32768L >> 16));
+            var estimatedDistDist = (sub1 * sub1 + 32768L >> 16) + (sub2 * sub2 + 32768L >> 16);
             
             if (estimatedDistDist >= bestDistance) {
               continue;
@@ -916,7 +916,7 @@ namespace Quantum {
             var sub2 = closest.Y.RawValue - newPosition.Y.RawValue;
 
             // FPVector2.DistanceSquared(c, newPosition)
-            var measured_distance = (long) ((sub1 * sub1 + 32768L >> 16) + (sub2 * sub2 + 32768L >> 16));
+            var measured_distance = (sub1 * sub1 + 32768L >> 16) + (sub2 * sub2 + 32768L >> 16);
             
             if (measured_distance >= bestDist) {
               continue;

@@ -815,7 +815,7 @@ namespace Quantum
 								{
 									int pvl = _navmesh.Triangles[currentActive->Index].Neighbors[i].LeftVertex;
 									int pvr = _navmesh.Triangles[currentActive->Index].Neighbors[i].RightVertex;
-									var currentVertex = (ActiveVertex*)_active[triIndex];
+									var currentVertex = _active[triIndex];
 									if(currentVertex == default)
 									{
 										_active[triIndex] = currentVertex = GetNextActiveVertex(frame);
@@ -867,7 +867,7 @@ namespace Quantum
 									var pb = _navmesh.Links[linkIndex].Triangle;
 									if(_navmesh.Triangles[pb].Regions.Overlaps(regionMask) && (_closedSet[pb >> 3] & (1 << (pb % 8))) == 0)
 									{
-										var currentVertex = (ActiveVertex*)_active[pb];
+										var currentVertex = _active[pb];
 										if(currentVertex == default)
 										{
 											_active[pb] = currentVertex = GetNextActiveVertex(frame);
@@ -923,7 +923,7 @@ namespace Quantum
 
 			private void CreateOrUpdateVertex(int triangleIndex, ActiveVertex* current, PathQuality quality, FrameBase frame, NavMesh navmesh)
 			{
-				var currentActive = (ActiveVertex*)_active[triangleIndex];                
+				var currentActive = _active[triangleIndex];                
 				if(currentActive != default)
 				{
 					var newPivot = ActiveVertex.CreatePivot(triangleIndex, -1, -1, pos_start, pos_end, current, quality, _navmesh);
@@ -959,7 +959,7 @@ namespace Quantum
 			{
 				int lst = index / Constants.ActiveVertexDefaultSize;
 				int off = index % Constants.ActiveVertexDefaultSize;
-				return ((ActiveVertex*)_verticesBlocks[lst]) + off;
+				return _verticesBlocks[lst] + off;
 			}
 
 			public int PathSize
@@ -1992,7 +1992,7 @@ namespace Quantum
 			{
 				if(_radixEndPointCount == _radixEndPointCapacity)
 				{
-					int newCapacity = (int)(_radixEndPointCapacity * 2);
+					int newCapacity = _radixEndPointCapacity * 2;
 					_radixEndPoint = frame.Context.Allocator.ExpandArray(_radixEndPoint, _radixEndPointCapacity, newCapacity);
 					_radixEndPointCapacity = newCapacity;
 					frame.Context.Allocator.Free(_radixEndPointTemp);
@@ -3428,7 +3428,7 @@ namespace Quantum
 					{
 						entry->CurrentWaypoint = pathfinderAgent->_internalTarget;
 						pathfinderAgent->ResetWaypoints(f);
-						pathfinderAgent->AddWaypoint(f, entry->Position, (WaypointFlag)0, -1);
+						pathfinderAgent->AddWaypoint(f, entry->Position, 0, -1);
 						pathfinderAgent->AddWaypoint(f, pathfinderAgent->_internalTarget, WaypointFlag.Target, -1);
 						// Index 1 points at the target, since index 0 is the agent's own position.
 						pathfinderAgent->_waypointIndex = 1;
@@ -3897,8 +3897,8 @@ namespace Quantum
 						}
 
 						FPVector2 dest = default;
-						dest.X.RawValue = src.X.RawValue + ((long)entry->SteeringAgent->_velocity.X.RawValue * deltaTime.RawValue + FP_0_50 >> FP.FRACTIONAL_BITS);
-						dest.Y.RawValue = src.Y.RawValue + ((long)entry->SteeringAgent->_velocity.Y.RawValue * deltaTime.RawValue + FP_0_50 >> FP.FRACTIONAL_BITS);
+						dest.X.RawValue = src.X.RawValue + (entry->SteeringAgent->_velocity.X.RawValue * deltaTime.RawValue + FP_0_50 >> FP.FRACTIONAL_BITS);
+						dest.Y.RawValue = src.Y.RawValue + (entry->SteeringAgent->_velocity.Y.RawValue * deltaTime.RawValue + FP_0_50 >> FP.FRACTIONAL_BITS);
 
 						NavMesh navmesh = default;
 						ThreadLocal tl = default;

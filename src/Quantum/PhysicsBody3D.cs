@@ -137,7 +137,7 @@ namespace Quantum
       // Inverts the 16.16 raw value by dividing 2^32 by it. Example: an inverse of 0.5 is raw
       // 32768, and 2^32 / 32768 = 131072, which is 2.0. A zero inverse reads back as mass 0.
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      readonly get => new FP { RawValue = _massInverseRawInt > 0 ? (long)0x100000000 / _massInverseRawInt : 0 };
+      readonly get => new FP { RawValue = _massInverseRawInt > 0 ? 0x100000000 / _massInverseRawInt : 0 };
       set
       {
         if (value.RawValue > 0)
@@ -149,14 +149,14 @@ namespace Quantum
             // run before _massInverseRawInt is overwritten below. Example: going from mass 1 to
             // mass 2 gives 2^32 / 131072 = 32768 (0.5), so the inverse inertia halves together
             // with the inverse mass.
-            var massInverseRatio = (long)0x100000000 / ((_massInverseRawInt * value.RawValue + FP._0_50.RawValue) >> 16);
+            var massInverseRatio = 0x100000000 / ((_massInverseRawInt * value.RawValue + FP._0_50.RawValue) >> 16);
             _inertiaTensorInverse.RawIntX = (int)((_inertiaTensorInverse.RawIntX * massInverseRatio + FP._0_50.RawValue) >> 16);
             _inertiaTensorInverse.RawIntY = (int)((_inertiaTensorInverse.RawIntY * massInverseRatio + FP._0_50.RawValue) >> 16);
             _inertiaTensorInverse.RawIntZ = (int)((_inertiaTensorInverse.RawIntZ * massInverseRatio + FP._0_50.RawValue) >> 16);
           }
           
           // Same 2^32 reciprocal as the getter. Example: mass 2 (raw 131072) stores 32768.
-          _massInverseRawInt = (int)((long)0x100000000 / value.RawValue);
+          _massInverseRawInt = (int)(0x100000000 / value.RawValue);
         }
         else
         {
@@ -272,9 +272,9 @@ namespace Quantum
     {
       FPVector3 result = default;
       // An inverse component of 0 is reported as 0 inertia rather than infinite inertia.
-      result.X.RawValue = _inertiaTensorInverse.RawIntX == 0 ? 0 : ((long)0x100000000) / _inertiaTensorInverse.RawIntX;
-      result.Y.RawValue = _inertiaTensorInverse.RawIntY == 0 ? 0 : ((long)0x100000000) / _inertiaTensorInverse.RawIntY;
-      result.Z.RawValue = _inertiaTensorInverse.RawIntZ == 0 ? 0 : ((long)0x100000000) / _inertiaTensorInverse.RawIntZ;
+      result.X.RawValue = _inertiaTensorInverse.RawIntX == 0 ? 0 : 0x100000000 / _inertiaTensorInverse.RawIntX;
+      result.Y.RawValue = _inertiaTensorInverse.RawIntY == 0 ? 0 : 0x100000000 / _inertiaTensorInverse.RawIntY;
+      result.Z.RawValue = _inertiaTensorInverse.RawIntZ == 0 ? 0 : 0x100000000 / _inertiaTensorInverse.RawIntZ;
       return result;
     }
 
@@ -298,9 +298,9 @@ namespace Quantum
       }
 
       // The results are cast to int, and zero components stay 0.
-      _inertiaTensorInverse.RawIntX = (int)(inertiaTensor.X.RawValue == 0 ? 0 : ((long)0x100000000) / inertiaTensor.X.RawValue);
-      _inertiaTensorInverse.RawIntY = (int)(inertiaTensor.Y.RawValue == 0 ? 0 : ((long)0x100000000) / inertiaTensor.Y.RawValue);
-      _inertiaTensorInverse.RawIntZ = (int)(inertiaTensor.Z.RawValue == 0 ? 0 : ((long)0x100000000) / inertiaTensor.Z.RawValue);
+      _inertiaTensorInverse.RawIntX = (int)(inertiaTensor.X.RawValue == 0 ? 0 : 0x100000000 / inertiaTensor.X.RawValue);
+      _inertiaTensorInverse.RawIntY = (int)(inertiaTensor.Y.RawValue == 0 ? 0 : 0x100000000 / inertiaTensor.Y.RawValue);
+      _inertiaTensorInverse.RawIntZ = (int)(inertiaTensor.Z.RawValue == 0 ? 0 : 0x100000000 / inertiaTensor.Z.RawValue);
     }
 
     private void SetInertiaTensorScaledInverse(FPVector3 inertiaTensorInverse)
@@ -381,7 +381,7 @@ namespace Quantum
       // setup mass
       if (bodyMass.RawValue > 0)
       {
-        _massInverseRawInt = (int)(((long)0x100000000) / bodyMass.RawValue);
+        _massInverseRawInt = (int)(0x100000000 / bodyMass.RawValue);
       }
       else
       {

@@ -588,7 +588,7 @@ namespace Quantum {
 
             // Growth doubles the capacity, or jumps straight to the requested target if that is
             // larger. Example: capacity 4 asked for 11 becomes 11.
-            int newSize = (int)System.Math.Max(_capacity * 2, targetCapacity);
+            int newSize = System.Math.Max(_capacity * 2, targetCapacity);
 
             // Original buffer is persistent and either is destroyed when heap rollback is called automatically (pointer gets invalid when heap.AllocateAndClear is being used) or the user takes care of freeing the persistent heap space.
             // Newly allocated (int the current heap frame) buffer will get destroyed during heap.Rollback - so there's nothing we need to take care of. 

@@ -1136,7 +1136,7 @@ namespace Quantum
           if (cell->Hash == hash)
           {
             triangles = cell->Triangles;
-            count = (int)cell->TriangleCount;
+            count = cell->TriangleCount;
             // A cell can exist with no array yet, in which case this returns false with count 0.
             return triangles != null;
           }

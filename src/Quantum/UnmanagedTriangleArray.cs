@@ -65,7 +65,7 @@ namespace Quantum
     /// <summary>
     /// Wraps with no initial buffer and the right to ReserveCapacity.
     /// </summary>
-    public UnmanagedTriangleArray() : this((Native.Allocator)null, 0) {
+    public UnmanagedTriangleArray() : this(null, 0) {
       // This is here just to have an empty constructor without ambiguity.
     } 
 

@@ -16,7 +16,7 @@ namespace Photon.Deterministic {
       _state = 0;
       _increment = ((ulong)(uint)seed << 1) | 1;
       NextUInt();
-      _state += (ulong)(uint)seed;
+      _state += (uint)seed;
       NextUInt();
     }
 

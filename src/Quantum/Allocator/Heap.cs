@@ -703,7 +703,7 @@ namespace Quantum.Allocator
             hashCode = (hashCode * 31) + _trackAllocCapacity;
             hashCode = (hashCode * 31) + _trackAllocPtr.GetHashCode();
             hashCode = (hashCode * 31) + _printOnFramePrinter;
-          return (Int32) hashCode;
+          return hashCode;
         }
       }
       
@@ -841,7 +841,7 @@ namespace Quantum.Allocator
 
       private static void InitHeaps(Group* group, Allocator allocator) {
         // One extra HEAP_SIZE of slack leaves room to move the start up to the next page boundary.
-        Int64 heapTotalSize = ((Int64)group->_heapsCount * (Int64)group->_config.HEAP_SIZE) + group->_config.HEAP_SIZE;
+        Int64 heapTotalSize = (group->_heapsCount * (Int64)group->_config.HEAP_SIZE) + group->_config.HEAP_SIZE;
 
         if (heapTotalSize > UInt32.MaxValue) {
           throw new ArgumentOutOfRangeException("totalSize", heapTotalSize, $"Total frame heap memory size in bytes must be smaller than or equal to uint.MaxValue ({UInt32.MaxValue}).");
@@ -859,7 +859,7 @@ namespace Quantum.Allocator
 
         for (Int32 i = 0; i < group->_heapsCount; ++i) {
           // Heaps follow each other contiguously, each starting on a page boundary.
-          byte* heapMemory = heapStart + ((Int64)i * (Int64)group->_config.HEAP_SIZE);
+          byte* heapMemory = heapStart + (i * (Int64)group->_config.HEAP_SIZE);
           group->_heaps[i] = Heap.Initialize(heapMemory, group->_config, bins);
         }
       }

@@ -192,7 +192,7 @@ namespace Quantum.Core {
 
     protected FrameBase(FrameContext context, int playerCount, int inputSize, bool enableHeapTrackerDuringInit = false) : base(playerCount, inputSize, context.Allocator) {
       _context       = context;
-      var tracker = enableHeapTrackerDuringInit ? (IHeapAllocationTracker) context.HeapTracker : (IHeapAllocationTracker) new DisabledHeapAllocTracker();
+      var tracker = enableHeapTrackerDuringInit ? context.HeapTracker : new DisabledHeapAllocTracker();
       _frameHeap     = new FrameHeap(context.ReserveHeap(), tracker);
       var legacyMode = _context._initialDynamicDB?.IsLegacyModeEnabled ?? false;
       _dynamicAssetDB  = new DynamicAssetDB(context.Allocator, legacyMode);

@@ -2290,7 +2290,7 @@ namespace Quantum.Physics2D
                         // Prepare Constraint data for running tasks in parallel.
                         for (var j = 0; j < bucket->SolverManifoldsBuffer.Count; j++)
                         {
-                            var m = (CollisionManifold2D*)(*(bucket->SolverManifolds + j));
+                            var m = *(bucket->SolverManifolds + j);
                             // One slot per manifold, plus one per contact point when there are
                             // several. For example, 1 point takes 1 slot and 2 points take 3.
                             m->ConstraintDataIndex = scene->_collisionSolverData.Count++;

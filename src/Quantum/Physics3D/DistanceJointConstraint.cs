@@ -38,7 +38,7 @@ namespace Quantum.Physics3D
                 // Body A is read without a null or dynamic check, so entry A must always be
                 // present and have a body.
                 var bodyA = adrA->Body3D;
-                ActiveMassInverse.RawValue = bodyA->_massInverseRawInt + Scene3D.ComputePerceivedMassRaw((Entry3D*)adrA, ref JointConstraint.Ra, ref Direction);
+                ActiveMassInverse.RawValue = bodyA->_massInverseRawInt + Scene3D.ComputePerceivedMassRaw(adrA, ref JointConstraint.Ra, ref Direction);
             }
 
             // A missing or non-dynamic B adds nothing to the inverse mass and is treated as
@@ -46,7 +46,7 @@ namespace Quantum.Physics3D
             if (adrB != (Entry3D*)(void*)0 && adrB->HasDynamicBody)
             {
                 var bodyB = adrB->Body3D;
-                ActiveMassInverse.RawValue += bodyB->_massInverseRawInt + Scene3D.ComputePerceivedMassRaw((Entry3D*)adrB, ref JointConstraint.Rb, ref Direction);
+                ActiveMassInverse.RawValue += bodyB->_massInverseRawInt + Scene3D.ComputePerceivedMassRaw(adrB, ref JointConstraint.Rb, ref Direction);
             }
 
             // Zero combined inverse mass means neither body can respond, so both solvers are

@@ -86,7 +86,7 @@ namespace Quantum.Physics3D {
     internal static void AssertIslandContainsManifold(Island3D* island, CollisionManifold3D* manifold) {
       var buffer = island->CollisionManifolds.GetBuffer(out var length);
       for (int i = 0; i < length; ++i) {
-        if ((void*)(buffer + i) == manifold) {
+        if (buffer + i == manifold) {
           return;
         }
       }
@@ -96,7 +96,7 @@ namespace Quantum.Physics3D {
     internal static void AssertIslandContainsEntry(Island3D* island, Entry3D* entry) {
       var buffer = island->Entries.GetBuffer(out var length);
       for (int i = 0; i < length; ++i) {
-        if ((void*)(buffer + i) == entry) {
+        if (buffer + i == entry) {
           return;
         }
       }

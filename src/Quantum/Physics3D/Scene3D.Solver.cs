@@ -449,10 +449,10 @@ namespace Quantum.Physics3D {
           var a = (Entry3D*)cst->JointCst.EntryAdrA;
           var b = (Entry3D*)cst->JointCst.EntryAdrB;
           if (a->HasDynamicBody) {
-            ApplyImpulse(a, cst->ImpulsesA.Linear, useRotation ? cst->ImpulsesA.Angular : (FPVector3?)null);
+            ApplyImpulse(a, cst->ImpulsesA.Linear, useRotation ? cst->ImpulsesA.Angular : null);
           }
           if (b != null && b->HasDynamicBody) {
-            ApplyImpulse(b, cst->ImpulsesB.Linear, useRotation ? cst->ImpulsesB.Angular : (FPVector3?)null);
+            ApplyImpulse(b, cst->ImpulsesB.Linear, useRotation ? cst->ImpulsesB.Angular : null);
           }
         }
       }

@@ -1117,11 +1117,11 @@ namespace Quantum.Physics3D {
     }
 
     internal static int GetPhysicsQueryVersion(FrameThreadSafe frame) {
-      return frame.Number | unchecked((int)0x40000000);
+      return frame.Number | unchecked(0x40000000);
     }
 
     internal static int GetPhysicsQueryVersion(FrameBase frame) {
-      return frame.Number | unchecked((int)0x40000000);
+      return frame.Number | unchecked(0x40000000);
     }
 
     private HitCollection3D* GetNextHitCollection(FrameBase frame, out PhysicsQueryRef queryRef) {
@@ -3339,7 +3339,7 @@ namespace Quantum.Physics3D {
               impulse = (EntrySolverImpulses*)(nint)impulse->NextAdr;
             }
             
-            ApplyImpulse(courant, linImpulse, addAngular ? angImpulse : (FPVector3?)null);
+            ApplyImpulse(courant, linImpulse, addAngular ? angImpulse : null);
             // The list head is cleared so the next solver iteration starts with no queued
             // impulses.
             courant->SolverImpulsesAdr = 0;
@@ -3565,7 +3565,7 @@ namespace Quantum.Physics3D {
           // body keeps the whole island awake.
           var minSleepTime = int.MaxValue;
           while (entry.MoveNext()) {
-            var courant = *(Entry3D**)entry.CurrentUnsafe;
+            var courant = *entry.CurrentUnsafe;
             var kinematicBody = courant->Body3D;
             if (kinematicBody->_sleepTimeRawInt < minSleepTime) {
               minSleepTime = kinematicBody->_sleepTimeRawInt;
