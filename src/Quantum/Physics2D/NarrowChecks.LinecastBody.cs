@@ -380,7 +380,7 @@ namespace Quantum.Physics2D {
                 }
               }
 
-              // A later cap hit replaces hitT and the held point only when its point is nearer
+              // A later cap hit replaces hitT and the held point only when its point is no farther
               // than the one already held.
               if (FPCollision.LineIntersectsCircle(start, end, top, shape->Capsule.Radius, out FPVector2 hitCircle, out FP circleT, !detectOverlapsAtCastOrigin)) {
                 success = true;
