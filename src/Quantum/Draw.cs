@@ -186,10 +186,8 @@ namespace Quantum {
             var polygonCos = FPMath.Cos(polygonRotation);
             var polygonSin = FPMath.Sin(polygonRotation);
             for (Int32 i = 0; i < polygon.Vertices.Length; ++i) {
-              var a = vertices[i];
-              var b = vertices[(i + 1) % polygon.Vertices.Length];
-              Line(center + new FPVector2(polygonCos * a.X - polygonSin * a.Y, polygonSin * a.X + polygonCos * a.Y),
-                   center + new FPVector2(polygonCos * b.X - polygonSin * b.Y, polygonSin * b.X + polygonCos * b.Y), color);
+              Line(center + FPVector2.Rotate(vertices[i], polygonSin, polygonCos),
+                   center + FPVector2.Rotate(vertices[(i + 1) % polygon.Vertices.Length], polygonSin, polygonCos), color);
             }
             break;
           }
