@@ -318,14 +318,14 @@ namespace Quantum
       ref UnsafeBuffer<TriangleReference> buffer = ref StaticColliderReferences;
 
       var references = buffer.GetBuffer();
-      if (references[index] == default)
+      if (index >= buffer.Capacity || references[index] == default)
       {
         // check if in capacity
         if (index >= buffer.Capacity)
         {
-          // Grows to a power of two at or above index. Count is set to the whole capacity so every
+          // Grows to a power of two above index. Count is set to the whole capacity so every
           // slot can be indexed, and default slots mean not inserted.
-          references = buffer.EnsureCapacity(_context.Allocator, GetNextPowerOfTwo(index));
+          references = buffer.EnsureCapacity(_context.Allocator, GetNextPowerOfTwo(index + 1));
           _data.StaticColliderReferences.Count = buffer.Capacity;
         }
 
@@ -815,8 +815,8 @@ namespace Quantum
     /// <summary>
     /// For the same map it only rebinds the triangle array and keeps the grid. Otherwise the order
     /// matters: build the grid, insert immutable colliders, lock them, and only then add toggleable
-    /// colliders so they land after the immutable counts. On a changed tracked map every
-    /// non-immutable collider is enabled; otherwise only those the resolved state marks enabled.
+    /// colliders so they land after the immutable counts. On a changed tracked map the colliders
+    /// that start on are enabled; otherwise only those the resolved state marks enabled.
     /// </summary>
     public void InitializeFromMap(FrameBase f, Map map)
     {
@@ -841,7 +841,7 @@ namespace Quantum
         int index = kvp.Key;
         if (map.StaticColliders3D[index].StaticData.MutableMode != StaticColliderMutableMode.Immutable)
         {
-          if (mapChanged || resolvedState.IsStaticColliderEnabled(index))
+          if (mapChanged ? map.StaticColliders3D[index].StaticData.MutableMode == StaticColliderMutableMode.ToggleableStartOn : resolvedState.IsStaticColliderEnabled(index))
           {
             EnableStaticColliderInternal(f, kvp.Key);
           }

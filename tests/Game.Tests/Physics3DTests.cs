@@ -96,6 +96,22 @@ namespace Game.Tests {
     }
 
     [Fact]
+    public void AMeshColliderThatStartsOffStaysOutOfTheSceneMeshWhenItsMapIsLoadedAgain() {
+      var map = new DynamicMap { Guid = 304 };
+      var t = Start(false, new Listener(), map, Floor());
+      var vertices = new[] { new FPVector3(-5, 0, -5), new FPVector3(5, 0, 5), new FPVector3(-5, 0, 5) };
+      map.AddMeshCollider(t.F, vertices);
+      map.StaticColliders3D[0].StaticData.MutableMode = PhysicsCommon.StaticColliderMutableMode.ToggleableStartOff;
+      t.F.Map = t.F.FindAsset<Map>(300);
+      t.Step();
+      t.F.Map = map;
+      map.AddMeshCollider(t.F, vertices, resetPhysics: false);
+      t.Step();
+      Assert.False(t.F.Physics3D.SceneMesh.GetTriangleReferenceForStaticCollider(0)->IsValid);
+      Assert.True(t.F.Physics3D.SceneMesh.GetTriangleReferenceForStaticCollider(1)->IsValid);
+    }
+
+    [Fact]
     public void LinecastsOnACapsuleHitItsSideWithAHorizontalNormalAndStopAtTheirEnd() {
       var t = Start(false, new Listener());
       var capsule = t.F.Create();
